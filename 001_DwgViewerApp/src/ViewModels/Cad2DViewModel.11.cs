@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DwgViewer.App.Models;
-using DwgViewer.App.Services;
 using DwgViewer.App.Views;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
@@ -216,7 +215,6 @@ public partial class Cad2DViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty] private string? _selectedPlotStyleFileName;
     partial void OnSelectedPlotStyleFileNameChanged(string? value)
     {
         if (!string.IsNullOrWhiteSpace(value))
@@ -227,38 +225,6 @@ public partial class Cad2DViewModel : ObservableObject
             SaveUserSettings();
         }
     }
-
-    private RelayCommand<CadOpenDocumentTabItem>? _selectDocumentTabCommand;
-    /// <summary>
-    /// Each command is created on first access and then reused, so bindings always see the same
-    /// instance.
-    /// </summary>
-    public IRelayCommand<CadOpenDocumentTabItem> SelectDocumentTabCommand => _selectDocumentTabCommand ??= new RelayCommand<CadOpenDocumentTabItem>(SelectDocumentTab);
-    private RelayCommand<CadOpenDocumentTabItem>? _closeDocumentTabCommand;
-    public IRelayCommand<CadOpenDocumentTabItem> CloseDocumentTabCommand => _closeDocumentTabCommand ??= new RelayCommand<CadOpenDocumentTabItem>(CloseDocumentTab);
-
-    private RelayCommand? _openLayerManagerCommand;
-    public IRelayCommand OpenLayerManagerCommand => _openLayerManagerCommand ??= new RelayCommand(OpenLayerManager);
-    private RelayCommand? _openDimStyleManagerCommand;
-    public IRelayCommand OpenDimStyleManagerCommand => _openDimStyleManagerCommand ??= new RelayCommand(OpenDimStyleManager);
-    private RelayCommand<double>? _selectLineWeightCommand;
-    public IRelayCommand<double> SelectLineWeightCommand => _selectLineWeightCommand ??= new RelayCommand<double>(SelectLineWeight);
-    private RelayCommand<string>? _selectDrawingColorCommand;
-    public IRelayCommand<string> SelectDrawingColorCommand => _selectDrawingColorCommand ??= new RelayCommand<string>(SelectDrawingColor);
-    private RelayCommand? _selectByLayerColorCommand;
-    public IRelayCommand SelectByLayerColorCommand => _selectByLayerColorCommand ??= new RelayCommand(SelectByLayerColor);
-    private RelayCommand? _pickCustomDrawingColorCommand;
-    public IRelayCommand PickCustomDrawingColorCommand => _pickCustomDrawingColorCommand ??= new RelayCommand(PickCustomDrawingColor);
-    private RelayCommand<string>? _executeLayerSearchCommand;
-    public IRelayCommand<string> ExecuteLayerSearchCommand => _executeLayerSearchCommand ??= new RelayCommand<string>(ExecuteLayerSearch);
-    private RelayCommand? _clearLayerSearchCommand;
-    public IRelayCommand ClearLayerSearchCommand => _clearLayerSearchCommand ??= new RelayCommand(ClearLayerSearch);
-    private RelayCommand? _showAllLayersCommand;
-    public IRelayCommand ShowAllLayersCommand => _showAllLayersCommand ??= new RelayCommand(ShowAllLayers);
-    private RelayCommand? _hideUnselectedLayersCommand;
-    public IRelayCommand HideUnselectedLayersCommand => _hideUnselectedLayersCommand ??= new RelayCommand(HideUnselectedLayers);
-    private RelayCommand? _applyCompanyStandardLayersCommand;
-    public IRelayCommand ApplyCompanyStandardLayersCommand => _applyCompanyStandardLayersCommand ??= new RelayCommand(ApplyCompanyStandardLayers);
 
     [ObservableProperty] private CadLayerItem? _activeLayer;
     partial void OnActiveLayerChanged(CadLayerItem? value)
@@ -289,9 +255,8 @@ public partial class Cad2DViewModel : ObservableObject
             PushUndoSnapshot();
             foreach (var entity in selected)
             {
-                // applyPropertiesOnly is false, so the entity's layer membership changes and not
-                // just its displayed properties.
-                Cad2DEngineService.ApplyLayerToEntity(entity, value, applyPropertiesOnly: false);
+                // The entity's layer membership changes, not just its displayed properties.
+                Cad2DEngineService.ApplyLayerToEntity(entity, value);
             }
             // Moving entities changes the per-layer counts. Re-syncing the combos then shows the
             // properties the entities took from the new layer.
@@ -322,33 +287,8 @@ public partial class Cad2DViewModel : ObservableObject
         }
     }
 
-    private RelayCommand<string>? _activateToolByNameCommand;
-    public IRelayCommand<string> ActivateToolByNameCommand => _activateToolByNameCommand ??= new RelayCommand<string>(ActivateToolByName);
-    private RelayCommand? _cancelCurrentCommandAndSelectionCommand;
-    public IRelayCommand CancelCurrentCommandAndSelectionCommand => _cancelCurrentCommandAndSelectionCommand ??= new RelayCommand(CancelCurrentCommandAndSelection);
-    private RelayCommand? _openMultiSheetManagerCommand;
-    public IRelayCommand OpenMultiSheetManagerCommand => _openMultiSheetManagerCommand ??= new RelayCommand(OpenMultiSheetManager);
-    private AsyncRelayCommand? _openLocalCadFileCommand;
-    public IAsyncRelayCommand OpenLocalCadFileCommand => _openLocalCadFileCommand ??= new AsyncRelayCommand(OpenLocalCadFileAsync);
-    private AsyncRelayCommand? _downloadOriginalCadFileCommand;
-    public IAsyncRelayCommand DownloadOriginalCadFileCommand => _downloadOriginalCadFileCommand ??= new AsyncRelayCommand(DownloadOriginalCadFileAsync);
     private AsyncRelayCommand? _saveCadFileCommand;
-    public IAsyncRelayCommand SaveCadFileCommand => _saveCadFileCommand ??= new AsyncRelayCommand(SaveCadFileAsync);
-    private AsyncRelayCommand? _saveLocalCadCopyCommand;
-    public IAsyncRelayCommand SaveLocalCadCopyCommand => _saveLocalCadCopyCommand ??= new AsyncRelayCommand(SaveLocalCadCopyAsync);
-    private RelayCommand? _pickPlotWindowAreaCommand;
-    public IRelayCommand PickPlotWindowAreaCommand => _pickPlotWindowAreaCommand ??= new RelayCommand(PickPlotWindowArea);
-    private RelayCommand? _resetPlotAreaToExtentsCommand;
-    public IRelayCommand ResetPlotAreaToExtentsCommand => _resetPlotAreaToExtentsCommand ??= new RelayCommand(ResetPlotAreaToExtents);
-    private AsyncRelayCommand? _exportPlotPdfCommand;
-    public IAsyncRelayCommand ExportPlotPdfCommand => _exportPlotPdfCommand ??= new AsyncRelayCommand(ExportPlotPdfAsync);
-    private RelayCommand? _printDrawingDirectCommand;
-    public IRelayCommand PrintDrawingDirectCommand => _printDrawingDirectCommand ??= new RelayCommand(PrintDrawingDirect);
-
-    private RelayCommand? _undoLastActionCommand;
-    public IRelayCommand UndoLastActionCommand => _undoLastActionCommand ??= new RelayCommand(UndoLastAction);
-    private RelayCommand? _redoLastActionCommand;
-    public IRelayCommand RedoLastActionCommand => _redoLastActionCommand ??= new RelayCommand(RedoLastAction);
+    public IAsyncRelayCommand SaveCadFileCommand => _saveCadFileCommand ??= new AsyncRelayCommand(ExecuteFullSaveAsync);
 
     [ObservableProperty] private CadDimensionStyleInfo? _selectedDimensionStyle;
     partial void OnSelectedDimensionStyleChanged(CadDimensionStyleInfo? value)

@@ -70,14 +70,14 @@ public partial class Cad2DViewModel
             IsBusy = true;
             StatusMessage = $"파일 저장 중: {fileName}...";
 
-            // Source and target are the same path, with createBackup set so the engine writes the
-            // .bak before replacing the file.
+            // Source and target are the same path, with allowOverwriteLocalOriginal set so the
+            // engine writes the .bak before replacing the file.
             await _engine.SaveToLocalCadFileAsync(
                 targetPath,
                 targetPath,
                 _allLayers,
                 Entities,
-                createBackup: true);
+                allowOverwriteLocalOriginal: true);
 
             // Any extension other than .dxf is reported as DWG.
             var savedFormat = Path.GetExtension(targetPath).Equals(".dxf", StringComparison.OrdinalIgnoreCase)

@@ -10,8 +10,6 @@ using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
 using SkiaSharp;
 using DwgViewer.App.Models;
-using HandlePrecisionMode = DwgViewer.Engine.Models.CadTransformHandlePrecisionMode;
-using HandlePalette = DwgViewer.Engine.Models.CadTransformHandlePaletteSettings;
 
 namespace DwgViewer.App.ViewModels;
 
@@ -409,7 +407,7 @@ public partial class Cad2DViewModel
         {
             if (fallbackLayer != null)
             {
-                DwgViewer.Engine.Services.Cad2DEngineService.ApplyLayerToEntity(ent, fallbackLayer, applyLayerMaterial: false);
+                DwgViewer.Engine.Services.Cad2DEngineService.ApplyLayerToEntity(ent, fallbackLayer);
             }
             else
             {
@@ -464,7 +462,7 @@ public partial class Cad2DViewModel
 
         foreach (var ent in Entities.Where(e => string.Equals(e.LayerName, layer.Name, StringComparison.OrdinalIgnoreCase)))
         {
-            DwgViewer.Engine.Services.Cad2DEngineService.ApplyLayerToEntity(ent, layer, applyLayerMaterial: false);
+            DwgViewer.Engine.Services.Cad2DEngineService.ApplyLayerToEntity(ent, layer);
         }
 
         SyncPropertyCombosFromSelection();

@@ -277,7 +277,8 @@ namespace DwgViewer.App.ViewModels
                 // case exists below.
                 if (cmd is not ("SELECT" or "ESC" or "CAP" or "DI" or "LA" or "ZE" or "RE" or "DIST" or "CLIP" or
                     "ZOOM" or "PLOT" or "MEASURE" or "CAPTURE" or "PLOTWIN" or "LAYER" or
-                    "SPLIT" or "REGEN" or "PRINT" or "MULTISHEET" or "BATCHPLOT" or "V" or "Z"))
+                    "SPLIT" or "REGEN" or "PRINT" or "MULTISHEET" or "BATCHPLOT" or "V" or "Z" or
+                    "LAYERMANAGER" or "DISTANCE" or "OPEN" or "CLOSE" or "DOWNLOAD" or "EXPORTPDF" or "PLOTRESET"))
                 {
                     ActiveTool = CadActiveTool.Select;
                     CommandPromptText = "뷰어:";
@@ -309,6 +310,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "PL":
                 case "PLINE":
+                case "POLYLINE":
                     _lastCommandAlias = "PL";
                     ActiveTool = CadActiveTool.Polyline;
                     CommandPromptText = "폴리라인(PLINE) 시작점 지정 (우클릭/Enter 완료):";
@@ -330,6 +332,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "REC":
                 case "RECTANG":
+                case "RECTANGLE":
                 case "B":
                     _lastCommandAlias = "REC";
                     ActiveTool = CadActiveTool.Rectangle;
@@ -373,6 +376,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "LA":
                 case "LAYER":
+                case "LAYERMANAGER":
                     // The dialog commands return early, which skips the canvas redraw at the end
                     // of this method.
                     OpenLayerManager();
@@ -390,6 +394,9 @@ namespace DwgViewer.App.ViewModels
                 case "TEXT":
                 case "MT":
                 case "MTEXT":
+                case "DTEXT":
+                case "SINGLELINETEXT":
+                case "MULTILINETEXT":
                 case "T":
                     _lastCommandAlias = "T";
                     ActiveTool = CadActiveTool.MText;
@@ -401,6 +408,7 @@ namespace DwgViewer.App.ViewModels
                 case "DLI":
                 case "DIM":
                 case "DIMLINEAR":
+                case "LINEAR":
                     _lastCommandAlias = "DLI";
                     ActiveTool = CadActiveTool.DimLinear;
                     CommandPromptText = "선형치수(DLI) 첫 번째 보조선 원점 지정:";
@@ -408,6 +416,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "DAL":
                 case "DIMALIGNED":
+                case "ALIGNED":
                     _lastCommandAlias = "DAL";
                     ActiveTool = CadActiveTool.DimAligned;
                     CommandPromptText = "정렬치수(DAL) 첫 번째 보조선 원점 지정:";
@@ -416,6 +425,7 @@ namespace DwgViewer.App.ViewModels
                 case "DAN":
                 case "DIMANG":
                 case "DIMANGULAR":
+                case "ANGULAR":
                     _lastCommandAlias = "DAN";
                     ActiveTool = CadActiveTool.DimAngular;
                     CommandPromptText = "각도치수(DAN) 첫 번째 선 선택:";
@@ -424,6 +434,7 @@ namespace DwgViewer.App.ViewModels
                 case "DRA":
                 case "DIMRAD":
                 case "DIMRADIUS":
+                case "RADIAL":
                     _lastCommandAlias = "DRA";
                     ActiveTool = CadActiveTool.DimRadius;
                     CommandPromptText = "반지름치수(DRA) 호 또는 원 선택:";
@@ -432,6 +443,7 @@ namespace DwgViewer.App.ViewModels
                 case "DDI":
                 case "DIMDIA":
                 case "DIMDIAMETER":
+                case "DIAMETER":
                     _lastCommandAlias = "DDI";
                     ActiveTool = CadActiveTool.DimDiameter;
                     CommandPromptText = "지름치수(DDI) 호 또는 원 선택:";
@@ -441,6 +453,7 @@ namespace DwgViewer.App.ViewModels
                 case "DI":
                 case "DIST":
                 case "MEASURE":
+                case "DISTANCE":
                     _lastCommandAlias = "DI";
                     ActiveTool = CadActiveTool.Measure;
                     CommandPromptText = "거리측정(DI) 첫 번째 점 지정:";
@@ -539,6 +552,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "F":
                 case "FILLET":
+                case "FILLETLINE":
                     _lastCommandAlias = "F";
                     ClearAllSelections();
                     ActiveTool = CadActiveTool.Fillet;
@@ -547,6 +561,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "CHA":
                 case "CHAMFER":
+                case "CHAMFERLINE":
                     _lastCommandAlias = "CHA";
                     ClearAllSelections();
                     ActiveTool = CadActiveTool.Chamfer;
@@ -580,12 +595,64 @@ namespace DwgViewer.App.ViewModels
                     CommandPromptText = "인쇄 윈도우 첫 번째 구석점 지정:";
                     StatusMessage = "출력할 영역의 첫 번째 구석점과 반대편 구석점을 차례대로 클릭하세요.";
                     break;
+                case "PLOTRESET":
+                    ResetPlotAreaToExtents();
+                    break;
+                case "EXPORTPDF":
+                    ExportPlotPdfCommand.Execute(null);
+                    break;
+                case "OPEN":
+                    OpenLocalCadFileCommand.Execute(null);
+                    break;
+                case "CLOSE":
+                    CloseDocumentTab(ActiveDocumentTab);
+                    break;
+                case "DOWNLOAD":
+                    DownloadOriginalCadFileCommand.Execute(null);
+                    break;
                 default:
                     StatusMessage = $"알 수 없는 명령: '{cmd}' (지원: L, PL, C, A, REC, RC, H, AR, CAP, LA, D, T, DLI, DAL, DAN, DRA, DDI, DI, E, X, M, CO, RO, SC, S, O, MI, TR, EX, F, CHA, Z)";
                     break;
             }
 
             RequestCanvasRedraw?.Invoke();
+        }
+
+        /// <summary>
+        /// Toolbar buttons named after a key or alias (SPACE, ESC, DEL, CTRL+Z/S/P, L, C, M, ...) do
+        /// what that key does in Window_PreviewKeyDown; plain aliases go to ActivateToolByName.
+        /// </summary>
+        [RelayCommand]
+        public void ActivateToolByShortcut(string? shortcut)
+        {
+            switch ((shortcut ?? string.Empty).Trim().ToUpperInvariant())
+            {
+                case "ESC":
+                    CancelCurrentCommandAndSelection();
+                    break;
+                case "SPACE":
+                    // As Space on an empty command line: confirm the selection, end the tool, or
+                    // repeat the last command.
+                    if (IsSelectingObjectsForModify && ConfirmModifySelectionAndProceed()) break;
+                    if (ActiveTool != CadActiveTool.None) TerminateActiveCommandBySpaceOrEnter();
+                    else ActivateToolByName(_lastCommandAlias);
+                    break;
+                case "DEL":
+                    EraseSelectedEntities();
+                    break;
+                case "CTRL+Z":
+                    UndoLastAction();
+                    break;
+                case "CTRL+S":
+                    SaveCadFileCommand.Execute(null);
+                    break;
+                case "CTRL+P":
+                    PrintDrawingDirect();
+                    break;
+                default:
+                    ActivateToolByName(shortcut ?? string.Empty);
+                    break;
+            }
         }
 
         /// <summary>

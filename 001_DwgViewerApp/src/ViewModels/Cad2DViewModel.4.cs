@@ -93,7 +93,7 @@ public partial class Cad2DViewModel : ObservableObject
         // distance; both are skipped while picking objects for a modify tool.
         if (ActiveTool != CadActiveTool.None && !IsSelectingObjectsForModify && TryParseCoordinateInput(rawTrim, StepPoint1, out var coordResult))
         {
-            HandleCanvasLeftClick(coordResult, isBoxSelectEnd: false, viewportScreenSize: 2.0);
+            HandleCanvasLeftClick(coordResult, isShiftDown: false, pickRadiusWorld: 2.0);
             return;
         }
 
@@ -131,7 +131,7 @@ public partial class Cad2DViewModel : ObservableObject
             {
                 var center = StepPoint1.Value;
                 var radVal = Math.Max(0.1, typedVal);
-                HandleCanvasLeftClick(new CadPoint2D(center.X + radVal, center.Y), isBoxSelectEnd: false, viewportScreenSize: 2.0);
+                HandleCanvasLeftClick(new CadPoint2D(center.X + radVal, center.Y), isShiftDown: false, pickRadiusWorld: 2.0);
                 return;
             }
             if (ActiveTool == CadActiveTool.Rotate && ToolStep == 1 && StepPoint1.HasValue)
@@ -160,7 +160,7 @@ public partial class Cad2DViewModel : ObservableObject
                 // to the +X axis; e.g. "50" from (10,10) with the cursor on it gives (60,10).
                 if (mag < 1e-6) { dx = 1.0; dy = 0.0; mag = 1.0; }
                 var target = new CadPoint2D(prevRef.X + (dx / mag) * typedVal, prevRef.Y + (dy / mag) * typedVal);
-                HandleCanvasLeftClick(target, isBoxSelectEnd: false, viewportScreenSize: 2.0);
+                HandleCanvasLeftClick(target, isShiftDown: false, pickRadiusWorld: 2.0);
                 return;
             }
         }

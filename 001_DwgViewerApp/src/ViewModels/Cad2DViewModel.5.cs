@@ -735,8 +735,8 @@ namespace DwgViewer.App.ViewModels
                                     // of the four is read afterwards; only fEnt and the edited
                                     // lines are kept.
                                     bool success = isFilletOp
-                                        ? Cad2DEngineService.TryFilletLines(line1, StepPoint1.Value, line2, worldPt, FilletRadiusMm, true, ref fEnt, ref pointD, ref pointC, ref pointB, ref pointA)
-                                        : Cad2DEngineService.TryChamferLines(line1, StepPoint1.Value, line2, worldPt, ChamferDistanceMm, ChamferDistanceMm, true, ref fEnt, ref pointA, ref pointB, ref pointC, ref pointD);
+                                        ? Cad2DEngineService.TryFilletLines(line1, StepPoint1.Value, line2, worldPt, FilletRadiusMm, true, out fEnt, out pointD, out pointC, out pointB, out pointA)
+                                        : Cad2DEngineService.TryChamferLines(line1, StepPoint1.Value, line2, worldPt, ChamferDistanceMm, ChamferDistanceMm, true, out fEnt, out pointA, out pointB, out pointC, out pointD);
 
                                     if (success)
                                     {
@@ -826,7 +826,7 @@ namespace DwgViewer.App.ViewModels
                             }
                         }
                     }
-                    else if (Cad2DEngineService.TryFindEnclosingBoundaryAtPoint(Entities, GetVisibleLayerSet(), worldPt, ref enclosedLoops))
+                    else if (Cad2DEngineService.TryFindEnclosingBoundaryAtPoint(Entities, GetVisibleLayerSet(), worldPt, out enclosedLoops))
                     {
                         CommitHatchFromLoops(enclosedLoops, activeLayer);
                         ClearAllSelections();

@@ -54,10 +54,10 @@ namespace DwgViewer.App.ViewModels
 
             // 쓰기 가능한 로컬 폴더(다운로드/문서/바탕화면)만 저장 대상으로 허용
             string localPath = UiFileDialogHelper.PromptSafeLocalSavePath(
-                suggestedFileName: $"{baseName}_편집본.dwg",
+                defaultFileName: $"{baseName}_편집본.dwg",
                 filter: "AutoCAD DWG 도면 (*.dwg)|*.dwg|AutoCAD DXF 도면 (*.dxf)|*.dxf",
                 title: "편집된 2D 도면을 로컬 PC에 다른 이름으로 저장 (원본 보존)",
-                currentFilePath: CurrentFilePath);
+                openedSourcePath: CurrentFilePath);
 
             if (!string.IsNullOrWhiteSpace(localPath))
             {
@@ -126,10 +126,10 @@ namespace DwgViewer.App.ViewModels
 
             // 쓰기 가능한 로컬 폴더(다운로드/문서/바탕화면)만 저장 대상으로 허용
             string localPdfPath = UiFileDialogHelper.PromptSafeLocalSavePath(
-                suggestedFileName: $"{baseName}.pdf",
+                defaultFileName: $"{baseName}.pdf",
                 filter: "PDF 도면 문서 (*.pdf)|*.pdf",
                 title: "2D CAD 도면을 PDF 파일로 변환 저장",
-                currentFilePath: CurrentFilePath);
+                openedSourcePath: CurrentFilePath);
 
             if (!string.IsNullOrWhiteSpace(localPdfPath))
             {

@@ -182,7 +182,7 @@ public partial class Cad2DViewModel
         var locked = GetLockedLayerSet();
         // The snapshot is taken before any polyline is exploded, so undo and the no-result
         // rollback both restore the original polylines rather than their exploded pieces.
-        var beforeSnapshot = Entities.Select(Cad2DEngineService.CloneEntity).ToList();
+        var beforeSnapshot = Entities.Select(e => e.Clone()).ToList();
 
         // 1) Explode any boundary polylines intersecting the box to permit line-to-line trimming
         var polylinesToExplode = Entities.Where(e => e.Kind == CadEntityKind.Polyline && visible.Contains(e.LayerName) && !locked.Contains(e.LayerName))
@@ -212,7 +212,7 @@ public partial class Cad2DViewModel
             // Trimming an earlier line can remove later candidates from Entities, so lines that
             // are already gone are skipped.
             if (!Entities.Contains(t)) continue;
-            if (Cad2DEngineService.TryGetSegmentPointInsideBox(t.StartPoint, t.EndPoint, box, ref clickPoint))
+            if (Cad2DEngineService.TryGetSegmentPointInsideBox(t.StartPoint, t.EndPoint, box, out clickPoint))
             {
                 if (Cad2DEngineService.TryTrimLineEntity(t, Entities, visible, clickPoint, out var replacement))
                 {
@@ -254,7 +254,7 @@ public partial class Cad2DViewModel
         var locked = GetLockedLayerSet();
         // The snapshot is taken before exploding polylines so that rollback and undo restore them
         // unexploded.
-        var beforeSnapshot = Entities.Select(Cad2DEngineService.CloneEntity).ToList();
+        var beforeSnapshot = Entities.Select(e => e.Clone()).ToList();
 
         // 1) Explode boundary polylines touching the box
         var polylinesToExplode = Entities.Where(e => e.Kind == CadEntityKind.Polyline && visible.Contains(e.LayerName) && !locked.Contains(e.LayerName))
@@ -281,7 +281,7 @@ public partial class Cad2DViewModel
         {
             // Skips candidates that are no longer in Entities.
             if (!Entities.Contains(t)) continue;
-            if (Cad2DEngineService.TryGetSegmentPointInsideBox(t.StartPoint, t.EndPoint, box, ref clickPoint))
+            if (Cad2DEngineService.TryGetSegmentPointInsideBox(t.StartPoint, t.EndPoint, box, out clickPoint))
             {
                 if (Cad2DEngineService.TryExtendLineEntity(t, Entities, visible, clickPoint))
                 {

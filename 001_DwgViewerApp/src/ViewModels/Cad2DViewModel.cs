@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DwgViewer.App.Services;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
 using Microsoft.Win32;
@@ -32,7 +31,7 @@ namespace DwgViewer.App.ViewModels
 
         // 다중 문서 독립 격리 탭 컬렉션 및 원심 상태 추적 지시자 스토리지
         [ObservableProperty]
-        private CadOpenDocumentTabItem _activeDocumentTab;
+        private CadOpenDocumentTabItem? _activeDocumentTab;
 
         private bool _isSwitchingTab;
 
@@ -122,15 +121,6 @@ namespace DwgViewer.App.ViewModels
         [ObservableProperty]
         private bool _selectedIsPhantomLine = false;
 
-        [ObservableProperty]
-        private CadColorComboOption _selectedColorOption = null!;
-
-        [ObservableProperty]
-        private CadLineWeightComboOption _selectedLineWeightOption = null!;
-
-        [ObservableProperty]
-        private DwgViewer.App.Models.CadLineTypeComboOption _selectedLineTypeOption = null!;
-
         // 출력창 (Plot Window Area) 모드 활성화 및 사용자 지정 윈도우 좌표 상태
         [ObservableProperty]
         private bool _usePlotWindowArea = false;
@@ -138,13 +128,8 @@ namespace DwgViewer.App.ViewModels
         public CadBoundingBox2D? CustomPlotWindowBounds { get; private set; } = null;
         
         private CadLayerItem? _userActiveLayer = null;
-        [ObservableProperty]
-        private CadLayerItem _activeLayer = null!;
 
         private bool _isLoadingDimensionStyles;
-
-        [ObservableProperty]
-        private CadDimensionStyleInfo _selectedDimensionStyle = null!;
 
         public DwgViewer.Engine.Services.Cad2DEngineService EngineService => _engine;
 

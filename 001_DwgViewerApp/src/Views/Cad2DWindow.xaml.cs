@@ -159,7 +159,7 @@ public partial class Cad2DWindow : Window, IDisposable
                 var mode = ViewModel.IsReadOnlyViewerMode ? "view" : "edit";
                 // The CLI path list takes precedence. With no CLI options it falls back to the
                 // request path, or an empty list.
-                var paths = cliOptions?.FilePaths ?? (string.IsNullOrWhiteSpace(request.TargetFilePath) ? Array.Empty<string>() : new[] { request.TargetFilePath });
+                var paths = (IReadOnlyList<string>?)cliOptions?.FilePaths ?? (string.IsNullOrWhiteSpace(request.TargetFilePath) ? Array.Empty<string>() : new[] { request.TargetFilePath });
                 ElectronIpcNotifier.EmitAppReady(mode, paths);
 
                 // 5) 자동 UI 검증 캡처 지원

@@ -46,8 +46,8 @@ public sealed class CadArrayDialogWindow : Window
             Margin = new Thickness(0, 0, 0, 14)
         };
 
-        var btnRectMode = CommonUiFactory.CreateFilterChipToggleButton("▦ 사각 배열 (행·열)", minHeight: 34);
-        var btnPolarMode = CommonUiFactory.CreateFilterChipToggleButton("◎ 원형 배열 (회전)", minHeight: 34);
+        var btnRectMode = CommonUiFactory.CreateFilterChipToggleButton("▦ 사각 배열 (행·열)", height: 34);
+        var btnPolarMode = CommonUiFactory.CreateFilterChipToggleButton("◎ 원형 배열 (회전)", height: 34);
         btnRectMode.Margin = new Thickness(0, 0, 4, 0);
         btnPolarMode.Margin = new Thickness(4, 0, 0, 0);
 
@@ -174,7 +174,7 @@ public sealed class CadArrayDialogWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right
         };
 
-        var btnOk = CommonUiFactory.CreatePrimaryButton("배열 생성", "설정한 조건으로 배열 복사본을 생성합니다 (Enter)", minHeight: 34, padding: new Thickness(18, 0, 18, 0));
+        var btnOk = CommonUiFactory.CreatePrimaryButton("배열 생성", "설정한 조건으로 배열 복사본을 생성합니다 (Enter)", height: 34, padding: new Thickness(18, 0, 18, 0));
         // IsDefault makes Enter run this handler, so Enter also syncs before closing.
         btnOk.IsDefault = true;
         btnOk.Margin = new Thickness(0, 0, 8, 0);
@@ -189,7 +189,7 @@ public sealed class CadArrayDialogWindow : Window
             Close();
         };
 
-        var btnCancel = CommonUiFactory.CreateActionButton("취소", "배열 명령을 취소합니다 (ESC)", minHeight: 34, padding: new Thickness(14, 0, 14, 0));
+        var btnCancel = CommonUiFactory.CreateActionButton("취소", "배열 명령을 취소합니다 (ESC)", height: 34, padding: new Thickness(14, 0, 14, 0));
         // IsCancel lets Esc close the dialog.
         btnCancel.IsCancel = true;
         btnCancel.Click += (_, _) =>

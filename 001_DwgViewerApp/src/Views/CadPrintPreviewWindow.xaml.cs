@@ -177,6 +177,26 @@ namespace DwgViewer.App.Views
             };
         }
 
+        private CadBoundingBox2D ResolvePlotBounds(CadPlotAreaMode mode, out string rangeLabel)
+        {
+            if (mode == CadPlotAreaMode.View)
+            {
+                rangeLabel = "현재 뷰 (View)";
+                return _currentViewBounds;
+            }
+
+            // Window mode falls back to the extents while no valid window has been picked.
+            if (mode == CadPlotAreaMode.Window && _customWindowBounds.HasValue && _customWindowBounds.Value.IsValid)
+            {
+                var box = _customWindowBounds.Value;
+                rangeLabel = $"창 지정 (Window, {box.Width:0.0} × {box.Height:0.0} mm)";
+                return box;
+            }
+
+            rangeLabel = "도면 범위 (Extents)";
+            return _extentsBounds;
+        }
+
         private void RenderPreviewSheet()
         {
             if (_isInitializing)
@@ -218,8 +238,8 @@ namespace DwgViewer.App.Views
                 fitToPaper,
                 options.CustomScalePercent,
                 paperWidthMm: _currentPaperWidthMm,
-                handlesText: true,
-                plotStyleTableName: options.SelectedPlotStyleFileName);
+                drawMarginGuide: true,
+                plotStyleFileName: options.SelectedPlotStyleFileName);
 
             PreviewSheetImage.Source = ConvertSkBitmapToBitmapImage(skBitmap);
 
@@ -403,11 +423,11 @@ namespace DwgViewer.App.Views
                     plotBounds,
                     options.UseMonochromeCtb,
                     options.ShowLineWeights,
-                    isA3: options.PaperSizeCode == "A3",
+                    isA3Paper: options.PaperSizeCode == "A3",
                     isLandscape: options.IsLandscape,
                     customScalePercent: options.CustomScalePercent,
                     fitToPaper: options.ScaleMode == CadPlotScaleMode.FitToPaper,
-                    plotStyleTableName: options.SelectedPlotStyleFileName);
+                    plotStyleFileName: options.SelectedPlotStyleFileName);
 
                 ElectronIpcNotifier.EmitPdfExported(_originalFilePath, localPdfPath, 1);
                 PrintSummaryReport = $"PDF 플롯 저장 완료: {Path.GetFileName(localPdfPath)} ({options.PaperSizeCode} {(options.IsLandscape ? "가로" : "세로")}, {options.SelectedPlotStyleFileName})";
@@ -502,8 +522,8 @@ namespace DwgViewer.App.Views
                     fitToPaper,
                     options.CustomScalePercent,
                     paperWidthMm: _currentPaperWidthMm,
-                    handlesText: false,
-                    plotStyleTableName: options.SelectedPlotStyleFileName);
+                    drawMarginGuide: false,
+                    plotStyleFileName: options.SelectedPlotStyleFileName);
 
                 BitmapImage wpfImage = ConvertSkBitmapToBitmapImage(skBitmap);
                 // Millimetres are converted to WPF device-independent units (96 per inch). For

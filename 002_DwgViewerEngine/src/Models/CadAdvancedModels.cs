@@ -16,10 +16,12 @@ public enum CadOsnapMode
     Tangent = 1 << 8,
     Nearest = 1 << 9,
     ApparentIntersection = 1 << 10,
-    Extension = 1 << 11
+    Extension = 1 << 11,
+    GeometricCenter = 1 << 12,
+    Quad = Quadrant
 }
 
-public readonly record struct CadOsnapHit(CadOsnapMode Mode, CadPoint2D Point, string KorName);
+public readonly record struct CadOsnapHit(CadOsnapMode Mode, CadPoint2D Point, string KorName, double Priority = 0);
 
 /// <summary>2D 단순화 경계 박스</summary>
 public readonly record struct CadBoundingBox2D(double MinX, double MinY, double MaxX, double MaxY)

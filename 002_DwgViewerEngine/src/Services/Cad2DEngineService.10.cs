@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using ACadSharp;
-using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.XData;
@@ -483,11 +482,13 @@ public sealed partial class Cad2DEngineService
         // When fitToPaper is false the scale comes from paper size, not the plot bounds: with a
         // 420 mm paper at 1280 px, pxPerMmPaper is about 3.05, so 100% maps one drawing unit to
         // about 3.05 px; the percentage is clamped to 5..500 first.
+        double scale, centerX, centerY;
         scale = fitToPaper ? fitScale : (pxPerMmPaper * (Math.Clamp(customScalePercent, 5.0, 500.0) / 100.0));
         centerX = plotBounds.Center.X;
         centerY = plotBounds.Center.Y;
 
         string plotTableName = !string.IsNullOrWhiteSpace(plotStyleFileName) ? plotStyleFileName! : (useMonochromeCtb ? "monochrome.ctb" : "acad.ctb");
+        CadPlotStyleTable plotTable;
         plotTable = CadPlotStyleService.GetPlotStyleTable(plotTableName);
 
         // Dash pattern lengths follow paper resolution but are clamped to 0.85..1.5 so patterns
@@ -503,6 +504,24 @@ public sealed partial class Cad2DEngineService
         using var dashEffect = SKPathEffect.CreateDash([10 * styleScale, 5 * styleScale], 0);
         using var centerEffect = SKPathEffect.CreateDash([20 * styleScale, 5 * styleScale, 4 * styleScale, 5 * styleScale], 0);
         using var phantomEffect = SKPathEffect.CreateDash([22 * styleScale, 4.5f * styleScale, 4 * styleScale, 4.5f * styleScale, 4 * styleScale, 4.5f * styleScale], 0);
+
+        // World to bitmap pixels, the mirror of the window's WorldToScreen (Y flipped).
+        SKPoint ToScreen(CadPoint2D p)
+            => new SKPoint((float)(pixelWidth * 0.5 + (p.X - centerX) * scale), (float)(pixelHeight * 0.5 - (p.Y - centerY) * scale));
+
+        // Plot colour and weight from the plot style table, dash by line type, then the shared drawer.
+        void DrawPlotEntity(CadRenderEntity ent)
+        {
+            var (plotColor, plotLwMm) = CadPlotStyleService.ResolveEntityPlotAppearance(ent, plotTable, showLineWeights);
+            strokePaint.Color = plotColor;
+            fillPaint.Color = plotColor;
+            textPaint.Color = plotColor;
+            strokePaint.StrokeWidth = (float)Math.Max(1.0, plotLwMm * pxPerMmPaper);
+            strokePaint.PathEffect = ent.IsPhantomLine ? phantomEffect :
+                                     ent.IsCenterLine ? centerEffect :
+                                     ent.IsDashed ? dashEffect : null;
+            DrawSingleEntityOnSkiaCanvas(canvas, ent, scale, ToScreen, strokePaint, fillPaint, textFont, textPaint, isPlotMode: true);
+        }
 
         // [좌표계 WYSIWYG 정합성 보강] 물리적 종이 출력 영역의 실제 경계를 픽셀화 산정
         var physicalClipA = ToScreen(new CadPoint2D(plotBounds.MinX, plotBounds.MaxY));

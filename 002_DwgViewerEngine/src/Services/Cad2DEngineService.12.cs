@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using DwgViewer.Engine.Models;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ACadSharp.Entities.Hatches;
 using System.Collections.Concurrent;
 using CSMath;
 using System.Threading.Channels;
@@ -25,6 +24,39 @@ namespace DwgViewer.Engine.Services;
 
 public sealed partial class Cad2DEngineService
 {
+    /// <summary>State of one FindNearestOsnap query.</summary>
+    private struct ai
+    {
+        public CadBoundingBox2D searchBox;
+        public double snapRadiusWorld;
+        public CadOsnapMode activeModes;
+        public CadPoint2D? referencePoint;
+        public CadPoint2D cursorWorld;
+        public List<(CadPoint2D A, CadPoint2D B)> nearbySegments;
+        public double bestDistSq;
+        public CadOsnapHit? bestHit;
+    }
+
+    // A mode that is not in activeModes is dropped here, so callers may register any
+    // candidate without checking its flag first.
+    private static void bz(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority, ref ai a)
+    {
+        if (!a.activeModes.HasFlag(mode))
+        {
+            return;
+        }
+
+        double dSq = candidateWorldPt.DistanceSquaredTo(a.cursorWorld);
+        if (dSq <= a.bestDistSq)
+        {
+            if (a.bestHit == null || dSq < a.bestDistSq)
+            {
+                a.bestHit = new CadOsnapHit(mode, candidateWorldPt, label, priority);
+                a.bestDistSq = dSq;
+            }
+        }
+    }
+
     private static void ca(CadRenderEntity ent, ref ai a)
     {
         // Composite entities offer no snaps of their own; only children whose bounds come within
@@ -246,7 +278,7 @@ public sealed partial class Cad2DEngineService
     /// range [u0,u1]. p is the directional term and q the distance term; false means the segment
     /// lies wholly outside.
     /// </summary>
-    internal static bool cc(double p, double q, ref double u0, ref double u1)
+    internal static bool Clip(double p, double q, ref double u0, ref double u1)
     {
         // Parallel to the boundary: kept only when q is non-negative, meaning inside, and the
         // range is left unchanged.
@@ -368,23 +400,11 @@ public sealed partial class Cad2DEngineService
     #endregion
     #region Project / Parsing Infrastructure
 
-    private sealed partial class aa
-    {
-        public IReadOnlyList<CadLayerItem> currentLayers;
-
-        public IReadOnlyList<CadRenderEntity> currentEntities;
-
-        public CadBoundingBox2D sheetBounds;
-
-        public CancellationToken cancellationToken;
-
-        public PartMasterItem partMeta;
-
-        public string localSavePath;
-
-        public Func<CadRenderEntity, bool> fx;
-
-        internal void fy(CadObjectCollection<Entity> collection, ref ac a)
+    /// <summary>
+    /// Syncs tracked entities with their live edits and removes orphans and entities outside the
+    /// sheet from one entity collection.
+    /// </summary>
+    private static void ApplyStateAndRemoveOrphansNative(CadObjectCollection<Entity> collection, bool hasHandleTracking, Dictionary<ulong, CadRenderEntity> liveByHandle, CadDocument doc, Dictionary<string, CadLayerItem> tempLayerMap, CadBoundingBox2D sheetBounds)
         {
             // Works on a snapshot because entities are removed from the collection afterwards;
             // removing while looping over it would break the enumeration.
@@ -393,19 +413,17 @@ public sealed partial class Cad2DEngineService
 
             foreach (var e in entsSnapshot)
             {
-                cancellationToken.ThrowIfCancellationRequested();
-
                 // When handles are tracked, an entity with a handle is kept only if it still
                 // exists live, and then gets the live edits. It skips the sheet test.
-                if (a.hasHandleTracking && e.Handle != 0)
+                if (hasHandleTracking && e.Handle != 0)
                 {
-                    if (!a.liveByHandle.TryGetValue(e.Handle, out var matchedCad))
+                    if (!liveByHandle.TryGetValue(e.Handle, out var matchedCad))
                     {
                         entitiesToRemove.Add(e);
                         continue;
                     }
 
-                    Cad2DEngineService.SyncLiveModificationsToAcadEntity(e, matchedCad, a.doc);
+                    Cad2DEngineService.SyncLiveModificationsToAcadEntity(e, matchedCad, doc);
                     continue;
                 }
 
@@ -416,8 +434,8 @@ public sealed partial class Cad2DEngineService
                     null,
                     null,
                     null,
-                    a.tempLayerMap,
-                    partMeta,
+                    tempLayerMap,
+                    null,
                     blockFlats,
                     0);
 
@@ -446,10 +464,9 @@ public sealed partial class Cad2DEngineService
                 }
 
                 var ebox = CadBoundingBox2D.FromPoints(boundPts);
-                // The filter is set on first use and kept for later calls. Entities matching it
-                // are kept even when they lie outside the sheet.
-                bool matchesFilter = blockFlats.Any(fx ??= fz);
-                if (!matchesFilter && !Cad2DEngineService.IsEntityBoundsBelongingToSheet(ebox, this.sheetBounds))
+                // Kept when any flattened piece belongs to the sheet, or when its whole box does.
+                bool matchesFilter = blockFlats.Any(cad => IsEntityBelongingToSheet(cad, sheetBounds));
+                if (!matchesFilter && !Cad2DEngineService.IsEntityBoundsBelongingToSheet(ebox, sheetBounds))
                 {
                     entitiesToRemove.Add(e);
                 }
@@ -460,6 +477,5 @@ public sealed partial class Cad2DEngineService
                 collection.Remove(r);
             }
         }
-    }
     #endregion
 }

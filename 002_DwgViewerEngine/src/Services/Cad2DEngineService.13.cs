@@ -56,7 +56,7 @@ namespace DwgViewer.Engine.Services
                 CadObjectCollection<Entity> activeCollection = doc.Entities;
                 if (doc.Entities.Any())
                 {
-                    ApplyStateAndRemoveOrphansNative(doc.Entities, hasHandleTracking, liveByHandle, doc, tempLayerMap);
+                    ApplyStateAndRemoveOrphansNative(doc.Entities, hasHandleTracking, liveByHandle, doc, tempLayerMap, sheetBounds);
                 }
                 else
                 {
@@ -67,7 +67,7 @@ namespace DwgViewer.Engine.Services
                     if (paperBr != null)
                     {
                         activeCollection = paperBr.Entities;
-                        ApplyStateAndRemoveOrphansNative(paperBr.Entities, hasHandleTracking, liveByHandle, doc, tempLayerMap);
+                        ApplyStateAndRemoveOrphansNative(paperBr.Entities, hasHandleTracking, liveByHandle, doc, tempLayerMap, sheetBounds);
                     }
                 }
 
@@ -225,6 +225,46 @@ namespace DwgViewer.Engine.Services
                 }
             }
             return null;
+        }
+
+        /// <summary>Index and distance of the entity nearest to (worldX, worldY) within maxSearchRadius.</summary>
+        private static bool TryFindNearestEntityWithDistance(List<CadRenderEntity> entities, double worldX, double worldY, double maxSearchRadius, out int index, out double distance)
+        {
+            index = -1;
+            distance = double.MaxValue;
+            CadPoint2D pt = new CadPoint2D(worldX, worldY);
+            for (int i = 0; i < entities.Count; i++)
+            {
+                double d = DistanceToEntity(entities[i], pt);
+                if (d <= maxSearchRadius && d < distance) { distance = d; index = i; }
+            }
+            return index >= 0;
+        }
+
+        /// <summary>Outline points of a closed shape: circle and ellipse sampled at 64 points, polyline vertices.</summary>
+        private static List<CadPoint2D> ExtractVerticesFromEntity(CadRenderEntity ent)
+        {
+            List<CadPoint2D> pts = new List<CadPoint2D>(64);
+            switch (ent.Kind)
+            {
+                case CadEntityKind.Circle:
+                    for (int i = 0; i < 64; i++) { double a = i * Math.PI * 2.0 / 64; pts.Add(new CadPoint2D(ent.Center.X + ent.RadiusX * Math.Cos(a), ent.Center.Y + ent.RadiusX * Math.Sin(a))); }
+                    break;
+                case CadEntityKind.Ellipse:
+                    double rad = ent.StartAngleDeg * Math.PI / 180.0; double co = Math.Cos(rad); double si = Math.Sin(rad);
+                    for (int i = 0; i < 64; i++)
+                    {
+                        double t = i * Math.PI * 2.0 / 64;
+                        double px = ent.RadiusX * Math.Cos(t); double py = ent.RadiusY * Math.Sin(t);
+                        pts.Add(new CadPoint2D(ent.Center.X + px * co - py * si, ent.Center.Y + px * si + py * co));
+                    }
+                    break;
+                default:
+                    pts.AddRange(ent.Vertices);
+                    if (pts.Count > 3 && pts[0].DistanceTo(pts[^1]) < 0.0001) pts.RemoveAt(pts.Count - 1);
+                    break;
+            }
+            return pts;
         }
     }
 }

@@ -3,16 +3,12 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CommunityToolkit.Mvvm.Messaging;
-using DwgViewer.Core.Models;
-using DwgViewer.Engine.Helpers;
 using System;
 using System.CodeDom;
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Text;
-using Color = DwgViewer.Core.Models.Color;
 using Encoding = System.Text.Encoding;
-using TrueTypeFontMapper = DwgViewer.Engine.Helpers.TrueTypeFontMapper;
 using Vector3 = System.Numerics.Vector3;
 
 namespace DwgViewer.Engine.Services;
@@ -21,7 +17,7 @@ public sealed partial class Cad2DEngineService
 {
     // TextStyle からフォントファイル・斜体角度・ビッグフォント使用有無を解決する。
     // XData の文字列・整数レコードも参照し、フラグ 0x1000000 で斜体、0x2000000 でビッグフォントとみなす
-    private static (string fontFile, double obliqueAngle, bool usesBigFont) ResolveTextStyleFontAndFlags(TextStyle style, double entityObliqueRad)
+    private static (string fontFile, double obliqueAngle, bool usesBigFont) ResolveTextStyleFontAndFlags(TextStyle style, double entityObliqueRad = 0.0)
     {
         string fontFile = style?.Filename ?? string.Empty;
         // The entity's own slant takes precedence; anything within 0.0001 rad of zero counts as

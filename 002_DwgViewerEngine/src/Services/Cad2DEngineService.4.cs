@@ -228,7 +228,7 @@ namespace DwgViewer.Engine.Services
             return ResolveDisplayColor(color, layer);
         }
 
-        private static (byte R, byte G, byte B) ResolveDisplayColor(Color color, CadLayerItem? fallbackLayer)
+        private static (byte R, byte G, byte B) ResolveDisplayColor(Color color, CadLayerItem? fallbackLayer = null)
         {
             if (color.IsByLayer && fallbackLayer is not null)
             {
@@ -471,9 +471,8 @@ namespace DwgViewer.Engine.Services
                         if (ent.IsUserCreated)
                         {
                             // User-created entities are kept only when their current bounds
-                            // overlap the sheet. This entire document is still written, not just
-                            // the sheet region.
-                            if (ent.BoundsBox.Overlaps(sheetBounds))
+                            // overlap the sheet.
+                            if (ent.Bounds.Intersects(sheetBounds))
                             {
                                 userCreatedEnts.Add(ent);
                             }
@@ -481,7 +480,7 @@ namespace DwgViewer.Engine.Services
                         else if (_originalMasterReference.TryGetValue(ent.SourceAcadHandle, out CadRenderEntity? origRef))
                         {
                             handleMap[ent.SourceAcadHandle] = ent;
-                            if (origRef.BoundsBox.Overlaps(sheetBounds))
+                            if (origRef.Bounds.Intersects(sheetBounds))
                             {
                                 handleOverlaps.Add(ent.SourceAcadHandle);
                             }
@@ -504,28 +503,23 @@ namespace DwgViewer.Engine.Services
                     foreach (Entity existingEnt in modelSpaceExpr.ToList())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        // Unlike the full save, entities with handle 0 or with no UI counterpart
-                        // are left untouched here, so only UI-known entities are synced. The
-                        // removal branch cannot be reached from this loop, because overlapsInUi
-                        // implies existsInUi: handles are added to handleOverlaps only alongside
-                        // handleMap.
+                        // Entities with handle 0 are left untouched. Entities whose original
+                        // bounds lie off the sheet (or that the user deleted) are removed; the
+                        // rest get the live edits, so only the sheet's entities are written.
                         if (existingEnt.Handle != 0)
                         {
                             bool overlapsInUi = handleOverlaps.Contains(existingEnt.Handle);
                             bool existsInUi = handleMap.ContainsKey(existingEnt.Handle);
 
-                            if (existsInUi || overlapsInUi)
+                            if (!overlapsInUi)
                             {
-                                if (existsInUi)
-                                {
-                                    CadRenderEntity uiEnt = handleMap[existingEnt.Handle];
-                                    cancellationToken.ThrowIfCancellationRequested();
-                                    SyncLiveModificationsToAcadEntity(existingEnt, uiEnt, doc);
-                                }
-                                else
-                                {
-                                    removedEntities.Add(existingEnt);
-                                }
+                                removedEntities.Add(existingEnt);
+                            }
+                            else if (existsInUi)
+                            {
+                                CadRenderEntity uiEnt = handleMap[existingEnt.Handle];
+                                cancellationToken.ThrowIfCancellationRequested();
+                                SyncLiveModificationsToAcadEntity(existingEnt, uiEnt, doc);
                             }
                         }
                     }
@@ -556,7 +550,7 @@ namespace DwgViewer.Engine.Services
             // referenced entities whose original bounds overlap the sheet. Handled entities
             // missing from _originalMasterReference are excluded.
             sheetOverlapEntities = currentEntities
-                .Where(e => e.SourceAcadHandle == 0 || (_originalMasterReference.TryGetValue(e.SourceAcadHandle, out CadRenderEntity? origRef) && origRef.BoundsBox.Overlaps(sheetBounds)))
+                .Where(e => e.SourceAcadHandle == 0 || (_originalMasterReference.TryGetValue(e.SourceAcadHandle, out CadRenderEntity? origRef) && origRef.Bounds.Intersects(sheetBounds)))
                 .ToList();
 
             await SaveToLocalCadFileAsync(localSavePath, originalFilePath, currentLayers, sheetOverlapEntities, cancellationToken, allowOverwriteLocalOriginal: false);

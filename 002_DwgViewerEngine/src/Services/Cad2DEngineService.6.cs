@@ -1,17 +1,12 @@
 using ACadSharp;
-using ACadSharp.Attributes;
-using ACadSharp.Classes;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using CommunityToolkit.Mvvm.Messaging;
-using ACadSharp.Blocks;
 using CSMath;
 using DwgViewer.Engine.Common;
-using DwgViewer.Engine.Cad2D;
 using DwgViewer.Engine.Models;
-using DwgViewer.Engine.Native;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;

@@ -64,9 +64,9 @@ namespace DwgViewer.Engine.Services
                     using var pageBmp = RenderPlotBitmap(
                         entities, visibleLayers, sheetReg.Bounds,
                         pdfW, pdfH, useMonochromeCtb, showLineWeights,
-                        autoFitToWindow: true, scalePercent: 100.0,
-                        paperWidthMm: paperW, isPlotHideActive: false,
-                        ctbFileName: plotStyleFileName);
+                        fitToPaper: true, customScalePercent: 100.0,
+                        paperWidthMm: paperW, drawMarginGuide: false,
+                        plotStyleFileName: plotStyleFileName);
 
                     using var img = SkiaSharp.SKImage.FromBitmap(pageBmp);
                     using var data = img.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
@@ -122,27 +122,23 @@ namespace DwgViewer.Engine.Services
                 cursorWorld.X + snapRadiusWorld, cursorWorld.Y + snapRadiusWorld
             );
 
-            // A mode that is not in activeModes is dropped here, so callers may register any
-            // candidate without checking its flag first.
-            void RegisterCandidate(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority)
-            {
-                if (!activeModes.HasFlag(mode))
-                {
-                    return;
-                }
-
-                double dSq = candidateWorldPt.DistanceSquaredTo(cursorWorld);
-                if (dSq <= bestDistSq)
-                {
-                    if (bestHit == null || dSq < bestDistSq)
-                    {
-                        bestHit = new CadOsnapHit(mode, candidateWorldPt, label, priority);
-                        bestDistSq = dSq;
-                    }
-                }
-            }
-
             var nearbySegments = new List<(CadPoint2D A, CadPoint2D B)>(24);
+
+            // Per-entity snaps run through ca with this state; bz drops modes not in activeModes.
+            var a = new ai
+            {
+                searchBox = searchBox,
+                snapRadiusWorld = snapRadiusWorld,
+                activeModes = activeModes,
+                referencePoint = referencePoint,
+                cursorWorld = cursorWorld,
+                nearbySegments = nearbySegments,
+                bestDistSq = bestDistSq,
+                bestHit = bestHit
+            };
+
+            void RegisterCandidate(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority)
+                => bz(mode, candidateWorldPt, label, priority, ref a);
 
             foreach (var ent in entities)
             {
@@ -167,135 +163,7 @@ namespace DwgViewer.Engine.Services
                     continue;
                 }
 
-                switch (ent.Kind)
-                {
-                    case CadEntityKind.Line:
-                        RegisterCandidate(CadOsnapMode.Endpoint, ent.StartPoint, "끝점 (Endpoint)", 0.55);
-                        RegisterCandidate(CadOsnapMode.Endpoint, ent.EndPoint, "끝점 (Endpoint)", 0.55);
-                        var midPt = new CadPoint2D(
-                            (ent.StartPoint.X + ent.EndPoint.X) * 0.5,
-                            (ent.StartPoint.Y + ent.EndPoint.Y) * 0.5
-                        );
-                        RegisterCandidate(CadOsnapMode.Midpoint, midPt, "중간점 (Midpoint)", 0.65);
-
-                        if (referencePoint != null)
-                        {
-                            if (activeModes.HasFlag(CadOsnapMode.Perpendicular))
-                            {
-                                if (TryProjectPerpendicularOnSegment(referencePoint.Value, ent.StartPoint, ent.EndPoint, out var perpPt))
-                                {
-                                    RegisterCandidate(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.70);
-                                }
-                            }
-                            if (activeModes.HasFlag(CadOsnapMode.Tangent))
-                            {
-                                // ent.StartPoint is used as the centre and RadiusX as the radius
-                                // here, so Line entities reach the same circle-tangent routine as
-                                // Circle entities.
-                                var tanPts = ComputeCircleTangentsFromPoint(referencePoint.Value, ent.StartPoint, ent.RadiusX);
-                                foreach (var tp in tanPts)
-                                {
-                                    RegisterCandidate(CadOsnapMode.Tangent, tp, "접선점 (Tangent)", 0.75);
-                                }
-                            }
-                        }
-                        break;
-
-                    case CadEntityKind.Circle:
-                        RegisterCandidate(CadOsnapMode.Center, ent.Center, "중심점 (Center)", 0.60);
-                        // Quadrant points are offered only when a reference point exists, even
-                        // though their positions do not depend on it.
-                        if (referencePoint != null)
-                        {
-                            // Quadrant points (0°, 90°, 180°, 270°)
-                            var quadPoints = new CadPoint2D[]
-                            {
-                                new CadPoint2D(ent.Center.X + ent.RadiusX, ent.Center.Y),
-                                new CadPoint2D(ent.Center.X, ent.Center.Y + ent.RadiusX),
-                                new CadPoint2D(ent.Center.X - ent.RadiusX, ent.Center.Y),
-                                new CadPoint2D(ent.Center.X, ent.Center.Y - ent.RadiusX)
-                            };
-                            foreach (var qp in quadPoints) RegisterCandidate(CadOsnapMode.Quad, qp, "가상점 (Quadrant)", 0.50);
-
-                            if (activeModes.HasFlag(CadOsnapMode.Tangent))
-                            {
-                                var tanPts = ComputeCircleTangentsFromPoint(referencePoint.Value, ent.Center, ent.RadiusX);
-                                foreach (var tp in tanPts)
-                                {
-                                    RegisterCandidate(CadOsnapMode.Tangent, tp, "접선점 (Tangent)", 0.75);
-                                }
-                            }
-                        }
-                        break;
-
-                    case CadEntityKind.Arc:
-                        RegisterCandidate(CadOsnapMode.Endpoint, ent.StartPoint, "끝점 (Endpoint)", 0.55);
-                        RegisterCandidate(CadOsnapMode.Endpoint, ent.EndPoint, "끝점 (Endpoint)", 0.55);
-                        RegisterCandidate(CadOsnapMode.Center, ent.Center, "중심점 (Center)", 0.60);
-                        // The midpoint angle is the plain average of the start and end angles in
-                        // degrees. For example, 30 and 90 give 60. When the sweep wraps past 0
-                        // degrees, as with 350 to 10, the average is 180, which lies on the
-                        // opposite side of the circle.
-                        var midArcPt = ent.GetPointOnArc((ent.StartAngleDeg + ent.EndAngleDeg) * 0.5);
-                        RegisterCandidate(CadOsnapMode.Midpoint, midArcPt, "중간점 (Midpoint)", 0.60);
-                        break;
-
-                    case CadEntityKind.Polyline:
-                    case CadEntityKind.SolidFill:
-                        var verts = ent.Vertices;
-                        if (verts.Count > 0)
-                        {
-                            for (int i = 0; i < verts.Count; i++)
-                            {
-                                RegisterCandidate(CadOsnapMode.Endpoint, verts[i], "끝점 (Endpoint)", 0.68);
-                            }
-                            // Only the gaps between consecutive vertices are walked here; a
-                            // closing segment back to the first vertex is never considered, even
-                            // for closed shapes.
-                            for (int i = 0; i < verts.Count - 1; i++)
-                            {
-                                var segA = verts[i];
-                                var segB = verts[i + 1];
-
-                                double distToSeg = DistancePointToSegment(cursorWorld, segA, segB);
-                                if (distToSeg <= snapRadiusWorld)
-                                {
-                                    var mid = new CadPoint2D((segA.X + segB.X) * 0.5, (segA.Y + segB.Y) * 0.5);
-                                    RegisterCandidate(CadOsnapMode.Midpoint, mid, "중간점 (Midpoint)", 0.80);
-
-                                    // Perpendicular and Nearest candidates skip the last segment
-                                    // of the vertex list. With 4 vertices, only segments 0 and 1
-                                    // get them, not segment 2.
-                                    if (i < verts.Count - 2)
-                                    {
-                                        if (activeModes.HasFlag(CadOsnapMode.Perpendicular))
-                                        {
-                                            // Without a reference point, the last vertex of the
-                                            // same polyline acts as the projection origin.
-                                            if (TryProjectPerpendicularOnSegment(referencePoint ?? verts[verts.Count - 1], segA, segB, out var perpPt))
-                                            {
-                                                RegisterCandidate(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.90);
-                                            }
-                                        }
-                                        if (activeModes.HasFlag(CadOsnapMode.Nearest))
-                                        {
-                                            var nPt = ClosestPointOnSegment(cursorWorld, segA, segB);
-                                            RegisterCandidate(CadOsnapMode.Nearest, nPt, "근처점 (Nearest)", 1.05);
-                                        }
-                                    }
-
-                                    if (activeModes.HasFlag(CadOsnapMode.Intersection))
-                                    {
-                                        // Only segments that lie within the snap radius of the
-                                        // cursor are collected, which keeps the later pairwise
-                                        // intersection test small.
-                                        nearbySegments.Add((segA, segB));
-                                    }
-                                }
-                            }
-                        }
-                        break;
-                }
+                ca(ent, ref a);
             }
 
             // Include current drawing session vertices
@@ -362,7 +230,7 @@ namespace DwgViewer.Engine.Services
                 }
             }
 
-            return bestHit;
+            return a.bestHit;
         }
 
         public static bool TryProjectPerpendicularOnSegment(CadPoint2D pt, CadPoint2D a, CadPoint2D b, out CadPoint2D projected)

@@ -431,7 +431,7 @@ public sealed partial class Cad2DEngineService
         {
             foreach (var box in crossingBoxes)
             {
-                if (box.TryFromPoints(pt, pt, out var ptBox) && ptBox.Intersects(box))
+                if (box.Contains(pt))
                 {
                     return true;
                 }
@@ -443,7 +443,7 @@ public sealed partial class Cad2DEngineService
         bool isFullyInside = false;
         foreach (var box in crossingBoxes)
         {
-            if (box.Contains(ent.Bounds))
+            if (box.FullyContains(ent.Bounds))
             {
                 isFullyInside = true;
                 break;
@@ -534,7 +534,7 @@ public sealed partial class Cad2DEngineService
                 {
                     // The dimension's geometry and text are rebuilt from the moved definition
                     // points, not offset directly.
-                    ConfigureLinearDimension(ent, ent.DimExtPoint1, ent.DimExtPoint2, ent.DimLinePoint, recomputeTextPos: true);
+                    ConfigureLinearDimension(ent, ent.DimExtPoint1, ent.DimExtPoint2, ent.DimLinePoint);
                 }
                 else if (ent.DimSubKind == CadDimensionSubKind.Aligned)
                 {

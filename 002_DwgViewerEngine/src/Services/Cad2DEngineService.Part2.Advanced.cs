@@ -445,7 +445,7 @@ public sealed partial class Cad2DEngineService
             // extraction, which bounds the cost on large drawings; a boundary built from farther
             // segments will not be found here.
             var extracted = ExtractClosedLoopsFromSegments(
-                rawSegments.OrderBy(s => (CadPoint2D.DistSq(s.Start, seedPoint) < CadPoint2D.DistSq(s.End, seedPoint) ? s.Start : s.End).DistanceTo(seedPoint)).Take(400).ToList(),
+                rawSegments.OrderBy(s => (s.Start.DistanceSquaredTo(seedPoint) < s.End.DistanceSquaredTo(seedPoint) ? s.Start : s.End).DistanceTo(seedPoint)).Take(400).ToList(),
                 0.35);
             foreach (var ep in extracted)
             {

@@ -11,6 +11,9 @@ namespace DwgViewer.Engine.Services;
 
 public sealed partial class Cad2DEngineService
 {
+    // Clones of the entities as loaded, keyed by SourceAcadHandle; their Bounds stay the original bounds.
+    private readonly Dictionary<ulong, CadRenderEntity> _originalMasterReference = new();
+
     /// <summary>
     /// [2D 도면 전용 로드] ACadSharp를 사용하여 2D DWG/DXF 도면(평면도, 단면도, 각종 부품도)을 읽습니다.
     /// </summary>
@@ -37,7 +40,12 @@ public sealed partial class Cad2DEngineService
                 _ => throw new NotSupportedException($"지원하지 않는 2D CAD 파일 형식입니다: {ext}")
             };
 
-            return BuildCadDocumentData(doc, filePath, fileName, partMeta);
+            var data = BuildCadDocumentData(doc, filePath, fileName, partMeta);
+            foreach (var ent in data.Entities)
+            {
+                if (ent.SourceAcadHandle != 0) _originalMasterReference[ent.SourceAcadHandle] = ent.Clone();
+            }
+            return data;
         }, cancellationToken);
     }
 
@@ -56,7 +64,7 @@ public sealed partial class Cad2DEngineService
             var (r, g, b) = ResolveDisplayColor(layer.Color);
             // Indices outside 1..255, such as ByBlock 0 or ByLayer 256, are stored as 7.
             var aci = (layer.Color.Index >= 1 && layer.Color.Index <= 255) ? layer.Color.Index : (short)7;
-            var lw = ResolveLineWeightMm(layer.LineWeight, defaultMm: 0.25f);
+            var lw = ResolveLineWeightMm(layer.LineWeight, fallback: 0.25f);
             var lt = layer.LineType?.Name ?? "Continuous";
             ClassifyLineTypeFlags(lt, layer.Name, out var isPhantom, out var isCenter, out var isDashed);
 
@@ -343,7 +351,7 @@ public sealed partial class Cad2DEngineService
             string rawName = ent.LayerName?.Trim() ?? "0";
             if (stdLookup.TryGetValue(rawName, out var matchedStd))
             {
-                ApplyLayerToEntity(ent, matchedStd, semanticRegex: true);
+                ApplyLayerToEntity(ent, matchedStd);
                 matchedStd.EntityCount++;
                 return;
             }
@@ -360,7 +368,7 @@ public sealed partial class Cad2DEngineService
             // layer's flags can set each style.
             string fallback = isPT ? "4" : isCT ? "3" : isDS ? "2" : "1";
             var stdTarget = stdLookup[fallback];
-            ApplyLayerToEntity(ent, stdTarget, semanticRegex: true);
+            ApplyLayerToEntity(ent, stdTarget);
             stdTarget.EntityCount++;
         }
 

@@ -208,6 +208,26 @@ public static class CommonUiFactory
     }
 
     /// <summary>
+    /// Solid-colour button for code-built windows; callers set MinWidth, Margin, ToolTip and Click.
+    /// </summary>
+    public static Button CreateStyledButton(string text, Color background, Brush foreground)
+    {
+        return new Button
+        {
+            Content = text,
+            Height = 34.0,
+            Padding = new Thickness(14, 0, 14, 0),
+            Background = new SolidColorBrush(background),
+            Foreground = foreground,
+            BorderThickness = new Thickness(0),
+            FontWeight = FontWeights.SemiBold
+        };
+    }
+
+    public static Button CreateStyledButton(string text, Color background, Color foreground)
+        => CreateStyledButton(text, background, new SolidColorBrush(foreground));
+
+    /// <summary>
     /// 필터 칩 토글 버튼(ModernFilterChipStyle)을 생성합니다.
     /// </summary>
     public static ToggleButton CreateFilterChipToggleButton(object content, object? tag = null, double height = 32.0)
