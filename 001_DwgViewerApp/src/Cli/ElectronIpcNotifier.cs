@@ -32,7 +32,7 @@ public static class ElectronIpcNotifier
             client.Connect(500);
             using var reader = new StreamReader(client);
             using var writer = new StreamWriter(client) { AutoFlush = true };
-            writer.WriteLine(JsonSerializer.Serialize(new OpenRequest(options.FilePaths.ToList(), options.IsReadOnlyViewerMode)));
+            writer.WriteLine(JsonSerializer.Serialize(new OpenRequest(options.FilePaths, options.IsReadOnlyViewerMode)));
 
             // The server answers "ok" once it has read the request.
             var ack = reader.ReadLineAsync();

@@ -1,0 +1,125 @@
+using DwgViewer.Engine.Models;
+using DwgViewer.Engine.Services;
+using Xunit;
+
+namespace DwgViewer.Tests;
+
+public sealed class EngineSaveTests : IDisposable
+{
+    private readonly TestData _data = new();
+    private readonly Cad2DEngineService _engine = new();
+
+    public void Dispose() => _data.Dispose();
+
+    private static List<string> Signature(CadDocumentData doc)
+        => doc.Entities.Select(e => $"{e.Kind}|{e.LayerName}|{e.TextValue}|{e.Bounds.MinX:0.##},{e.Bounds.MinY:0.##},{e.Bounds.MaxX:0.##},{e.Bounds.MaxY:0.##}|{e.SubEntities.Count}")
+            .OrderBy(s => s, StringComparer.Ordinal).ToList();
+
+    private static List<string> LayerSignature(CadDocumentData doc)
+        => doc.Layers.Select(l => $"{l.Name}|{l.AciColorIndex}|{l.LineTypeName}|{l.LineWeightMm:0.00}").ToList();
+
+    private static CadRenderEntity UserLine(double x1, double y1, double x2, double y2)
+    {
+        var line = new CadRenderEntity
+        {
+            Kind = CadEntityKind.Line, LayerName = "OUTLINE", IsUserCreated = true,
+            StartPoint = new CadPoint2D(x1, y1), EndPoint = new CadPoint2D(x2, y2),
+            AciColorIndex = 7, ColorR = 241, ColorG = 245, ColorB = 249, LineWeightMm = 0.5f
+        };
+        line.RecomputeBounds();
+        return line;
+    }
+
+    // Job 4: save a copy (SaveLocalCadCopyAsync) as DXF and as DWG, then reopen it.
+    [Theory]
+    [InlineData("copy.dxf")]
+    [InlineData("copy.dwg")]
+    public async Task SaveCopy_ReopensWithSameEntitiesAndLayers(string name)
+    {
+        var original = TestData.Sample("two-sheets.dxf");
+        var doc = await TestData.LoadAsync(_engine, original);
+        var target = _data.Temp(name);
+
+        await _engine.SaveToLocalCadFileAsync(target, original, doc.Layers, doc.Entities);
+
+        var reopened = await TestData.LoadAsync(new Cad2DEngineService(), target);
+        Assert.Equal(Signature(doc), Signature(reopened));
+        Assert.Equal(LayerSignature(doc), LayerSignature(reopened));
+        Assert.Equal(doc.BlockSheetRegions.Select(s => s.PartNo), reopened.BlockSheetRegions.Select(s => s.PartNo));
+    }
+
+    // Ctrl+S (ExecuteFullSaveAsync): the local original is overwritten with the edits, the previous file kept as .bak.
+    [Fact]
+    public async Task SaveOverLocalOriginal_WithPermission_WritesEditsAndKeepsBak()
+    {
+        var path = _data.CopySample("two-sheets.dxf", "drawing.dxf");
+        var originalBytes = File.ReadAllBytes(path);
+        var doc = await TestData.LoadAsync(_engine, path);
+        var entities = doc.Entities.Where(e => e.SourceAcadHandle != 0x7E).ToList(); // erase the circle of sheet 2
+        entities.Add(UserLine(10, 10, 60, 10));
+
+        await _engine.SaveToLocalCadFileAsync(path, path, doc.Layers, entities, allowOverwriteLocalOriginal: true);
+
+        Assert.Equal(originalBytes, File.ReadAllBytes(path + ".bak"));
+        var reopened = await TestData.LoadAsync(new Cad2DEngineService(), path);
+        Assert.Equal(doc.Entities.Count, reopened.Entities.Count);
+        Assert.DoesNotContain(reopened.Entities, e => e.Kind == CadEntityKind.Circle && e.Center.X == 570);
+        Assert.Contains(reopened.Entities, e => e.Kind == CadEntityKind.Line && e.Bounds == new CadBoundingBox2D(10, 10, 60, 10));
+        Assert.Empty(Directory.GetFiles(_data.TempDir, "~*"));
+    }
+
+    // A new drawing (InitializeBlankDrawing) has no original: the document is built from the entities alone.
+    [Fact]
+    public async Task SaveCopy_WithoutOriginal_WritesEntitiesOnCompanyLayers()
+    {
+        var loose = await TestData.LoadAsync(_engine, TestData.Sample("loose.dxf"));
+        foreach (var e in loose.Entities) { e.LayerName = "1"; e.IsUserCreated = true; }
+        var layers = Cad2DEngineService.CreateCompanyStandardLayers();
+        var target = _data.Temp("new.dxf");
+
+        await _engine.SaveToLocalCadFileAsync(target, string.Empty, layers, loose.Entities);
+
+        var reopened = await TestData.LoadAsync(new Cad2DEngineService(), target);
+        Assert.Equal(Signature(loose), Signature(reopened));
+        Assert.Equal(layers.Select(l => l.Name), reopened.Layers.Select(l => l.Name).Where(n => layers.Any(l => l.Name == n)));
+        Assert.Equal((short)2, reopened.Layers.Single(l => l.Name == "2").AciColorIndex);
+        Assert.All(reopened.Entities, e => Assert.Equal((255, 0, 0), e.ColorTuple()));
+    }
+
+    // Refused targets: the opened original without permission, a server (UNC) path.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Save_ProtectedTarget_IsRefusedAndNothingWritten(bool serverPath)
+    {
+        var path = _data.CopySample("two-sheets.dxf", "drawing.dxf");
+        var before = File.ReadAllBytes(path);
+        var doc = await TestData.LoadAsync(_engine, path);
+        var target = serverPath ? "//server/share/drawing.dxf" : path;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.SaveToLocalCadFileAsync(target, path, doc.Layers, doc.Entities.Take(3).ToList()));
+
+        Assert.Equal(before, File.ReadAllBytes(path));
+        Assert.False(File.Exists(path + ".bak"));
+    }
+
+    // Job 5: "CAD split" of the multi-sheet manager writes one sheet with only its entities.
+    [Fact]
+    public async Task ExportSheetRegion_WritesOnlyThatSheetsEntities()
+    {
+        var original = TestData.Sample("two-sheets.dxf");
+        var doc = await TestData.LoadAsync(_engine, original);
+        var entities = doc.Entities.Concat(new[] { UserLine(10, 10, 60, 10), UserLine(460, 10, 510, 10) }).ToList();
+        var sheet = doc.BlockSheetRegions[0];
+        var target = _data.Temp("AB-12-001_01.dxf");
+
+        await _engine.ExportSheetRegionToLocalCadFileAsync(target, original, sheet.Bounds, doc.Layers, entities,
+            new PartMasterItem { PartNo = "two-sheets", DwgFilePath = original });
+
+        var part = await TestData.LoadAsync(new Cad2DEngineService(), target);
+        Assert.Equal("AB-12-001", Assert.Single(part.BlockSheetRegions).PartNo);
+        Assert.All(part.Entities, e => Assert.True(e.Bounds.MaxX <= 420, e.Kind + " " + e.Bounds));
+        Assert.Equal(doc.Entities.Count(e => e.Bounds.MaxX <= 420) + 1, part.Entities.Count);
+        Assert.DoesNotContain("AB-12-002", File.ReadAllText(target));
+    }
+}
