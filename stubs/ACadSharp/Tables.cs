@@ -93,16 +93,27 @@ namespace ACadSharp.Tables
         internal ulong BlockHandle { get; set; }
         internal ulong EndBlockHandle { get; set; }
         internal short BlockFlags { get; set; }
-        internal XYZ BasePoint { get; set; }
+        internal XYZ BasePoint { get => BlockEntity.BasePoint; set => BlockEntity.BasePoint = value; }
+        public ACadSharp.Blocks.Block BlockEntity { get; private set; } = new ACadSharp.Blocks.Block();
         internal List<DxfPair> BlockExtra { get; set; } = new List<DxfPair>();
 
         public override CadObject Clone()
         {
             var clone = (BlockRecord)base.Clone();
+            clone.BlockEntity = new ACadSharp.Blocks.Block { BasePoint = BasePoint };
             clone.Entities = new CadObjectCollection<Entity>();
             foreach (Entity e in Entities) clone.Entities.Add((Entity)e.Clone());
             return clone;
         }
+    }
+}
+
+namespace ACadSharp.Blocks
+{
+    /// <summary>The BLOCK entity of a block record: its base point.</summary>
+    public class Block
+    {
+        public XYZ BasePoint { get; set; }
     }
 }
 

@@ -92,4 +92,26 @@ public sealed class EngineDocumentTests : IDisposable
         Assert.Equal(new[] { "BRACKET", "SHAFT COVER" }, regions.Select(s => s.DrawingTitle));
         Assert.Equal(doc.BlockSheetRegions.Select(s => s.Bounds), regions.Select(s => s.Bounds));
     }
+
+    // An INSERT places the block's base point at the insertion point.
+    [Fact]
+    public async Task Load_InsertOfBlockWithBasePoint_PlacesBasePointAtInsertPoint()
+    {
+        var path = _data.Temp("base-point.dxf");
+        File.WriteAllText(path, string.Join("\n",
+            "0", "SECTION", "2", "BLOCKS",
+            "0", "BLOCK", "8", "0", "2", "PIN", "70", "0", "10", "10.0", "20", "10.0", "30", "0.0",
+            "0", "CIRCLE", "8", "0", "10", "10.0", "20", "10.0", "30", "0.0", "40", "5.0",
+            "0", "ENDBLK", "8", "0",
+            "0", "ENDSEC", "0", "SECTION", "2", "ENTITIES",
+            "0", "INSERT", "8", "0", "2", "PIN", "10", "100.0", "20", "50.0", "30", "0.0",
+            "0", "ENDSEC", "0", "EOF", ""));
+
+        var doc = await TestData.LoadAsync(new Cad2DEngineService(), path);
+
+        var insert = Assert.Single(doc.Entities, e => e.Kind == CadEntityKind.BlockInsert);
+        var circle = Assert.Single(insert.SubEntities, e => e.Kind == CadEntityKind.Circle);
+        Assert.Equal(100, circle.Center.X, 6);
+        Assert.Equal(50, circle.Center.Y, 6);
+    }
 }

@@ -794,7 +794,7 @@ public sealed partial class Cad2DEngineService
             {
                 // Child geometry uses the insert transform. Attributes below still use tf, because
                 // their positions are already in the parent's coordinates.
-                var subTf = tf.Combine(ins.InsertPoint.X, ins.InsertPoint.Y, ins.XScale, ins.YScale, ins.Rotation, 0.0, 0.0);
+                var subTf = tf.Combine(ins.InsertPoint.X, ins.InsertPoint.Y, ins.XScale, ins.YScale, ins.Rotation, ins.Block.BlockEntity.BasePoint.X, ins.Block.BlockEntity.BasePoint.Y);
                 foreach (var sub in ins.Block.Entities)
                 {
                     FlattenEntityRecursive(sub, subTf, effectiveLayer, (R, G, B), aci,
