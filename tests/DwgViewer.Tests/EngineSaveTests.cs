@@ -86,6 +86,28 @@ public sealed class EngineSaveTests : IDisposable
         Assert.All(reopened.Entities, e => Assert.Equal((255, 0, 0), e.ColorTuple()));
     }
 
+    // ARRAY and OFFSET copies of a loaded circle are new objects: saving writes them beside the original.
+    [Fact]
+    public async Task SaveCopy_AfterArrayAndOffset_KeepsOriginalAndCopies()
+    {
+        var original = TestData.Sample("two-sheets.dxf");
+        var doc = await TestData.LoadAsync(_engine, original);
+        var circle = doc.Entities.Single(e => e.SourceAcadHandle == 0x7E);
+        var entities = doc.Entities.ToList();
+        entities.AddRange(Cad2DEngineService.CreateArrayEntities([circle],
+            new CadArrayParameters { Mode = CadArrayMode.Rectangular, Columns = 1, Rows = 2, RowSpacing = 150 }));
+        entities.Add(Cad2DEngineService.CreateOffsetEntity(circle, circle.Center.Offset(circle.RadiusX + 20, 0), 10));
+        var target = _data.Temp("copied.dxf");
+
+        await _engine.SaveToLocalCadFileAsync(target, original, doc.Layers, entities);
+
+        var circles = (await TestData.LoadAsync(new Cad2DEngineService(), target)).Entities.Where(e => e.Kind == CadEntityKind.Circle).ToList();
+        Assert.Equal(doc.Entities.Count(e => e.Kind == CadEntityKind.Circle) + 2, circles.Count);
+        Assert.Contains(circles, e => e.Center == circle.Center && e.RadiusX == circle.RadiusX);
+        Assert.Contains(circles, e => e.Center == circle.Center.Offset(0, 150) && e.RadiusX == circle.RadiusX);
+        Assert.Contains(circles, e => e.Center == circle.Center && e.RadiusX == circle.RadiusX + 10);
+    }
+
     // Refused targets: the opened original without permission, a server (UNC) path.
     [Theory]
     [InlineData(false)]
@@ -121,5 +143,24 @@ public sealed class EngineSaveTests : IDisposable
         Assert.All(part.Entities, e => Assert.True(e.Bounds.MaxX <= 420, e.Kind + " " + e.Bounds));
         Assert.Equal(doc.Entities.Count(e => e.Bounds.MaxX <= 420) + 1, part.Entities.Count);
         Assert.DoesNotContain("AB-12-002", File.ReadAllText(target));
+    }
+
+    // The window keeps one engine for all tabs: a second drawing with the same handles must not replace the first's sheet references.
+    [Fact]
+    public async Task ExportSheetRegion_AfterAnotherDrawingLoaded_WritesThisDrawingsSheet()
+    {
+        var original = TestData.Sample("two-sheets.dxf");
+        var doc = await TestData.LoadAsync(_engine, original);
+        var other = _data.CopySample("two-sheets.dxf", "other.dxf");
+        var otherDoc = await TestData.LoadAsync(_engine, other);
+        foreach (var e in otherDoc.Entities) Cad2DEngineService.TransformEntityInPlace(e, p => p.Offset(5000, 0));
+        await _engine.SaveToLocalCadFileAsync(other, other, otherDoc.Layers, otherDoc.Entities, allowOverwriteLocalOriginal: true);
+        await TestData.LoadAsync(_engine, other);
+        var target = _data.Temp("AB-12-001_01.dxf");
+
+        await _engine.ExportSheetRegionToLocalCadFileAsync(target, original, doc.BlockSheetRegions[0].Bounds, doc.Layers, doc.Entities);
+
+        var part = await TestData.LoadAsync(new Cad2DEngineService(), target);
+        Assert.Equal(doc.Entities.Count(e => e.Bounds.MaxX <= 420), part.Entities.Count);
     }
 }

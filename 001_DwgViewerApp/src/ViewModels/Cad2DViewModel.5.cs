@@ -477,6 +477,8 @@ namespace DwgViewer.App.ViewModels
                                     // new offset.
                                     var clone = ent.Clone();
                                     clone.IsSelected = false;
+                                    clone.IsUserCreated = true;
+                                    clone.SourceAcadHandle = 0;
                                     Cad2DEngineService.TransformEntityInPlace(clone, p => p.Offset(dx, dy));
                                     Entities.Add(clone);
                                 }
@@ -622,6 +624,8 @@ namespace DwgViewer.App.ViewModels
                             {
                                 var clone = ent.Clone();
                                 clone.IsSelected = false;
+                                clone.IsUserCreated = true;
+                                clone.SourceAcadHandle = 0;
                                 Cad2DEngineService.TransformEntityInPlace(clone, p => p.MirrorAcross(lineA, lineB));
                                 Entities.Add(clone);
                             }

@@ -447,6 +447,9 @@ namespace DwgViewer.Engine.Services
 
             // 로컬 원본 CAD/DXF 구조를 읽어들여 편집 내용을 주입한 뒤 시트 영역만 저장.
             List<CadRenderEntity> sheetOverlapEntities;
+            Dictionary<ulong, CadRenderEntity>? originalRefs = null;
+            if (!string.IsNullOrWhiteSpace(originalFilePath)) _originalMasterReference.TryGetValue(Path.GetFullPath(originalFilePath), out originalRefs);
+            originalRefs ??= new Dictionary<ulong, CadRenderEntity>();
             if (!string.IsNullOrWhiteSpace(originalFilePath) && File.Exists(originalFilePath))
             {
                 byte[] rawBytes = await DwgViewer.Engine.Common.SafeFileService.ReadAllBytesReadOnlyAsync(originalFilePath, cancellationToken);
@@ -477,7 +480,7 @@ namespace DwgViewer.Engine.Services
                                 userCreatedEnts.Add(ent);
                             }
                         }
-                        else if (_originalMasterReference.TryGetValue(ent.SourceAcadHandle, out CadRenderEntity? origRef))
+                        else if (originalRefs.TryGetValue(ent.SourceAcadHandle, out CadRenderEntity? origRef))
                         {
                             handleMap[ent.SourceAcadHandle] = ent;
                             if (origRef.Bounds.Intersects(sheetBounds))
@@ -548,9 +551,9 @@ namespace DwgViewer.Engine.Services
 
             // With no readable original, the sheet subset is entities with handle 0 plus
             // referenced entities whose original bounds overlap the sheet. Handled entities
-            // missing from _originalMasterReference are excluded.
+            // missing from this drawing's loaded references are excluded.
             sheetOverlapEntities = currentEntities
-                .Where(e => e.SourceAcadHandle == 0 || (_originalMasterReference.TryGetValue(e.SourceAcadHandle, out CadRenderEntity? origRef) && origRef.Bounds.Intersects(sheetBounds)))
+                .Where(e => e.SourceAcadHandle == 0 || (originalRefs.TryGetValue(e.SourceAcadHandle, out CadRenderEntity? origRef) && origRef.Bounds.Intersects(sheetBounds)))
                 .ToList();
 
             await SaveToLocalCadFileAsync(localSavePath, originalFilePath, currentLayers, sheetOverlapEntities, cancellationToken, allowOverwriteLocalOriginal: false);

@@ -397,6 +397,8 @@ namespace DwgViewer.Engine.Services
                 double mult = dotB >= 0 ? 1.0 : -1.0;
 
                 var parallel = src.Clone();
+                parallel.IsUserCreated = true;
+                parallel.SourceAcadHandle = 0;
                 parallel.StartPoint = src.StartPoint.Offset(nX * offsetDist * mult, nY * offsetDist * mult);
                 parallel.EndPoint = src.EndPoint.Offset(nX * offsetDist * mult, nY * offsetDist * mult);
                 parallel.RecomputeBounds();
@@ -411,6 +413,8 @@ namespace DwgViewer.Engine.Services
                 if (newR <= 0.0001) return null;
 
                 var parallel = src.Clone();
+                parallel.IsUserCreated = true;
+                parallel.SourceAcadHandle = 0;
                 parallel.RadiusX = newR;
                 parallel.RadiusY = newR;
                 parallel.RecomputeBounds();
@@ -427,6 +431,8 @@ namespace DwgViewer.Engine.Services
                 double mult = outward ? 1.0 : -1.0;
 
                 var parallel = src.Clone();
+                parallel.IsUserCreated = true;
+                parallel.SourceAcadHandle = 0;
                 for (int i = 0; i < parallel.Vertices.Count; i++)
                 {
                     var v = parallel.Vertices[i];
@@ -553,6 +559,8 @@ namespace DwgViewer.Engine.Services
                 targetLine.RecomputeBounds();
 
                 secondPiece = targetLine.Clone();
+                secondPiece.IsUserCreated = true;
+                secondPiece.SourceAcadHandle = 0;
                 secondPiece.StartPoint = PointAt(eTarget);
                 secondPiece.EndPoint = originalEnd;
                 secondPiece.RecomputeBounds();

@@ -552,6 +552,8 @@ public sealed partial class Cad2DEngineService
                     {
                         var clone = src.Clone();
                         clone.IsSelected = false;
+                        clone.IsUserCreated = true;
+                        clone.SourceAcadHandle = 0;
                         TransformEntityInPlace(clone, p => p.Offset(dx, dy), 0.0, 1.0);
                         output.Add(clone);
                     }
@@ -597,6 +599,8 @@ public sealed partial class Cad2DEngineService
                 {
                     var clone = src.Clone();
                     clone.IsSelected = false;
+                    clone.IsUserCreated = true;
+                    clone.SourceAcadHandle = 0;
 
                     if (arrayParams.RotateItems)
                     {

@@ -11,8 +11,8 @@ namespace DwgViewer.Engine.Services;
 
 public sealed partial class Cad2DEngineService
 {
-    // Clones of the entities as loaded, keyed by SourceAcadHandle; their Bounds stay the original bounds.
-    private readonly Dictionary<ulong, CadRenderEntity> _originalMasterReference = new();
+    // Clones of the entities as loaded, per drawing (full file path), keyed by SourceAcadHandle; their Bounds stay the original bounds.
+    private readonly Dictionary<string, Dictionary<ulong, CadRenderEntity>> _originalMasterReference = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// [2D 도면 전용 로드] ACadSharp를 사용하여 2D DWG/DXF 도면(평면도, 단면도, 각종 부품도)을 읽습니다.
@@ -41,10 +41,12 @@ public sealed partial class Cad2DEngineService
             };
 
             var data = BuildCadDocumentData(doc, filePath, fileName, partMeta);
+            var originalRefs = new Dictionary<ulong, CadRenderEntity>();
             foreach (var ent in data.Entities)
             {
-                if (ent.SourceAcadHandle != 0) _originalMasterReference[ent.SourceAcadHandle] = ent.Clone();
+                if (ent.SourceAcadHandle != 0) originalRefs[ent.SourceAcadHandle] = ent.Clone();
             }
+            _originalMasterReference[Path.GetFullPath(filePath)] = originalRefs;
             return data;
         }, cancellationToken);
     }
