@@ -185,7 +185,7 @@ public partial class Cad2DViewModel : ObservableObject
     /// Full layer list; FilteredLayers holds the subset shown for LayerSearchText, so edits belong
     /// in this list and the view collection is rebuilt from it.
     /// </summary>
-    private readonly List<CadLayerItem> _allLayers = new List<CadLayerItem>();
+    private readonly ObservableCollection<CadLayerItem> _allLayers = new ObservableCollection<CadLayerItem>();
     public ObservableCollection<CadLayerItem> FilteredLayers { get; } = new ObservableCollection<CadLayerItem>();
 
     [ObservableProperty] private string _layerSearchText = string.Empty;

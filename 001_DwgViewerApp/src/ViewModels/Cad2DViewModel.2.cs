@@ -144,6 +144,8 @@ public partial class Cad2DViewModel
         if (OpenDocumentTabs.Count == 0)
         {
             ActiveDocumentTab = null;
+            CurrentFilePath = string.Empty;
+            PartItem = new PartMasterItem();
             InitializeBlankDrawing();
             return;
         }

@@ -544,6 +544,7 @@ namespace DwgViewer.App.ViewModels
                     break;
                 case "EX":
                 case "EXTEND":
+                case "EXTENDLINE":
                     _lastCommandAlias = "EX";
                     ClearAllSelections();
                     ActiveTool = CadActiveTool.Extend;

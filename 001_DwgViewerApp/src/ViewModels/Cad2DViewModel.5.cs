@@ -398,14 +398,12 @@ namespace DwgViewer.App.ViewModels
                         double distance = p1.DistanceTo(p2);
                         double dx = p2.X - p1.X;
                         double dy = p2.Y - p1.Y;
-                        // The angle is shown with the format "0.1". In .NET custom number formats
-                        // the "1" is a literal digit, not a decimal place.
                         double angleDeg = CadRenderEntity.NormalizeDeg(Math.Atan2(dy, dx) * 180.0 / Math.PI);
 
                         // The measurement goes only to the status bar and the command history. The
                         // drawing is left unchanged, which is why this tool skips the locked-layer
                         // guard.
-                        string resultMsg = $"[측정 결과] 직선거리 = {distance:0.00} mm  |  ΔX = {dx:0.00} mm, ΔY = {dy:0.00} mm  |  각도 = {angleDeg:0.1}°";
+                        string resultMsg = $"[측정 결과] 직선거리 = {distance:0.00} mm  |  ΔX = {dx:0.00} mm, ΔY = {dy:0.00} mm  |  각도 = {angleDeg:0.0}°";
                         StatusMessage = resultMsg;
                         AppendCommandHistory(resultMsg);
 

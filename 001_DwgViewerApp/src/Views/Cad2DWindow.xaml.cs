@@ -512,7 +512,7 @@ public partial class Cad2DWindow : Window, IDisposable
         else
         {
             var (r, g, b) = Cad2DViewModel.ParseHexToRgb(ViewModel.SelectedDrawingColorHex);
-            InlineTextEditorBox.Text = string.Empty;
+            InlineTextEditorBox.Text = ViewModel.PendingTextContent;
             InlineTextEditorBox.Foreground = new SolidColorBrush(Color.FromRgb(r, g, b));
         }
 
@@ -1212,7 +1212,7 @@ public partial class Cad2DWindow : Window, IDisposable
                     double dx = cur.X - startPt.X;
                     double dy = cur.Y - startPt.Y;
                     double angle = CadRenderEntity.NormalizeDeg(Math.Atan2(dy, dx) * 180.0 / Math.PI);
-                    string distStr = $"L = {dist:0.00} mm (ΔX={dx:0.00}, ΔY={dy:0.00}, ∠{angle:0.1}°)";
+                    string distStr = $"L = {dist:0.00} mm (ΔX={dx:0.00}, ΔY={dy:0.00}, ∠{angle:0.0}°)";
 
                     using var dimFont = new SKFont(_koreanTypeface, 12f);
                     using var bgPaint = new SKPaint { Color = new SKColor(15, 23, 42, 235), Style = SKPaintStyle.Fill };
@@ -2240,7 +2240,7 @@ public partial class Cad2DWindow : Window, IDisposable
             e.Handled = true;
             return;
         }
-        else if (e.Key == Key.F10)
+        else if (e.Key == Key.F10 || (e.Key == Key.System && e.SystemKey == Key.F10))
         {
             ViewModel.IsPolarEnabled = !ViewModel.IsPolarEnabled;
             ViewModel.StatusMessage = "극좌표 추적 (POLAR): " + (ViewModel.IsPolarEnabled ? "켜짐" : "꺼짐");
