@@ -91,6 +91,47 @@ public sealed class EngineDocumentTests : IDisposable
         Assert.Equal(new[] { "AB-12-001", "AB-12-002" }, regions.Select(s => s.PartNo));
         Assert.Equal(new[] { "BRACKET", "SHAFT COVER" }, regions.Select(s => s.DrawingTitle));
         Assert.Equal(doc.BlockSheetRegions.Select(s => s.Bounds), regions.Select(s => s.Bounds));
+
+        // A part-name attribute read before the part number is the title, not the part number.
+        foreach (var insert in doc.Entities.Where(e => e.BlockName == "A3_TITLE"))
+        {
+            var title = insert.SubEntities.Single(s => s.AttributeTag == "TITLE");
+            title.AttributeTag = "PART_NAME";
+            insert.SubEntities.Remove(title);
+            insert.SubEntities.Insert(0, title);
+        }
+        regions.Clear();
+        Cad2DEngineService.RefreshSheetRegionsFromLiveEntities(regions, doc.Entities, path);
+        Assert.Equal(new[] { "AB-12-001", "AB-12-002" }, regions.Select(s => s.PartNo));
+        Assert.Equal(new[] { "BRACKET", "SHAFT COVER" }, regions.Select(s => s.DrawingTitle));
+    }
+
+    // GD&T font codes become their symbols.
+    [Fact]
+    public void CleanText_GdtFontCodes_BecomeSymbols()
+    {
+        Assert.Equal("\u23E40.02", Cad2DEngineService.CleanAutoCadText("u0.02", "aigdt.shx"));
+        Assert.Equal("\u22A5 0.1", Cad2DEngineService.CleanAutoCadText("{\\fAMGDT;b} 0.1"));
+    }
+
+    // Hatch boundaries: a bulged polyline segment is its arc, and an arc edge across 0° runs its own way.
+    [Theory]
+    [InlineData("92|2|72|1|73|1|93|4|10|0.0|20|0.0|42|0.0|10|20.0|20|0.0|42|1.0|10|20.0|20|40.0|42|0.0|10|0.0|20|40.0|42|0.0", 40)]
+    [InlineData("92|1|93|2|72|1|10|0.0|20|40.0|11|0.0|21|0.0|72|2|10|0.0|20|20.0|40|20.0|50|270.0|51|90.0|73|1", 20)]
+    public async Task Load_HatchBoundary_BulgedSegmentAndArcAcrossZero(string path, double maxX)
+    {
+        var file = _data.Temp("hatch.dxf");
+        File.WriteAllText(file, string.Join("\n",
+            "0", "SECTION", "2", "ENTITIES",
+            "0", "HATCH", "8", "0", "10", "0.0", "20", "0.0", "30", "0.0", "2", "SOLID", "70", "1", "71", "0", "91", "1",
+            path.Replace('|', '\n'), "97", "0", "75", "0", "76", "1", "98", "0",
+            "0", "ENDSEC", "0", "EOF", ""));
+
+        var doc = await TestData.LoadAsync(new Cad2DEngineService(), file);
+
+        var fill = Assert.Single(doc.Entities, e => e.Kind == CadEntityKind.SolidFill);
+        Assert.Equal(0, fill.Bounds.MinX, 3);
+        Assert.Equal(maxX, fill.Bounds.MaxX, 3);
     }
 
     // An INSERT places the block's base point at the insertion point.

@@ -112,6 +112,11 @@ public sealed class EngineGeometryTests
         var holeBox = CadBoundingBox2D.FromPoints(inHole[0]);
         GeomBuild.Pt(5, 5, holeBox.Center);
         Assert.Equal(4, holeBox.Width, 2);
+
+        // An outline of two-vertex polylines is found as well.
+        List<CadRenderEntity> sides = [GeomBuild.Poly(false, 0, 0, 10, 0), GeomBuild.Poly(false, 10, 0, 10, 10), GeomBuild.Poly(false, 10, 10, 0, 10), GeomBuild.Poly(false, 0, 10, 0, 0)];
+        Assert.True(E.TryFindEnclosingBoundaryAtPoint(sides, Visible, new(1, 1), out var polyRegion));
+        Assert.Equal(100, E.ComputePolygonAbsArea(polyRegion[0]), 3);
     }
 
     [Fact]
@@ -240,13 +245,18 @@ public sealed class EngineGeometryTests
         var dim = new CadRenderEntity();
         E.ConfigureLinearDimension(dim, new(0, 0), new(10, 0), new(5, -8));
         var circle = GeomBuild.Circle(50, 50, 1);
+        var across = GeomBuild.Line(9, -3, 9, 8);
         CadBoundingBox2D[] boxes = [new(8, -1, 12, 6), new(45, 45, 55, 55)];
-        foreach (var e in new[] { poly, dim, circle }) E.StretchEntityInPlace(e, boxes, 5, 0);
+        foreach (var e in new[] { poly, dim, circle, across }) E.StretchEntityInPlace(e, boxes, 5, 0);
 
         Assert.Equal(new CadPoint2D[] { new(0, 0), new(15, 0), new(15, 5), new(0, 5) }, poly.Vertices);
         Assert.Equal("15", dim.TextValue);
         GeomBuild.Pt(0, 0, dim.DimExtPoint1);
         GeomBuild.Pt(55, 50, circle.Center);
+        // A line through a box with neither end inside stays put.
+        GeomBuild.Pt(9, -3, across.StartPoint);
+        GeomBuild.Pt(9, 8, across.EndPoint);
+
     }
 
     // ---- rules and refusals ----

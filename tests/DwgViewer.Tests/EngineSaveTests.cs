@@ -108,6 +108,23 @@ public sealed class EngineSaveTests : IDisposable
         Assert.Contains(circles, e => e.Center == circle.Center && e.RadiusX == circle.RadiusX + 10);
     }
 
+    // A dimension's ACAD extended data survives a DWG save; a second layout survives a DXF save.
+    [Fact]
+    public async Task SaveCopy_KeepsDimensionExtendedDataAndLayoutBlocks()
+    {
+        var original = _data.Temp("extra.dxf");
+        File.WriteAllText(original, File.ReadAllText(TestData.Sample("two-sheets.dxf"))
+            .Replace("AcDbRotatedDimension\n", "AcDbRotatedDimension\n1001\nACAD\n1000\nDSTYLE\n1002\n{\n1070\n271\n1070\n3\n1002\n}\n")
+            .Replace("BLOCKS\n", "BLOCKS\n  0\nBLOCK\n  8\n0\n  2\n*Paper_Space1\n 70\n0\n 10\n0.0\n 20\n0.0\n 30\n0.0\n  0\nENDBLK\n  8\n0\n"));
+        var doc = await TestData.LoadAsync(_engine, original);
+
+        await _engine.SaveToLocalCadFileAsync(_data.Temp("copy.dwg"), original, doc.Layers, doc.Entities);
+        await _engine.SaveToLocalCadFileAsync(_data.Temp("copy.dxf"), original, doc.Layers, doc.Entities);
+
+        Assert.Contains("DSTYLE", File.ReadAllText(_data.Temp("copy.dwg")));
+        Assert.Contains("*Paper_Space1", File.ReadAllText(_data.Temp("copy.dxf")));
+    }
+
     // Refused targets: the opened original without permission, a server (UNC) path.
     [Theory]
     [InlineData(false)]

@@ -64,6 +64,9 @@ public sealed class EngineSelectionTests
         Assert.Same(line, E.HitTestEntity(ents, Visible, Locked, new(2, 0.3), 0.5));
         Assert.Same(circle, E.HitTestEntity(ents, Visible, Locked, new(5, 0.8), 0.5));
         Assert.Null(E.HitTestEntity(ents, Visible, Locked, new(5, 3), 0.5));
+        // On a tie the entity drawn last, on top, is picked.
+        var top = Line(0, 0, 10, 0);
+        Assert.Same(top, E.HitTestEntity([line, circle, top], Visible, Locked, new(2, 0.3), 0.5));
     }
 
     [Fact]

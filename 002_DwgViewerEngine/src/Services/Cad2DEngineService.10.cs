@@ -401,12 +401,14 @@ public sealed partial class Cad2DEngineService
         var upTag = (rawTag ?? "").Trim().ToUpperInvariant();
         var val = (rawVal ?? "").Trim();
         if (string.IsNullOrWhiteSpace(val)) return;
+        bool isTitleTag = upTag == "3" || upTag.Contains("NAME") || upTag.Contains("TITLE") || upTag.Contains("DESC") || upTag.Contains("품명") || upTag.Contains("명칭");
 
         if (string.IsNullOrEmpty(partNo))
         {
-            // Substring tests are broad: any tag containing "NO" counts as a part number, and a
-            // value shaped like "AB-12-X" counts regardless of its tag.
-            if (upTag == "8" || upTag.Contains("PART") || upTag.Contains("DWG") || upTag.Contains("NO") || upTag.Contains("CODE") || upTag.Contains("품번") || upTag.Contains("도번") ||
+            // Substring tests are broad: any tag containing "NO" counts as a part number unless it
+            // is a title tag such as PART_NAME, and a value shaped like "AB-12-X" counts regardless
+            // of its tag.
+            if (upTag == "8" || (!isTitleTag && (upTag.Contains("PART") || upTag.Contains("DWG") || upTag.Contains("NO") || upTag.Contains("CODE") || upTag.Contains("품번") || upTag.Contains("도번"))) ||
                 Regex.IsMatch(val, @"^[A-Z0-9]{2,}-[A-Z0-9]{2,}-[A-Z0-9-]+$", RegexOptions.IgnoreCase))
             {
                 partNo = val;
@@ -416,7 +418,7 @@ public sealed partial class Cad2DEngineService
 
         if (string.IsNullOrEmpty(drawingTitle))
         {
-            if (upTag == "3" || upTag.Contains("NAME") || upTag.Contains("TITLE") || upTag.Contains("DESC") || upTag.Contains("품명") || upTag.Contains("명칭"))
+            if (isTitleTag)
             {
                 drawingTitle = val;
                 return;

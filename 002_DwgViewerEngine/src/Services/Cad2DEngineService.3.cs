@@ -75,7 +75,7 @@ public sealed partial class Cad2DEngineService
         'x' => "\u21A7", // ↧ Depth
         'v' => "\u2334", // ⌴ Counterbore
         'w' => "\u2335", // ⌵ Countersink
-        'u' => "\u2313", // ⌓ Profile of a surface
+        'u' => "\u23E4", // ⏤ Straightness
         'j' => "\u2316", // ⌖ Position
         'b' => "\u22A5", // ⊥ Perpendicular
         'f' => "\u2225", // ∥ Parallel
@@ -387,19 +387,30 @@ public sealed partial class Cad2DEngineService
                         break;
                     case Hatch.BoundaryPath.Polyline pl:
                     {
-                        foreach (var v in pl.Vertices)
+                        // Each vertex is (x, y, bulge); a bulged segment, the closing one included,
+                        // is sampled as its arc.
+                        for (var vi = 0; vi < pl.Vertices.Count; vi++)
+                        {
+                            var v = pl.Vertices[vi];
                             loopPts.Add(tf.Apply(v.X, v.Y));
+                            var next = pl.Vertices[(vi + 1) % pl.Vertices.Count];
+                            if (Math.Abs(v.Z) > 0.00001)
+                                AppendBulgeArcPoints(v.X, v.Y, next.X, next.Y, v.Z, tf, loopPts);
+                        }
                         break;
                     }
                     case Hatch.BoundaryPath.Arc arc:
                     {
                         const int segs = 16;
                         // A clockwise arc uses negated angles, so a sweep from -start to -end runs
-                        // the other way. A zero sweep is treated as a full circle.
+                        // the other way. A zero sweep is treated as a full circle, and a sweep that
+                        // crosses zero is wrapped into the arc's own direction.
                         var sweep = arc.CounterClockWise ? arc.StartAngle : -arc.StartAngle;
                         var end = arc.CounterClockWise ? arc.EndAngle : -arc.EndAngle;
                         var total = end - sweep;
                         if (Math.Abs(total) < 1e-5) total = Math.PI * 2.0;
+                        else if (arc.CounterClockWise && total < 0) total += Math.PI * 2.0;
+                        else if (!arc.CounterClockWise && total > 0) total -= Math.PI * 2.0;
                         for (var s = 0; s <= segs; ++s)
                         {
                             var ang = sweep + total * s / segs;

@@ -169,12 +169,13 @@ public sealed partial class Cad2DEngineService
 			foreach (BlockRecord blockRecord in srcDoc.BlockRecords)
 			{
 				// The source document is modified in place: its extended data, hatch seed points
-				// and multileaders are stripped before copying.
+				// and multileaders are stripped before copying. Leaders and dimensions keep their
+				// extended data until the copy below takes its safe records.
 				blockRecord.ExtendedData?.Clear();
 				ReplaceMultiLeadersInCollection(blockRecord.Entities);
 				foreach (Entity entity in blockRecord.Entities)
 				{
-					entity.ExtendedData?.Clear();
+					if (entity is not Leader and not Dimension) entity.ExtendedData?.Clear();
 					if (entity is Hatch hatch)
 					{
 						hatch.SeedPoints.Clear();
@@ -288,7 +289,8 @@ public sealed partial class Cad2DEngineService
 				blockRecord3.ExtendedData?.Clear();
 				foreach (Entity entity4 in blockRecord3.Entities)
 				{
-					entity4.ExtendedData?.Clear();
+					// Leaders and dimensions hold only the safe records copied above.
+					if (entity4 is not Leader and not Dimension) entity4.ExtendedData?.Clear();
 					if (entity4 is Hatch hatch3)
 					{
 						hatch3.SeedPoints.Clear();

@@ -262,8 +262,9 @@ namespace DwgViewer.Engine.Services
 
             if (doc.BlockRecords != null)
             {
-                // [AutoCAD DXF 호환]: 문서 구조 최상단에 '*Paper_Space(탭 배치 영역)' 레코드가 상시 존재하도록 보존 목록에 포함합니다.
-                var usedBlocks = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "*Model_Space", "*Paper_Space", "*Paper_Space0" };
+                // Model space is walked below through doc.Entities; the layout blocks are marked
+                // and walked after MarkBlockUsed, so they and the blocks inserted on them stay.
+                var usedBlocks = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "*Model_Space" };
 
                 void MarkBlockUsed(string name)
                 {
@@ -288,6 +289,11 @@ namespace DwgViewer.Engine.Services
                             }
                         }
                     }
+                }
+
+                foreach (var layout in doc.BlockRecords.Where(b => b.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase)).ToList())
+                {
+                    MarkBlockUsed(layout.Name);
                 }
 
                 foreach (var e in doc.Entities)
@@ -560,10 +566,10 @@ namespace DwgViewer.Engine.Services
                 }
                 else if (inHatchEntity && afterHatchSubclassMarker && codeText == "92")
                 {
-                    // Bit 4 (value 4) of the boundary path type flag marks a polyline path; for
+                    // Bit 2 (value 2) of the boundary path type flag marks a polyline path; for
                     // such paths the 47/98 pair is kept.
                     if (int.TryParse(valueText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int hatchType) &&
-                        (hatchType & 4) != 0)
+                        (hatchType & 2) != 0)
                     {
                         suppressHatchPathDataLength = true;
                     }

@@ -361,8 +361,9 @@ namespace DwgViewer.Engine.Services
             CadRenderEntity? best = null;
             double bestDist = pickToleranceWorld;
 
-            // Entities are walked from last to first, and ties replace the current best with the
-            // "<=" test. On equal distance, the entity with the lowest index wins.
+            // Entities are walked from last (topmost) to first. The first hit may lie right on the
+            // tolerance; after that only a strictly nearer entity replaces it, so on equal
+            // distance the entity with the highest index wins.
             for (int i = entities.Count - 1; i >= 0; i--)
             {
                 var ent = entities[i];
@@ -379,7 +380,7 @@ namespace DwgViewer.Engine.Services
                 }
 
                 double dist = DistanceToEntity(ent, worldPt);
-                if (dist <= bestDist)
+                if (best == null ? dist <= bestDist : dist < bestDist)
                 {
                     bestDist = dist;
                     best = ent;

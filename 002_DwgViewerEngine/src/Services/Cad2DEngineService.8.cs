@@ -482,31 +482,15 @@ public sealed partial class Cad2DEngineService
 
                 if (stretchStart) ent.StartPoint = ent.StartPoint.Offset(dx, dy);
                 if (stretchEnd) ent.EndPoint = ent.EndPoint.Offset(dx, dy);
-                // A line with neither end inside a box is moved whole rather than left in place.
-                if (!stretchStart && !stretchEnd)
-                {
-                    ent.StartPoint = ent.StartPoint.Offset(dx, dy);
-                    ent.EndPoint = ent.EndPoint.Offset(dx, dy);
-                }
                 ent.RecomputeBounds();
                 break;
             }
             case CadEntityKind.Polyline:
             case CadEntityKind.SolidFill:
             {
-                bool stretchedAny = false;
                 for (int i = 0; i < ent.Vertices.Count; i++)
                 {
                     if (IsPointInCrossings(ent.Vertices[i]))
-                    {
-                        ent.Vertices[i] = ent.Vertices[i].Offset(dx, dy);
-                        stretchedAny = true;
-                    }
-                }
-                // As with lines, if no vertex is inside a box, the whole shape is moved.
-                if (!stretchedAny)
-                {
-                    for (int i = 0; i < ent.Vertices.Count; i++)
                     {
                         ent.Vertices[i] = ent.Vertices[i].Offset(dx, dy);
                     }

@@ -72,11 +72,10 @@ public sealed partial class Cad2DEngineService
         bool isLineTypeByLayer = string.IsNullOrWhiteSpace(explicitLT) || 
                                  explicitLT.Equals("ByLayer", StringComparison.OrdinalIgnoreCase) || 
                                  explicitLT.Equals("ByBlock", StringComparison.OrdinalIgnoreCase);
-        // The fallback line type comes from the entity's own layer, not from effectiveLayer. A
-        // layer-"0" child inside a block therefore takes the line type of layer "0", not the
-        // insert's layer.
+        // The fallback line type comes from effectiveLayer, as colour and layer do: a layer-"0"
+        // child inside a block takes the line type of the insert's layer.
         string lineTypeName = isLineTypeByLayer
-            ? (ent.Layer?.LineType?.Name ?? "Continuous")
+            ? (effectiveLayer != origLayer ? lit.LineTypeName : ent.Layer?.LineType?.Name ?? "Continuous")
             : explicitLT;
 
         ClassifyLineTypeFlags(lineTypeName, effectiveLayer, out bool isPhantom, out bool isCenter, out bool isDashed);

@@ -387,9 +387,9 @@ public sealed partial class Cad2DEngineService
 
                 case CadEntityKind.Polyline:
                 case CadEntityKind.SolidFill:
-                    if (ent.Vertices.Count >= 3)
+                    if (ent.Vertices.Count >= 2)
                     {
-                        if (ent.IsClosed || ent.Vertices[0].DistanceTo(ent.Vertices[^1]) <= 1.5)
+                        if (ent.Vertices.Count >= 3 && (ent.IsClosed || ent.Vertices[0].DistanceTo(ent.Vertices[^1]) <= 1.5))
                         {
                             var closedPoly = ent.Vertices.ToList();
                             if (closedPoly.Count > 3 && closedPoly[0].DistanceTo(closedPoly[^1]) < 1e-4)

@@ -358,7 +358,7 @@ public static class CadFontManager
             var requestedStyle = isBold ? SKFontStyle.Bold : SKFontStyle.Normal;
             var typeface = SKTypeface.FromFamilyName(familyName, requestedStyle);
             if (typeface is not null && !string.IsNullOrWhiteSpace(typeface.FamilyName) && 
-                !typeface.FamilyName.Equals("Segoe UI", StringComparison.OrdinalIgnoreCase))
+                (!typeface.FamilyName.Equals("Segoe UI", StringComparison.OrdinalIgnoreCase) || familyName.Contains("segoe", StringComparison.OrdinalIgnoreCase)))
             {
                 return typeface;
             }

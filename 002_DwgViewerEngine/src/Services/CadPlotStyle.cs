@@ -407,7 +407,8 @@ namespace DwgViewer.Engine.Services
             byte r = 0, g = 0, b = 0;
             if (!useObjColor)
             {
-                int bgr = colorVal;
+                // In a monochrome table the object-colour value stays black.
+                int bgr = colorVal == -1 || colorVal == unchecked((int)0xC3FFFFFF) ? 0 : colorVal;
                 // Red comes from bits 16 to 23, green from bits 8 to 15 and blue from bits 0 to 7,
                 // and the top byte is ignored. For example, 0xC2FF8000 gives R=255, G=128, B=0.
                 r = (byte)((bgr >> 16) & 0xFF);
