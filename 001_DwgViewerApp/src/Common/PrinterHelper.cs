@@ -34,7 +34,7 @@ public static class PrinterHelper
                 }
                 catch { }
 
-                var queues = localServer.GetPrintQueues(new[] 
+                using var queues = localServer.GetPrintQueues(new[] 
                 { 
                     System.Printing.EnumeratedPrintQueueTypes.Local, 
                     System.Printing.EnumeratedPrintQueueTypes.Connections 
@@ -42,6 +42,8 @@ public static class PrinterHelper
 
                 foreach (var queue in queues)
                 {
+                    // Each queue holds a spooler handle of its own, released when this pass ends.
+                    using var heldQueue = queue;
                     // FullName is preferred so network connections appear with their full name;
                     // Name is the fallback when it is blank.
                     var pName = !string.IsNullOrWhiteSpace(queue.FullName) ? queue.FullName : queue.Name;

@@ -296,13 +296,19 @@ public partial class Cad2DViewModel : ObservableObject
         // Loading the style list sets this property. The guard keeps that load from changing
         // defaults or restyling entities.
         if (value == null || _isLoadingDimensionStyles) return;
+        if (IsReadOnlyViewerMode)
+        {
+            return;
+        }
 
         // The default text height follows the style in both branches, even when selected
         // dimensions are restyled.
         DefaultTextHeightMm = value.EffectiveTextHeight;
 
-        // Only Dimension entities are affected. Other kinds in the selection keep their styling.
-        var selected = Entities.Where(e => e.IsSelected && e.Kind == CadEntityKind.Dimension).ToList();
+        // Only Dimension entities are affected. Other kinds in the selection keep their styling,
+        // and dimensions on locked layers are left out.
+        var locked = GetLockedLayerSet();
+        var selected = Entities.Where(e => e.IsSelected && e.Kind == CadEntityKind.Dimension && !locked.Contains(e.LayerName)).ToList();
         if (selected.Count > 0)
         {
             PushUndoSnapshot();

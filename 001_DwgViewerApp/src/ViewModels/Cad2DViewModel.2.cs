@@ -61,8 +61,8 @@ public partial class Cad2DViewModel
 
             _allLayers.Clear();
             FilteredLayers.Clear();
-            // Each restored layer gets a fresh redraw hook; the same layer object returned to
-            // later keeps earlier hooks too, so one visibility change can request several redraws.
+            // Each restored layer gets the redraw hook; a layer object returned to later has its
+            // earlier hook replaced, so one visibility change requests one redraw.
             foreach (var l in tab.Layers)
             {
                 AttachLayerPropertyHook(l);
@@ -163,9 +163,12 @@ public partial class Cad2DViewModel
         }
     }
 
+    // One handler for every layer, so a layer hooked again can drop its earlier hook first.
+    private System.ComponentModel.PropertyChangedEventHandler? _layerPropertyHook;
+
     private void AttachLayerPropertyHook(CadLayerItem layer)
     {
-        layer.PropertyChanged += (_, e) =>
+        _layerPropertyHook ??= (_, e) =>
         {
             // Only visibility, freeze and lock affect what is drawn; other layer property changes
             // redraw through their own paths.
@@ -174,6 +177,8 @@ public partial class Cad2DViewModel
                 RequestCanvasRedraw?.Invoke();
             }
         };
+        layer.PropertyChanged -= _layerPropertyHook;
+        layer.PropertyChanged += _layerPropertyHook;
     }
     
     public CadLayerItem? FindLayerByName(string layerName)

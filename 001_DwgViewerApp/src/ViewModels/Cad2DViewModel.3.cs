@@ -260,8 +260,8 @@ namespace DwgViewer.App.ViewModels
         {
             if (string.IsNullOrWhiteSpace(toolAlias))
             {
-                // If no command has been recorded yet, _lastCommandAlias may be null, and the Trim
-                // below would then fail.
+                // _lastCommandAlias starts as "L" and is only ever set to an alias, so a blank
+                // entry always has a command to repeat.
                 toolAlias = _lastCommandAlias;
             }
 

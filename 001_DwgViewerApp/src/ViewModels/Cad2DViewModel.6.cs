@@ -28,13 +28,13 @@ namespace DwgViewer.App.ViewModels
             lineSegment = null;
             var visibleLayers = GetVisibleLayerSet();
             // The hit tolerance is 1.5 times the pick radius. For example, a 2.0 radius accepts
-            // segments up to 3.0 away, and every accepted hit then narrows the threshold to its
-            // own distance.
+            // segments less than 3.0 away, and every accepted hit then narrows the threshold to
+            // its own distance.
             var minDist = pickRadiusWorld * 1.5;
 
             // Walks from the end of the list so the last-drawn entity, which sits on top, is
             // tested first; a later candidate replaces an earlier one only when its distance is
-            // less than or equal to the current best.
+            // less than the current best, so the topmost entity wins a tie.
             for (var i = Entities.Count - 1; i >= 0; i--)
             {
                 var ent = Entities[i];
@@ -46,7 +46,7 @@ namespace DwgViewer.App.ViewModels
                 if (ent.Kind == CadEntityKind.Line)
                 {
                     var d = Cad2DEngineService.DistancePointToSegment(worldPt, ent.StartPoint, ent.EndPoint);
-                    if (d <= minDist)
+                    if (d < minDist)
                     {
                         minDist = d;
                         // Returns a new Line entity holding only the two endpoints, not the source
@@ -71,7 +71,7 @@ namespace DwgViewer.App.ViewModels
                         var v1 = ent.Vertices[j];
                         var v2 = ent.Vertices[(j + 1) % loopCount];
                         var d = Cad2DEngineService.DistancePointToSegment(worldPt, v1, v2);
-                        if (d <= minDist)
+                        if (d < minDist)
                         {
                             minDist = d;
                             lineSegment = new CadRenderEntity
@@ -109,11 +109,11 @@ namespace DwgViewer.App.ViewModels
 
                 if (ent.Kind is CadEntityKind.Circle or CadEntityKind.Arc)
                 {
-                    // The distance is measured to the full circle through the radius. For an arc
-                    // this ignores the sweep angles, so a point near the missing part of the
-                    // circle still counts as a hit.
-                    var d = Math.Abs(worldPt.DistanceTo(ent.Center) - ent.RadiusX);
-                    if (d <= minDist)
+                    // The distance is measured to the drawn curve. For an arc a point off the
+                    // sweep is measured to the nearer end, so the missing part of the circle is
+                    // no hit. As with lines, the topmost entity wins a tie.
+                    var d = Cad2DEngineService.DistanceToEntity(ent, worldPt);
+                    if (d < minDist)
                     {
                         minDist = d;
                         target = ent;

@@ -154,11 +154,10 @@ namespace DwgViewer.App.ViewModels
                             targetSheets = BlockSheetRegions.Where(s => s.Bounds.IsValid).ToList();
                         }
 
-                        // With only one valid target sheet, control falls through to the
-                        // single-page path below, which uses BlockSheetRegions[0] only when there
-                        // is exactly one region in total; otherwise it plots the effective
-                        // extents.
-                        if (targetSheets.Count > 1)
+                        // A single target sheet is plotted by the same call, as a one-page PDF
+                        // of that sheet; only when no sheet is valid does control fall through to
+                        // the single-page path below.
+                        if (targetSheets.Count > 0)
                         {
                             await _engine.ExportSheetRegionsToMultiPagePdfAsync(
                                 localPdfPath,
@@ -549,7 +548,9 @@ namespace DwgViewer.App.ViewModels
                 Entities.Remove(e);
             }
             TotalEntityCount = Entities.Count;
-            SelectedEntityCount = 0;
+            RefreshLayerEntityCounts();
+            // Entities left on locked layers are still selected, so they are counted again.
+            SelectedEntityCount = Entities.Count(e => e.IsSelected);
             StatusMessage = $"객체 {selected.Count}개 삭제됨";
             RequestCanvasRedraw?.Invoke();
             return selected.Count;

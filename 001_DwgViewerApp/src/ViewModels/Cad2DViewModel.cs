@@ -444,6 +444,8 @@ namespace DwgViewer.App.ViewModels
             TotalEntityCount = 0;
             SelectedEntityCount = 0;
             SyncPropertyCombosFromSelection();
+            // The badge is reset too, since registering the tab below snapshots it from here.
+            DwgVersionBadge = "AC1015";
             UpdateHeaderSummary("빈 도면");
 
             var tab = new CadOpenDocumentTabItem

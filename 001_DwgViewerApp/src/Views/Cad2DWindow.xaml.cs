@@ -2058,6 +2058,9 @@ public partial class Cad2DWindow : Window, IDisposable
         };
 
         menu.Opened += (s, e) => menu.Focus();
+        // Detached again on close, so a later plain right-click keeps its cancel/finish action
+        // and does not pop this menu up.
+        menu.Closed += (s, e) => CanvasHostGrid.ContextMenu = null;
 
         // 캔버스에 컨텍스트 메뉴 연결 후 즉시 표시 (Ctrl/Shift 우클릭)
         CanvasHostGrid.ContextMenu = menu;

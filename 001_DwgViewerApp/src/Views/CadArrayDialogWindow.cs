@@ -75,8 +75,8 @@ public sealed class CadArrayDialogWindow : Window
 
         _txtCols = CommonUiFactory.CreateTextBox(initialParams.Columns.ToString(), "열 개수 (가로 방향 반복 수)");
         _txtRows = CommonUiFactory.CreateTextBox(initialParams.Rows.ToString(), "행 개수 (세로 방향 반복 수)");
-        _txtColSpacing = CommonUiFactory.CreateTextBox(initialParams.ColumnSpacing.ToString("0.##"), "열 간격 ΔX (mm, 음수 입력 시 좌측 방향)");
-        _txtRowSpacing = CommonUiFactory.CreateTextBox(initialParams.RowSpacing.ToString("0.##"), "행 간격 ΔY (mm, 음수 입력 시 하단 방향)");
+        _txtColSpacing = CommonUiFactory.CreateTextBox(initialParams.ColumnSpacing.ToString(), "열 간격 ΔX (mm, 음수 입력 시 좌측 방향)");
+        _txtRowSpacing = CommonUiFactory.CreateTextBox(initialParams.RowSpacing.ToString(), "행 간격 ΔY (mm, 음수 입력 시 하단 방향)");
 
         AddLabeledField(rectGrid, 0, 0, "열 개수 (X)", _txtCols);
         AddLabeledField(rectGrid, 0, 2, "행 개수 (Y)", _txtRows);
@@ -105,10 +105,10 @@ public sealed class CadArrayDialogWindow : Window
         centerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
         centerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        // "0.##" shows at most two decimals (12.345 shows as 12.35), and syncing writes back the
-        // parsed text, so the rounded value replaces the stored one.
-        _txtCenterX = CommonUiFactory.CreateTextBox(initialParams.CenterX.ToString("0.##"), "회전 중심점 X 좌표");
-        _txtCenterY = CommonUiFactory.CreateTextBox(initialParams.CenterY.ToString("0.##"), "회전 중심점 Y 좌표");
+        // Values are shown unrounded (12.345 stays 12.345), so syncing the untouched text back
+        // keeps the stored value, such as a picked centre point.
+        _txtCenterX = CommonUiFactory.CreateTextBox(initialParams.CenterX.ToString(), "회전 중심점 X 좌표");
+        _txtCenterY = CommonUiFactory.CreateTextBox(initialParams.CenterY.ToString(), "회전 중심점 Y 좌표");
         var btnPickCenter = CommonUiFactory.CreateActionButton("🎯 중심점 지정", "도면 위에서 회전 중심점을 마우스로 직접 클릭합니다");
         btnPickCenter.VerticalAlignment = VerticalAlignment.Bottom;
         // Picking a centre closes the dialog so the drawing can take the click. The caller tells
@@ -139,7 +139,7 @@ public sealed class CadArrayDialogWindow : Window
         countRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         _txtPolarCount = CommonUiFactory.CreateTextBox(initialParams.PolarCount.ToString(), "원형 배치 총 항목 수 (원본 포함)");
-        _txtFillAngle = CommonUiFactory.CreateTextBox(initialParams.FillAngleDeg.ToString("0.##"), "채우기 각도 (360°=전체 원, 음수=시계방향)");
+        _txtFillAngle = CommonUiFactory.CreateTextBox(initialParams.FillAngleDeg.ToString(), "채우기 각도 (360°=전체 원, 음수=시계방향)");
 
         AddLabeledField(countRow, 0, 0, "항목 수", _txtPolarCount);
         AddLabeledField(countRow, 0, 2, "채우기 각도 (°)", _txtFillAngle);
