@@ -399,7 +399,8 @@ namespace DwgViewer.Engine.Services
 
             // Tables whose file name contains "monochrome" never use the object colour. Otherwise,
             // a colour of -1 or the listed constant means the item's own colour is used.
-            bool useObjColor = !fileName.Contains("monochrome", StringComparison.OrdinalIgnoreCase) && (colorVal == -1 || colorVal == unchecked((int)0xC3FFFFFF));
+            bool isObjColorValue = colorVal == -1 || colorVal == unchecked((int)0xC3FFFFFF);
+            bool useObjColor = !fileName.Contains("monochrome", StringComparison.OrdinalIgnoreCase) && isObjColorValue;
             // A Grayscale file name always converts to grey. The policy bit 2 converts only when
             // the style uses the object colour.
             bool graysc = fileName.Contains("Grayscale", StringComparison.OrdinalIgnoreCase) || (useObjColor && (colorPolicy & 2) != 0);
@@ -408,7 +409,7 @@ namespace DwgViewer.Engine.Services
             if (!useObjColor)
             {
                 // In a monochrome table the object-colour value stays black.
-                int bgr = colorVal == -1 || colorVal == unchecked((int)0xC3FFFFFF) ? 0 : colorVal;
+                int bgr = isObjColorValue ? 0 : colorVal;
                 // Red comes from bits 16 to 23, green from bits 8 to 15 and blue from bits 0 to 7,
                 // and the top byte is ignored. For example, 0xC2FF8000 gives R=255, G=128, B=0.
                 r = (byte)((bgr >> 16) & 0xFF);
