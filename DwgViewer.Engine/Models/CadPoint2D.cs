@@ -1,5 +1,3 @@
-using System;
-
 namespace DwgViewer.Engine.Models;
 
 /// <summary>

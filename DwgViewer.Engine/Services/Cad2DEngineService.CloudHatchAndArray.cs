@@ -1,15 +1,4 @@
-using System.Collections.Concurrent;
 using DwgViewer.Engine.Models;
-using ACadSharp;
-using ACadSharp.Entities;
-using ACadSharp.IO;
-using ACadSharp.Tables;
-using ACadSharp.Objects;
-using System.Numerics;
-using SkiaSharp;
-using System.Collections.Generic;
-using System.Linq;
-using System;
 
 namespace DwgViewer.Engine.Services;
 

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System;
 using DwgViewer.Engine.Models;
 
 namespace DwgViewer.Engine.Services

@@ -1,30 +1,12 @@
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.IO;
-using ACadSharp.Tables;
-using ACadSharp.Tables.Collections;
-using CommunityToolkit.Mvvm.Messaging;
-using CSMath;
 using DwgViewer.Engine.Common;
 using DwgViewer.Engine.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using SkiaSharp;
-using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace DwgViewer.Engine.Services
 {

@@ -1,13 +1,7 @@
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.Tables;
 using CSMath;
 using DwgViewer.Engine.Models;
-using SkiaSharp;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace DwgViewer.Engine.Services;
 

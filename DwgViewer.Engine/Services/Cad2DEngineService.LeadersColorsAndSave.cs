@@ -1,18 +1,8 @@
-using System;
-using System.Buffers.Binary;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.Header;
 using ACadSharp.IO;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
-using ACadSharp.Tables.Collections;
 using CSMath;
 using DwgViewer.Engine.Models;
 

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using DwgViewer.Engine.Models;
 
 namespace DwgViewer.Engine.Services;

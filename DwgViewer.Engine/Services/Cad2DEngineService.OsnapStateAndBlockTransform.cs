@@ -1,24 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Xml.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.IO;
-using ACadSharp.Tables;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using DwgViewer.Engine.Models;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Collections.Concurrent;
 using CSMath;
-using System.Threading.Channels;
-using System.IO.Compression;
-using SkiaSharp;
-using PdfSharp.Pdf;
-using PdfSharp.Drawing;
 
 namespace DwgViewer.Engine.Services;
 

@@ -1,17 +1,6 @@
-using System.Collections;
-using System.Collections.Concurrent;
-using System.IO;
-using System.IO.Compression;
 using System.Text.RegularExpressions;
-using ACadSharp;
-using ACadSharp.Entities;
-using ACadSharp.Tables;
-using ACadSharp.XData;
 using DwgViewer.Engine.Models;
 using SkiaSharp;
-using PdfSharp;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 
 namespace DwgViewer.Engine.Services;
 

@@ -1,9 +1,4 @@
-using System;
-using System.Linq;
 using SkiaSharp;
-using ACadSharp;
-using ACadSharp.Entities;
-using ACadSharp.IO;
 using DwgViewer.Engine.Models;
 
 namespace DwgViewer.Engine.Services

@@ -1,8 +1,6 @@
 using System.Globalization;
 using DwgViewer.Engine.Models;
-using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.Objects;
 
 namespace DwgViewer.Engine.Services;
 

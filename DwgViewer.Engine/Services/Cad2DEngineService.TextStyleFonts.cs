@@ -1,15 +1,5 @@
-using ACadSharp;
-using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.XData;
-using CommunityToolkit.Mvvm.Messaging;
-using System;
-using System.CodeDom;
-using System.Collections.Concurrent;
-using System.Numerics;
-using System.Text;
-using Encoding = System.Text.Encoding;
-using Vector3 = System.Numerics.Vector3;
 
 namespace DwgViewer.Engine.Services;
 

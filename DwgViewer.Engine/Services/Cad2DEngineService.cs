@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;

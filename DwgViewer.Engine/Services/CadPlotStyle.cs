@@ -1,9 +1,5 @@
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Globalization;
