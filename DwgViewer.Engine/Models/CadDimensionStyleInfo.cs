@@ -15,7 +15,7 @@ public sealed class CadDimensionStyleInfo
     /// <summary>Dimension text height (DIMTXT).</summary>
     public double TextHeight { get; set; } = 3.5;
 
-    /// <summary>Arrow/tick size (DIMTSZ).</summary>
+    /// <summary>Arrow size (DIMASZ).</summary>
     public double ArrowSize { get; set; } = 2.5;
 
     /// <summary>Extension line offset from the definition point (DIMEXO).</summary>

@@ -1,6 +1,6 @@
 namespace DwgViewer.Engine.Models;
 
-/// <summary>Kind of a render entity. Names the pieces use for one kind share one value.</summary>
+/// <summary>Kind of a render entity. Alias names for one kind share one value.</summary>
 public enum CadEntityKind
 {
     Line,

@@ -91,9 +91,9 @@ public sealed class CadRenderEntity
     public int TextHorizAlign { get; set; }
     /// <summary>DXF vertical alignment: 0=Baseline, 1=Bottom, 2=Middle, 3=Top</summary>
     public int TextVertAlign { get; set; }
-    /// <summary>Oblique angle in degrees for italic effect (0 = upright). Used with FontStyle.Italic.</summary>
+    /// <summary>Oblique angle in degrees for italic effect (0 = upright), drawn as a skew.</summary>
     public float TextObliqueDeg { get; set; } = 0f;
-    /// <summary>Bold flag from DWG/DXF TextStyle (StandardFlags bit 1) — used to override Font Style.</summary>
+    /// <summary>Bold flag from the text style's font flags (0x2000000) or an inline MText bold code.</summary>
     public bool TextIsBold { get; set; } = false;
     /// <summary>True when the source text used an underline format (e.g. \L ... \l).</summary>
     public bool TextIsUnderlined { get; set; } = false;

@@ -4,7 +4,7 @@ namespace DwgViewer.Engine.Services;
 
 public sealed partial class Cad2DEngineService
 {
-    // ─── M11 ─── 구름선(리비전 클라우드) 생성 ────────────────────────────────
+    // ─── 구름선(리비전 클라우드) 생성 ────────────────────────────────
     public static List<CadPoint2D> CreateRevisionCloudVertices(CadPoint2D cornerA, CadPoint2D cornerB)
     {
         double minX = Math.Min(cornerA.X, cornerB.X), maxX = Math.Max(cornerA.X, cornerB.X);
@@ -124,7 +124,7 @@ public sealed partial class Cad2DEngineService
         return CreateHatchEntityFromLoops([boundaryPolygon], layerName, r, g, b, aci, lw, patternName, spacingMm, angleDeg);
     }
 
-    // ── M13: 해치(Hatch) 구멍(Island) 인식 및 패턴 스캔-라인 다중 클리핑 ───────────
+    // ── 해치(Hatch) 구멍(Island) 인식 및 패턴 스캔-라인 다중 클리핑 ───────────
     public static CadRenderEntity? CreateHatchEntityFromLoops(List<List<CadPoint2D>> loops, string layerName, byte r, byte g, byte b, short aci, float lw, string patternName, double spacingMm, double angleDeg)
     {
         if (loops == null || loops.Count == 0 || loops[0].Count < 3) return null;
@@ -185,7 +185,7 @@ public sealed partial class Cad2DEngineService
         return patternGroup;
     }
 
-    // ── M14 Step 5~6: 다중 닫힌 윤곽선 자동 인식 및 동심원 구멍(Island) 스캔-라인 다중 클리핑 ─────
+    // ── 다중 닫힌 윤곽선 자동 인식 및 동심원 구멍(Island) 스캔-라인 다중 클리핑 ─────
     public static bool TryBuildClosedLoopsFromEntities(IReadOnlyList<CadRenderEntity> selectedEntities, out List<List<CadPoint2D>> closedLoops)
     {
         var resultLoops = new List<List<CadPoint2D>>();
@@ -424,8 +424,8 @@ public sealed partial class Cad2DEngineService
         foreach (var cp in candidateClosedPolys)
             if (IsPointInPolygon(seedPoint, cp))
             {
-                double ca = ComputePolygonAbsArea(cp);
-                if (ca > 0.2) enclosingCandidates.Add((cp, ca));
+                double area = ComputePolygonAbsArea(cp);
+                if (area > 0.2) enclosingCandidates.Add((cp, area));
             }
 
         if (rawSegments.Count >= 3)
@@ -438,12 +438,12 @@ public sealed partial class Cad2DEngineService
                 0.35);
             foreach (var ep in extracted)
             {
-                double ea = ComputePolygonAbsArea(ep);
-                if (ea > 0.2)
+                double area = ComputePolygonAbsArea(ep);
+                if (area > 0.2)
                 {
                     candidateClosedPolys.Add(ep);
                     if (IsPointInPolygon(seedPoint, ep))
-                        enclosingCandidates.Add((ep, ea));
+                        enclosingCandidates.Add((ep, area));
                 }
             }
         }
@@ -473,13 +473,13 @@ public sealed partial class Cad2DEngineService
 
         foreach (var cp in candidateClosedPolys)
         {
-            double a = ComputePolygonAbsArea(cp);
+            double area = ComputePolygonAbsArea(cp);
             // 미세 면적이거나 외곽 경계와 면적이 거의 같은(94% 이상) 폐곡선은 구멍에서 제외
-            if (a < 0.2) continue;
+            if (area < 0.2) continue;
             // Loops with at least 94% of the outer area are skipped so that a near-copy of the
             // outer boundary, such as a polyline traced over a circle, does not become a hole in
             // it.
-            if (a >= enclosingArea * 0.94) continue; 
+            if (area >= enclosingArea * 0.94) continue; 
 
             var cpBounds = CadBoundingBox2D.FromPoints(cp);
             if (outerBounds.FullyContains(cpBounds))
@@ -488,7 +488,7 @@ public sealed partial class Cad2DEngineService
                 // inside it, so it can never be a hole.
                 if (!IsPointInPolygon(seedPoint, cp))
                 {
-                    bool sharesSubstantialEdge = true;
+                    bool liesInsideOuterLoop = true;
                     // About 12 evenly spaced vertices are tested instead of all of them; a
                     // 64-point circle gives a stride of 5, and a loop with fewer than 12 points is
                     // checked at every vertex.
@@ -497,12 +497,12 @@ public sealed partial class Cad2DEngineService
                     {
                         if (!IsPointInPolygon(cp[i], smallestEnclosingLoop))
                         {
-                            sharesSubstantialEdge = false;
+                            liesInsideOuterLoop = false;
                             break;
                         }
                     }
 
-                    if (sharesSubstantialEdge) boundaryAndHoleLoops.Add(cp);
+                    if (liesInsideOuterLoop) boundaryAndHoleLoops.Add(cp);
                 }
             }
         }
@@ -568,9 +568,9 @@ public sealed partial class Cad2DEngineService
 
             // 원본 객체들의 중심점 계산 (회전 시 복제본의 중심이 정확히 일치하도록 보정)
             var srcBounds = sourceEntities[0].Bounds;
-            for (int i2 = 1; i2 < sourceEntities.Count; i2++)
+            for (int i = 1; i < sourceEntities.Count; i++)
             {
-                var b = sourceEntities[i2].Bounds;
+                var b = sourceEntities[i].Bounds;
                 srcBounds = new CadBoundingBox2D(
                     Math.Min(srcBounds.MinX, b.MinX), Math.Min(srcBounds.MinY, b.MinY),
                     Math.Max(srcBounds.MaxX, b.MaxX), Math.Max(srcBounds.MaxY, b.MaxY));

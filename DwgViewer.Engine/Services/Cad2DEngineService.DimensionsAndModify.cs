@@ -20,11 +20,11 @@ namespace DwgViewer.Engine.Services
             if (line1.Kind != CadEntityKind.Line || line2.Kind != CadEntityKind.Line || line1 == line2)
                 return false;
 
-            double A1 = line1.EndPoint.X - line1.StartPoint.X;
-            double B1 = line1.EndPoint.Y - line1.StartPoint.Y;
-            double A2 = line2.EndPoint.X - line2.StartPoint.X;
-            double B2 = line2.EndPoint.Y - line2.StartPoint.Y;
-            double det = A1 * B2 - B1 * A2;
+            double dx1 = line1.EndPoint.X - line1.StartPoint.X;
+            double dy1 = line1.EndPoint.Y - line1.StartPoint.Y;
+            double dx2 = line2.EndPoint.X - line2.StartPoint.X;
+            double dy2 = line2.EndPoint.Y - line2.StartPoint.Y;
+            double det = dx1 * dy2 - dy1 * dx2;
             // Parallel or collinear lines have no single corner, so nothing is changed; the out
             // values stay the original endpoints.
             if (Math.Abs(det) < 1e-7)
@@ -32,23 +32,23 @@ namespace DwgViewer.Engine.Services
 
             // Solves line1 = line2 on the infinite lines by Cramer's rule; t is line1's parameter,
             // so t outside [0,1] means the corner lies beyond line1's own ends.
-            double t = ((line2.StartPoint.X - line1.StartPoint.X) * B2 - (line2.StartPoint.Y - line1.StartPoint.Y) * A2) / det;
-            var Inter = new CadPoint2D(line1.StartPoint.X + t * A1, line1.StartPoint.Y + t * B1);
+            double t = ((line2.StartPoint.X - line1.StartPoint.X) * dy2 - (line2.StartPoint.Y - line1.StartPoint.Y) * dx2) / det;
+            var inter = new CadPoint2D(line1.StartPoint.X + t * dx1, line1.StartPoint.Y + t * dy1);
 
             // Determine retained sides based on click coordinates relative to synthetic intersection vertex
-            var (keepP1, onStart1) = ChooseKeptLineEndpoint(line1.StartPoint, line1.EndPoint, Inter, click1);
-            var (keepP2, onStart2) = ChooseKeptLineEndpoint(line2.StartPoint, line2.EndPoint, Inter, click2);
+            var (keepP1, onStart1) = ChooseKeptLineEndpoint(line1.StartPoint, line1.EndPoint, inter, click1);
+            var (keepP2, onStart2) = ChooseKeptLineEndpoint(line2.StartPoint, line2.EndPoint, inter, click2);
 
-            double distK1 = keepP1.DistanceTo(Inter);
-            double distK2 = keepP2.DistanceTo(Inter);
+            double distK1 = keepP1.DistanceTo(inter);
+            double distK2 = keepP2.DistanceTo(inter);
 
             if (distK1 < 0.0001 || distK2 < 0.0001)
                 return false; // Too short/degenerate
 
-            double u1X = (keepP1.X - Inter.X) / distK1;
-            double u1Y = (keepP1.Y - Inter.Y) / distK1;
-            double u2X = (keepP2.X - Inter.X) / distK2;
-            double u2Y = (keepP2.Y - Inter.Y) / distK2;
+            double u1X = (keepP1.X - inter.X) / distK1;
+            double u1Y = (keepP1.Y - inter.Y) / distK1;
+            double u2X = (keepP2.X - inter.X) / distK2;
+            double u2Y = (keepP2.Y - inter.Y) / distK2;
 
             double safeDist1 = Math.Max(0, dist1);
             double safeDist2 = Math.Max(0, dist2);
@@ -59,9 +59,9 @@ namespace DwgViewer.Engine.Services
                 return false;
 
             // Setback points are measured from the corner toward the kept endpoints, e.g. a kept
-            // end 10 away along +X with dist1 = 2 gives (Inter.X + 2, Inter.Y).
-            var newSharedEnd = new CadPoint2D(Inter.X + u1X * safeDist1, Inter.Y + u1Y * safeDist1);
-            var newKeepEnd = new CadPoint2D(Inter.X + u2X * safeDist2, Inter.Y + u2Y * safeDist2);
+            // end 10 away along +X with dist1 = 2 gives (inter.X + 2, inter.Y).
+            var cutPoint1 = new CadPoint2D(inter.X + u1X * safeDist1, inter.Y + u1Y * safeDist1);
+            var cutPoint2 = new CadPoint2D(inter.X + u2X * safeDist2, inter.Y + u2Y * safeDist2);
 
             // Create trimmed chamfer segment if distances are > 0, otherwise leave pure intersection corner
             if (safeDist1 > 0.00001 || safeDist2 > 0.00001)
@@ -80,18 +80,18 @@ namespace DwgViewer.Engine.Services
                     IsColorByLayer = line1.IsColorByLayer,
                     IsLineWeightByLayer = line1.IsLineWeightByLayer,
                     IsLineTypeByLayer = line1.IsLineTypeByLayer,
-                    StartPoint = newSharedEnd,
-                    EndPoint = newKeepEnd
+                    StartPoint = cutPoint1,
+                    EndPoint = cutPoint2
                 };
                 chamferLine.RecomputeBounds();
             }
 
             // The kept endpoint stays in its original slot (start or end), so line direction is
             // preserved and only the cut end moves to the setback point.
-            newL1Start = onStart1 ? keepP1 : newSharedEnd;
-            newL1End = onStart1 ? newSharedEnd : keepP1;
-            newL2Start = onStart2 ? keepP2 : newKeepEnd;
-            newL2End = onStart2 ? newKeepEnd : keepP2;
+            newL1Start = onStart1 ? keepP1 : cutPoint1;
+            newL1End = onStart1 ? cutPoint1 : keepP1;
+            newL2Start = onStart2 ? keepP2 : cutPoint2;
+            newL2End = onStart2 ? cutPoint2 : keepP2;
 
             // With applyChanges false the result is only a preview: the out points are filled but
             // the input lines are not touched.
@@ -232,12 +232,12 @@ namespace DwgViewer.Engine.Services
             double rawRad = rawDeg * Math.PI / 180.0;
             // The text offset uses the normal of the folded angle, not of the raw direction, so
             // the text always sits on the same visual side of the line.
-            double leaderNX = -Math.Sin(rawRad);
-            double leaderNY = Math.Cos(rawRad);
+            double textNormalX = -Math.Sin(rawRad);
+            double textNormalY = Math.Cos(rawRad);
 
             ent.TextPosition = new CadPoint2D(
-                (p1dim.X + p2dim.X) * 0.5 + leaderNX * textH * 0.25,
-                (p1dim.Y + p2dim.Y) * 0.5 + leaderNY * textH * 0.25
+                (p1dim.X + p2dim.X) * 0.5 + textNormalX * textH * 0.25,
+                (p1dim.Y + p2dim.Y) * 0.5 + textNormalY * textH * 0.25
             );
 
             ent.RecomputeBounds();
@@ -253,22 +253,22 @@ namespace DwgViewer.Engine.Services
             ent.Center = interPt;
             // The arc radius is the distance to the pass point but never less than 2, so a click
             // at the vertex still gives a visible arc.
-            double rad = Math.Max(2.0, interPt.DistanceTo(arcPassPt));
-            ent.RadiusX = rad;
-            ent.RadiusY = rad;
+            double arcRadius = Math.Max(2.0, interPt.DistanceTo(arcPassPt));
+            ent.RadiusX = arcRadius;
+            ent.RadiusY = arcRadius;
             ent.DimLinePoint = arcPassPt;
 
             // Angles are normalized so they can be sorted and compared; each line adds both of its
             // opposite directions, which gives four rays splitting the full turn into four
             // sectors.
-            double vecStartAngle = CadRenderEntity.NormalizeDeg(Math.Atan2(arcPassPt.Y - interPt.Y, arcPassPt.X - interPt.X) * 180.0 / Math.PI);
+            double passPointAngle = CadRenderEntity.NormalizeDeg(Math.Atan2(arcPassPt.Y - interPt.Y, arcPassPt.X - interPt.X) * 180.0 / Math.PI);
             
-            double l1a = CadRenderEntity.NormalizeDeg(Math.Atan2(l1B.Y - l1A.Y, l1B.X - l1A.X) * 180.0 / Math.PI);
-            double l1b = CadRenderEntity.NormalizeDeg(l1a + 180.0);
-            double l2a = CadRenderEntity.NormalizeDeg(Math.Atan2(l2B.Y - l2A.Y, l2B.X - l2A.X) * 180.0 / Math.PI);
-            double l2b = CadRenderEntity.NormalizeDeg(l2a + 180.0);
+            double line1Angle = CadRenderEntity.NormalizeDeg(Math.Atan2(l1B.Y - l1A.Y, l1B.X - l1A.X) * 180.0 / Math.PI);
+            double line1AngleOpposite = CadRenderEntity.NormalizeDeg(line1Angle + 180.0);
+            double line2Angle = CadRenderEntity.NormalizeDeg(Math.Atan2(l2B.Y - l2A.Y, l2B.X - l2A.X) * 180.0 / Math.PI);
+            double line2AngleOpposite = CadRenderEntity.NormalizeDeg(line2Angle + 180.0);
 
-            double[] sortedAngles = new[] { l1a, l1b, l2a, l2b };
+            double[] sortedAngles = new[] { line1Angle, line1AngleOpposite, line2Angle, line2AngleOpposite };
             Array.Sort(sortedAngles);
 
             // The sector that holds the arc point is measured; the first sector is only a default
@@ -280,7 +280,7 @@ namespace DwgViewer.Engine.Services
                 // The wrap from the largest angle back to the smallest covers the sector that
                 // crosses 0 degrees.
                 double a2 = sortedAngles[(i + 1) % 4];
-                if (CadRenderEntity.IsAngleOnArcSweep(vecStartAngle, a1, a2))
+                if (CadRenderEntity.IsAngleOnArcSweep(passPointAngle, a1, a2))
                 {
                     bestStart = a1;
                     bestEnd = a2;
@@ -310,10 +310,10 @@ namespace DwgViewer.Engine.Services
             // Text sits on the bisector of the measured sector, 0.85 text heights outside the arc.
             double midAngleDeg = bestStart + actualSweep * 0.5;
             double midAngleRad = midAngleDeg * Math.PI / 180.0;
-            double textRad = rad + textH * 0.85;
+            double textRadius = arcRadius + textH * 0.85;
             ent.TextPosition = new CadPoint2D(
-                interPt.X + textRad * Math.Cos(midAngleRad),
-                interPt.Y + textRad * Math.Sin(midAngleRad)
+                interPt.X + textRadius * Math.Cos(midAngleRad),
+                interPt.Y + textRadius * Math.Sin(midAngleRad)
             );
 
             ent.RecomputeBounds();
@@ -353,10 +353,10 @@ namespace DwgViewer.Engine.Services
             // The leader landing length grows with label length, about 0.62 text heights per
             // character but never under 2.8 text heights; the text is centered on it toward the
             // leader side.
-            double hLeder = Math.Max(textH * 2.8, ent.TextValue.Length * textH * 0.62);
+            double landingLength = Math.Max(textH * 2.8, ent.TextValue.Length * textH * 0.62);
 
             ent.TextPosition = new CadPoint2D(
-                leaderPt.X + dirX * hLeder * 0.5,
+                leaderPt.X + dirX * landingLength * 0.5,
                 leaderPt.Y + textH * 0.25
             );
 
@@ -381,13 +381,13 @@ namespace DwgViewer.Engine.Services
 
             if (src.Kind == CadEntityKind.Line)
             {
-                double zX = src.EndPoint.X - src.StartPoint.X;
-                double zY = src.EndPoint.Y - src.StartPoint.Y;
-                double len2d = Math.Sqrt(zX * zX + zY * zY);
+                double dirX = src.EndPoint.X - src.StartPoint.X;
+                double dirY = src.EndPoint.Y - src.StartPoint.Y;
+                double len2d = Math.Sqrt(dirX * dirX + dirY * dirY);
                 if (len2d < 0.000001) return null;
 
-                double nX = -zY / len2d;
-                double nY = zX / len2d;
+                double nX = -dirY / len2d;
+                double nY = dirX / len2d;
                 
                 // The sign of the side point's projection on the left normal picks which side of
                 // the line the copy goes to; a point on the line counts as the left side.

@@ -117,8 +117,8 @@ public sealed partial class Cad2DEngineService
 			if (!string.IsNullOrWhiteSpace(uEnt.TextValue))
 			{
 				// Dimension text uses its own color rather than the dimension line color.
-				Color color2 = ResolveAcadIndexColor(uEnt.DimTextAci, uEnt.DimTextColorR, uEnt.DimTextColorG, uEnt.DimTextColorB);
-				targetCollection.Add(CreateAcadTextEntityFromRenderEntity(uEnt, layer, color2, doc));
+				Color dimTextColor = ResolveAcadIndexColor(uEnt.DimTextAci, uEnt.DimTextColorR, uEnt.DimTextColorG, uEnt.DimTextColorB);
+				targetCollection.Add(CreateAcadTextEntityFromRenderEntity(uEnt, layer, dimTextColor, doc));
 			}
 			break;
 		}
@@ -143,8 +143,8 @@ public sealed partial class Cad2DEngineService
 		else
 		{
 			CadDocument cleanDoc = BuildCleanDwgDocument(doc);
-			using FileStream stream2 = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None);
-			using DwgWriter dwgWriter = new DwgWriter(stream2, cleanDoc);
+			using FileStream stream = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None);
+			using DwgWriter dwgWriter = new DwgWriter(stream, cleanDoc);
 			dwgWriter.Write();
 		}
 	}
@@ -152,12 +152,12 @@ public sealed partial class Cad2DEngineService
 	private static CadDocument BuildCleanDwgDocument(CadDocument srcDoc)
 	{
 		// Output is always written as AC1015 regardless of the source version.
-		CadDocument cadDocument = new CadDocument(ACadVersion.AC1015);
-		if (cadDocument.Header != null)
+		CadDocument cleanDoc = new CadDocument(ACadVersion.AC1015);
+		if (cleanDoc.Header != null)
 		{
-			cadDocument.Header.Version = ACadVersion.AC1015;
-			cadDocument.Header.CodePage = "kcs5601";
-			cadDocument.Header.ShowModelSpace = true;
+			cleanDoc.Header.Version = ACadVersion.AC1015;
+			cleanDoc.Header.CodePage = "kcs5601";
+			cleanDoc.Header.ShowModelSpace = true;
 		}
 		if (srcDoc.BlockRecords != null)
 		{
@@ -188,23 +188,23 @@ public sealed partial class Cad2DEngineService
 				}
 				// Layers already present in the new document (such as "0") keep their object and
 				// only take color, visibility and line weight.
-				if (cadDocument.Layers.TryGetValue(layer.Name, out var value))
+				if (cleanDoc.Layers.TryGetValue(layer.Name, out var existingLayer))
 				{
-					value.Color = layer.Color;
-					value.IsOn = layer.IsOn;
-					value.LineWeight = layer.LineWeight;
+					existingLayer.Color = layer.Color;
+					existingLayer.IsOn = layer.IsOn;
+					existingLayer.LineWeight = layer.LineWeight;
 					continue;
 				}
 				try
 				{
-					Layer layer2 = (Layer)layer.Clone();
-					layer2.ExtendedData?.Clear();
-					cadDocument.Layers.Add(layer2);
+					Layer layerCopy = (Layer)layer.Clone();
+					layerCopy.ExtendedData?.Clear();
+					cleanDoc.Layers.Add(layerCopy);
 				}
 				catch
 				{
 					// Fallback copy when cloning fails keeps just name, color and visibility.
-					cadDocument.Layers.Add(new Layer(layer.Name)
+					cleanDoc.Layers.Add(new Layer(layer.Name)
 					{
 						Color = layer.Color,
 						IsOn = layer.IsOn
@@ -212,24 +212,24 @@ public sealed partial class Cad2DEngineService
 				}
 			}
 		}
-		CadObjectCollection<Entity> cadObjectCollection = srcDoc.Entities;
+		CadObjectCollection<Entity> sourceEntities = srcDoc.Entities;
 		// When model space is empty, the paper-space block with the most entities is used as the
 		// source instead.
-		if (!cadObjectCollection.Any() && srcDoc.BlockRecords != null)
+		if (!sourceEntities.Any() && srcDoc.BlockRecords != null)
 		{
-			BlockRecord? blockRecord2 = srcDoc.BlockRecords.Where((BlockRecord br) => br.Name.Contains("Paper_Space", StringComparison.OrdinalIgnoreCase)).OrderByDescending((BlockRecord br) => br.Entities.Count)
+			BlockRecord? paperSpaceRecord = srcDoc.BlockRecords.Where((BlockRecord br) => br.Name.Contains("Paper_Space", StringComparison.OrdinalIgnoreCase)).OrderByDescending((BlockRecord br) => br.Entities.Count)
 				.FirstOrDefault();
-			if (blockRecord2 != null)
+			if (paperSpaceRecord != null)
 			{
-				cadObjectCollection = blockRecord2.Entities;
+				sourceEntities = paperSpaceRecord.Entities;
 			}
 		}
-		ReplaceMultiLeadersInCollection(cadObjectCollection);
-		foreach (Entity entity2 in cadObjectCollection)
+		ReplaceMultiLeadersInCollection(sourceEntities);
+		foreach (Entity sourceEntity in sourceEntities)
 		{
 			// Multileaders were just replaced by plain entities; this skips any that remained in
 			// the collection.
-			if (entity2 is MultiLeader)
+			if (sourceEntity is MultiLeader)
 			{
 				continue;
 			}
@@ -237,63 +237,63 @@ public sealed partial class Cad2DEngineService
 			{
 				// Entities that fail to clone are silently skipped, so the saved drawing can be
 				// missing some of them.
-				Entity entity3 = (Entity)entity2.Clone();
-				entity3.ExtendedData?.Clear();
+				Entity entityCopy = (Entity)sourceEntity.Clone();
+				entityCopy.ExtendedData?.Clear();
 				// Leaders and dimensions get filtered ACAD extended data back after the blanket
 				// clear.
-				if (entity2 is Leader || entity2 is Dimension)
+				if (sourceEntity is Leader || sourceEntity is Dimension)
 				{
-					CopySafeXDataForCleanDoc(entity2, entity3, cadDocument);
+					CopySafeXDataForCleanDoc(sourceEntity, entityCopy, cleanDoc);
 				}
-				Hatch? hatch2 = entity3 as Hatch;
-				if (hatch2 != null)
+				Hatch? hatchCopy = entityCopy as Hatch;
+				if (hatchCopy != null)
 				{
-					hatch2.SeedPoints.Clear();
+					hatchCopy.SeedPoints.Clear();
 				}
-				cadDocument.Entities.Add(entity3);
+				cleanDoc.Entities.Add(entityCopy);
 			}
 			catch
 			{
 			}
 		}
-		if (cadDocument.DimensionStyles != null)
+		if (cleanDoc.DimensionStyles != null)
 		{
-			foreach (DimensionStyle dimensionStyle in cadDocument.DimensionStyles)
+			foreach (DimensionStyle dimensionStyle in cleanDoc.DimensionStyles)
 			{
 				dimensionStyle.ExtendedData?.Clear();
 			}
 		}
-		if (cadDocument.LineTypes != null)
+		if (cleanDoc.LineTypes != null)
 		{
-			foreach (LineType lineType in cadDocument.LineTypes)
+			foreach (LineType lineType in cleanDoc.LineTypes)
 			{
 				lineType.ExtendedData?.Clear();
 			}
 		}
-		if (cadDocument.TextStyles != null)
+		if (cleanDoc.TextStyles != null)
 		{
-			foreach (TextStyle textStyle in cadDocument.TextStyles)
+			foreach (TextStyle textStyle in cleanDoc.TextStyles)
 			{
 				textStyle.ExtendedData?.Clear();
 			}
 		}
-		if (cadDocument.BlockRecords != null)
+		if (cleanDoc.BlockRecords != null)
 		{
-			foreach (BlockRecord blockRecord3 in cadDocument.BlockRecords)
+			foreach (BlockRecord cleanBlockRecord in cleanDoc.BlockRecords)
 			{
-				blockRecord3.ExtendedData?.Clear();
-				foreach (Entity entity4 in blockRecord3.Entities)
+				cleanBlockRecord.ExtendedData?.Clear();
+				foreach (Entity blockEntity in cleanBlockRecord.Entities)
 				{
 					// Leaders and dimensions hold only the safe records copied above.
-					if (entity4 is not Leader and not Dimension) entity4.ExtendedData?.Clear();
-					if (entity4 is Hatch hatch3)
+					if (blockEntity is not Leader and not Dimension) blockEntity.ExtendedData?.Clear();
+					if (blockEntity is Hatch blockHatch)
 					{
-						hatch3.SeedPoints.Clear();
+						blockHatch.SeedPoints.Clear();
 					}
 				}
 			}
 		}
-		return cadDocument;
+		return cleanDoc;
 	}
 
 	private static void CopySafeXDataForCleanDoc(Entity src, Entity dst, CadDocument cleanDoc)
@@ -302,47 +302,47 @@ public sealed partial class Cad2DEngineService
 		{
 			return;
 		}
-		foreach (KeyValuePair<AppId, ACadSharp.XData.ExtendedData> item in src.ExtendedData)
+		foreach (KeyValuePair<AppId, ACadSharp.XData.ExtendedData> appData in src.ExtendedData)
 		{
-			string name = item.Key?.Name ?? string.Empty;
+			string name = appData.Key?.Name ?? string.Empty;
 			// Only the ACAD application's records are kept; every other app's extended data is
 			// discarded.
 			if (!name.Equals("ACAD", StringComparison.OrdinalIgnoreCase))
 			{
 				continue;
 			}
-			List<ExtendedDataRecord> records = item.Value.Records;
+			List<ExtendedDataRecord> records = appData.Value.Records;
 			if (records == null || records.Count == 0)
 			{
 				continue;
 			}
-			List<ExtendedDataRecord> list = new List<ExtendedDataRecord>();
+			List<ExtendedDataRecord> safeRecords = new List<ExtendedDataRecord>();
 			for (int i = 0; i < records.Count; i++)
 			{
-				ExtendedDataRecord extendedDataRecord = records[i];
-				if (extendedDataRecord is ExtendedDataHandle || extendedDataRecord is ExtendedDataBinaryChunk)
+				ExtendedDataRecord record = records[i];
+				if (record is ExtendedDataHandle || record is ExtendedDataBinaryChunk)
 				{
 					continue;
 				}
 				// A 16-bit integer immediately followed by a handle or binary chunk is taken as
 				// that record's tag and dropped with it.
-				if (extendedDataRecord is ExtendedDataInteger16 && i + 1 < records.Count && (records[i + 1] is ExtendedDataHandle || records[i + 1] is ExtendedDataBinaryChunk))
+				if (record is ExtendedDataInteger16 && i + 1 < records.Count && (records[i + 1] is ExtendedDataHandle || records[i + 1] is ExtendedDataBinaryChunk))
 				{
 					i++;
 					continue;
 				}
-				list.Add(extendedDataRecord);
+				safeRecords.Add(record);
 			}
-			if (list.Count != 0)
+			if (safeRecords.Count != 0)
 			{
 				// The AppId must exist in the clean document's table before extended data can
 				// reference it.
-				if (!cleanDoc.AppIds.TryGetValue(name, out var value))
+				if (!cleanDoc.AppIds.TryGetValue(name, out var appId))
 				{
-					value = new AppId(name);
-					cleanDoc.AppIds.Add(value);
+					appId = new AppId(name);
+					cleanDoc.AppIds.Add(appId);
 				}
-				dst.ExtendedData.Add(value, list);
+				dst.ExtendedData.Add(appId, safeRecords);
 			}
 		}
 	}
@@ -355,50 +355,50 @@ public sealed partial class Cad2DEngineService
 		}
 		// Snapshot into a list first because the loop below removes from and adds to the same
 		// collection.
-		List<MultiLeader> list = collection.OfType<MultiLeader>().ToList();
-		if (list.Count == 0)
+		List<MultiLeader> multiLeaders = collection.OfType<MultiLeader>().ToList();
+		if (multiLeaders.Count == 0)
 		{
 			return;
 		}
-		foreach (MultiLeader item in list)
+		foreach (MultiLeader multiLeader in multiLeaders)
 		{
 			// The multileader is removed even when it has no context data, so such leaders vanish
 			// without replacement.
-			collection.Remove(item);
-			MultiLeaderObjectContextData contextData = item.ContextData;
+			collection.Remove(multiLeader);
+			MultiLeaderObjectContextData contextData = multiLeader.ContextData;
 			if (contextData == null)
 			{
 				continue;
 			}
-			Layer layer = item.Layer;
-			Color color = item.Color;
+			Layer layer = multiLeader.Layer;
+			Color color = multiLeader.Color;
 			// Arrowhead sizes of 0.1 or less are treated as unset and replaced by 2.5.
-			double num = ((item.ArrowheadSize > 0.1) ? item.ArrowheadSize : 2.5);
+			double arrowSize = ((multiLeader.ArrowheadSize > 0.1) ? multiLeader.ArrowheadSize : 2.5);
 			foreach (MultiLeaderObjectContextData.LeaderRoot leaderRoot in contextData.LeaderRoots)
 			{
-				CsXY csXY = new CsXY(leaderRoot.ConnectionPoint.X, leaderRoot.ConnectionPoint.Y);
+				CsXY rootPt = new CsXY(leaderRoot.ConnectionPoint.X, leaderRoot.ConnectionPoint.Y);
 				// A near-zero per-root landing distance falls back to the multileader's own value.
-				double num2 = ((leaderRoot.LandingDistance > 0.01) ? leaderRoot.LandingDistance : item.LandingDistance);
+				double landingDist = ((leaderRoot.LandingDistance > 0.01) ? leaderRoot.LandingDistance : multiLeader.LandingDistance);
 				// The dogleg runs left only when the root direction has a clearly negative X;
 				// vertical or unset directions fall back to the right.
-				double num3 = ((leaderRoot.Direction.X < -0.0001) ? (-1.0) : 1.0);
-				CsXY landingEnd = new CsXY(csXY.X + num3 * num2, csXY.Y);
+				double dirSign = ((leaderRoot.Direction.X < -0.0001) ? (-1.0) : 1.0);
+				CsXY landingEnd = new CsXY(rootPt.X + dirSign * landingDist, rootPt.Y);
 				foreach (MultiLeaderObjectContextData.LeaderLine line in leaderRoot.Lines)
 				{
-					List<CsXY> list2 = line.Points.Select((XYZ p) => new CsXY(p.X, p.Y)).ToList();
+					List<CsXY> points = line.Points.Select((XYZ p) => new CsXY(p.X, p.Y)).ToList();
 					// Leader points usually stop short of the connection point, so it is appended
 					// unless the last point already lies within 0.001 of it.
-					if (list2.Count == 0 || Math.Sqrt(Math.Pow(list2[list2.Count - 1].X - csXY.X, 2.0) + Math.Pow(list2[list2.Count - 1].Y - csXY.Y, 2.0)) > 0.001)
+					if (points.Count == 0 || Math.Sqrt(Math.Pow(points[points.Count - 1].X - rootPt.X, 2.0) + Math.Pow(points[points.Count - 1].Y - rootPt.Y, 2.0)) > 0.001)
 					{
-						list2.Add(csXY);
+						points.Add(rootPt);
 					}
 					// The landing segment is added only with dogleg enabled, a positive landing
 					// length, and an end distinct from the current last point.
-					if (item.EnableDogleg && num2 > 0.001 && Math.Sqrt(Math.Pow(list2[list2.Count - 1].X - landingEnd.X, 2.0) + Math.Pow(list2[list2.Count - 1].Y - landingEnd.Y, 2.0)) > 0.001)
+					if (multiLeader.EnableDogleg && landingDist > 0.001 && Math.Sqrt(Math.Pow(points[points.Count - 1].X - landingEnd.X, 2.0) + Math.Pow(points[points.Count - 1].Y - landingEnd.Y, 2.0)) > 0.001)
 					{
-						list2.Add(landingEnd);
+						points.Add(landingEnd);
 					}
-					if (list2.Count < 2)
+					if (points.Count < 2)
 					{
 						continue;
 					}
@@ -408,37 +408,36 @@ public sealed partial class Cad2DEngineService
 						Color = color,
 						IsClosed = false
 					};
-					foreach (CsXY item2 in list2)
+					foreach (CsXY point in points)
 					{
-						lwPolyline.Vertices.Add(new LwPolyline.Vertex(item2));
+						lwPolyline.Vertices.Add(new LwPolyline.Vertex(point));
 					}
 					collection.Add(lwPolyline);
 					// Arrow direction is the first leader segment, from the arrow tip (point 0)
 					// toward the next point; a zero-length first segment gets no arrowhead.
-					double num4 = list2[1].X - list2[0].X;
-					double num5 = list2[1].Y - list2[0].Y;
-					double num6 = Math.Sqrt(num4 * num4 + num5 * num5);
-					if (num6 > 1E-06)
+					double dx = points[1].X - points[0].X;
+					double dy = points[1].Y - points[0].Y;
+					double len = Math.Sqrt(dx * dx + dy * dy);
+					if (len > 1E-06)
 					{
-						double num7 = num4 / num6;
-						double num8 = num5 / num6;
-						double num9 = -num8;
-						double x = num7;
+						double ux = dx / len;
+						double uy = dy / len;
+						double px = -uy;
 						// Arrowhead half-width is 18% of its length, e.g. size 2.5 gives a
 						// 2.5-long, 0.9-wide triangle.
-						double num10 = num * 0.18;
-						LwPolyline lwPolyline2 = new LwPolyline
+						double halfW = arrowSize * 0.18;
+						LwPolyline arrowHead = new LwPolyline
 						{
 							Layer = layer,
 							Color = color,
 							IsClosed = true
 						};
-						lwPolyline2.Vertices.Add(new LwPolyline.Vertex(list2[0]));
+						arrowHead.Vertices.Add(new LwPolyline.Vertex(points[0]));
 						// The two base corners sit one arrowhead length back along the segment,
 						// offset either side by the perpendicular (-dy, dx).
-						lwPolyline2.Vertices.Add(new LwPolyline.Vertex(new CsXY(list2[0].X + num7 * num + num9 * num10, list2[0].Y + num8 * num + x * num10)));
-						lwPolyline2.Vertices.Add(new LwPolyline.Vertex(new CsXY(list2[0].X + num7 * num - num9 * num10, list2[0].Y + num8 * num - x * num10)));
-						collection.Add(lwPolyline2);
+						arrowHead.Vertices.Add(new LwPolyline.Vertex(new CsXY(points[0].X + ux * arrowSize + px * halfW, points[0].Y + uy * arrowSize + ux * halfW)));
+						arrowHead.Vertices.Add(new LwPolyline.Vertex(new CsXY(points[0].X + ux * arrowSize - px * halfW, points[0].Y + uy * arrowSize - ux * halfW)));
+						collection.Add(arrowHead);
 					}
 				}
 			}
@@ -446,18 +445,18 @@ public sealed partial class Cad2DEngineService
 			{
 				continue;
 			}
-			double num11 = ((contextData.TextHeight > 0.1) ? contextData.TextHeight : 3.0);
+			double textHeight = ((contextData.TextHeight > 0.1) ? contextData.TextHeight : 3.0);
 			MText mText = new MText
 			{
 				Layer = layer,
 				Color = color,
 				Value = contextData.TextLabel,
-				Height = Math.Max(0.8, num11),
+				Height = Math.Max(0.8, textHeight),
 				InsertPoint = new XYZ(contextData.TextLocation.X, contextData.TextLocation.Y, 0.0)
 			};
-			if (item.TextStyle != null)
+			if (multiLeader.TextStyle != null)
 			{
-				mText.Style = item.TextStyle;
+				mText.Style = multiLeader.TextStyle;
 			}
 			collection.Add(mText);
 		}

@@ -136,39 +136,38 @@ namespace DwgViewer.Engine.Services
                     }
                     break;
                 case ACadSharp.Entities.Dimension dim when liveEnt.Kind == CadEntityKind.Dimension:
-                    string originalRaw = string.Empty;
+                    string originalText = string.Empty;
                     if (dim.Block != null)
                     {
-                        // [🔥 핵심 결함 픽스]: 정밀 요소 검색을 위해 type 명시 리터럴(MText m, TextEntity t)을 제거하고 FirstOrDefault() 추론을 사용합니다.
                         var mtNode = dim.Block.Entities.OfType<ACadSharp.Entities.MText>().FirstOrDefault();
                         if (mtNode != null)
                         {
-                            originalRaw = CleanAutoCadText(mtNode.Value, mtNode.Style?.Filename ?? dim.Style?.Style?.Filename);
+                            originalText = CleanAutoCadText(mtNode.Value, mtNode.Style?.Filename ?? dim.Style?.Style?.Filename);
                         }
                         else
                         {
                             var teNode = dim.Block.Entities.OfType<ACadSharp.Entities.TextEntity>().FirstOrDefault();
                             if (teNode != null)
                             {
-                                originalRaw = CleanAutoCadText(teNode.Value, teNode.Style?.Filename ?? dim.Style?.Style?.Filename);
+                                originalText = CleanAutoCadText(teNode.Value, teNode.Style?.Filename ?? dim.Style?.Style?.Filename);
                             }
                         }
                     }
                     // The dimension's own override text is the fallback when the block holds no
                     // text. If the original is still blank, no edit is written, so measured
                     // dimensions stay associative.
-                    if (string.IsNullOrWhiteSpace(originalRaw)) originalRaw = CleanAutoCadText(dim.Text, dim.Style?.Style?.Filename);
+                    if (string.IsNullOrWhiteSpace(originalText)) originalText = CleanAutoCadText(dim.Text, dim.Style?.Style?.Filename);
 
-                    if (!string.IsNullOrWhiteSpace(liveEnt.TextValue) && !string.IsNullOrWhiteSpace(originalRaw) && 
-                        !string.Equals(originalRaw, liveEnt.TextValue, StringComparison.Ordinal))
+                    if (!string.IsNullOrWhiteSpace(liveEnt.TextValue) && !string.IsNullOrWhiteSpace(originalText) && 
+                        !string.Equals(originalText, liveEnt.TextValue, StringComparison.Ordinal))
                     {
                         dim.Text = liveEnt.TextValue;
                         if (dim.Block != null)
                         {
                             foreach (var ent in dim.Block.Entities)
                             {
-                                if (ent is ACadSharp.Entities.MText m2) m2.Value = liveEnt.TextValue;
-                                else if (ent is ACadSharp.Entities.TextEntity t2) t2.Value = liveEnt.TextValue;
+                                if (ent is ACadSharp.Entities.MText blockMText) blockMText.Value = liveEnt.TextValue;
+                                else if (ent is ACadSharp.Entities.TextEntity blockText) blockText.Value = liveEnt.TextValue;
                             }
                         }
                     }
@@ -335,9 +334,9 @@ namespace DwgViewer.Engine.Services
 
             if (doc.Layers != null)
             {
-                foreach (var lt in doc.Layers)
+                foreach (var layer in doc.Layers)
                 {
-                    lt.ExtendedData?.Clear();
+                    layer.ExtendedData?.Clear();
                 }
             }
 
@@ -387,7 +386,7 @@ namespace DwgViewer.Engine.Services
                 return;
             }
 
-            // Code page 949 is not available on .NET 8 until the code-pages provider is
+            // Code page 949 is not available on .NET until the code-pages provider is
             // registered; without this, GetEncoding(949) throws.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -445,7 +444,7 @@ namespace DwgViewer.Engine.Services
             var cleaned = new List<string>(lines.Length);
             bool inHatchEntity = false;
             bool afterHatchSubclassMarker = false;
-            bool suppressHatchPathDataLength = false;
+            bool hasPolylineBoundaryPath = false;
             bool wroteCompatibleObjectsSection = false;
 
             int i = 0;
@@ -540,7 +539,7 @@ namespace DwgViewer.Engine.Services
                 {
                     inHatchEntity = string.Equals(valueText, "HATCH", StringComparison.OrdinalIgnoreCase);
                     afterHatchSubclassMarker = false;
-                    suppressHatchPathDataLength = false;
+                    hasPolylineBoundaryPath = false;
                 }
                 else if (inHatchEntity && codeText == "100")
                 {
@@ -550,15 +549,15 @@ namespace DwgViewer.Engine.Services
                 {
                     // Bit 2 (value 2) of the boundary path type flag marks a polyline path; for
                     // such paths the 47/98 pair is kept.
-                    if (int.TryParse(valueText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int hatchType) &&
-                        (hatchType & 2) != 0)
+                    if (int.TryParse(valueText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int pathTypeFlags) &&
+                        (pathTypeFlags & 2) != 0)
                     {
-                        suppressHatchPathDataLength = true;
+                        hasPolylineBoundaryPath = true;
                     }
                 }
                 else if (inHatchEntity && afterHatchSubclassMarker && codeText == "47" &&
                          i + 2 < lines.Length && lines[i + 2].Trim() == "98" &&
-                         !suppressHatchPathDataLength)
+                         !hasPolylineBoundaryPath)
                 {
                     i += 2;
                     continue;
@@ -611,13 +610,13 @@ namespace DwgViewer.Engine.Services
             await Task.Run(() =>
             {
                 // 고해상도 인쇄 비트맵 픽셀 크기
-                int activePixelW = isA3Paper ? 3508 : 2480;
-                int activePixelH = isA3Paper ? 2480 : 1748;
+                int landscapePixelW = isA3Paper ? 3508 : 2480;
+                int landscapePixelH = isA3Paper ? 2480 : 1748;
 
                 // Pixel sizes are about 300 dpi: 3508×2480 for A3 and 2480×1748 for A4. Portrait
                 // swaps width and height.
-                int pixelW = isLandscape ? activePixelW : activePixelH;
-                int pixelH = isLandscape ? activePixelH : activePixelW;
+                int pixelW = isLandscape ? landscapePixelW : landscapePixelH;
+                int pixelH = isLandscape ? landscapePixelH : landscapePixelW;
 
                 double paperWmm = isA3Paper ? (isLandscape ? 420.0 : 297.0) : (isLandscape ? 297.0 : 210.0);
                 double paperHmm = isA3Paper ? (isLandscape ? 297.0 : 420.0) : (isLandscape ? 210.0 : 297.0);

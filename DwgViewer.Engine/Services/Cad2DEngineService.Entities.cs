@@ -544,7 +544,7 @@ public sealed partial class Cad2DEngineService
         // 13. TEXT
         else if (ent is TextEntity txt)
         {
-            var (backupFont, txtFontSize, txtIsBold) = ResolveTextStyleFontAndFlags(txt.Style, txt.ObliqueAngle);
+            var (backupFont, txtObliqueDeg, txtIsBold) = ResolveTextStyleFontAndFlags(txt.Style, txt.ObliqueAngle);
             var lfName = string.IsNullOrWhiteSpace(backupFont) ? (txt.Style?.Name ?? "") : backupFont;
             var cleanedText = CleanAutoCadText(txt.Value, lfName);
             // Text that is empty after cleaning produces no item.
@@ -609,7 +609,7 @@ public sealed partial class Cad2DEngineService
                     TextFontFile = fontFile,
                     TextBigFontFile = txt.Style?.BigFontFilename ?? "",
                     TextWidthFactor = (float)Math.Clamp(ratio, 0.25, 3.0),
-                    TextObliqueDeg = (float)Math.Clamp(txtFontSize, -45.0, 45.0),
+                    TextObliqueDeg = (float)Math.Clamp(txtObliqueDeg, -45.0, 45.0),
                     TextIsBold = txtIsBold,
                     TextHorizAlign = horiz,
                     TextVertAlign = vert
@@ -624,7 +624,7 @@ public sealed partial class Cad2DEngineService
             // MText 내부 서식 인라인 태그 스캔 (\S, \fArial|... 등)
             ExtractMTextInlineStyle(mtxt.Value, out string? inlineFont, out double? iRatio, out double? iOblique, out bool? iBold, out double? iH);
 
-            var (backupFont, styleH, styleBold) = ResolveTextStyleFontAndFlags(mtxt.Style, 0.0);
+            var (backupFont, styleObliqueDeg, styleBold) = ResolveTextStyleFontAndFlags(mtxt.Style, 0.0);
             var cleanedText = CleanAutoCadText(mtxt.Value, string.IsNullOrWhiteSpace(inlineFont) ? (string.IsNullOrWhiteSpace(backupFont) ? (mtxt.Style?.Name ?? "") : backupFont) : inlineFont);
             if (string.IsNullOrWhiteSpace(cleanedText))
             {
@@ -655,7 +655,7 @@ public sealed partial class Cad2DEngineService
                 };
 
                 double ratio = iRatio ?? ((mtxt.Style?.Width > 0.05) ? mtxt.Style.Width : 1.0);
-                double oblique = iOblique ?? styleH;
+                double oblique = iOblique ?? styleObliqueDeg;
                 bool bold = iBold ?? styleBold;
 
                 var fontFile = !string.IsNullOrWhiteSpace(inlineFont) ? inlineFont : backupFont;
@@ -690,7 +690,7 @@ public sealed partial class Cad2DEngineService
         // 15. DIMENSION (측정 치수선)
         else if (ent is Dimension dim)
         {
-            var (backupFont, backupH, styleBold) = ResolveTextStyleFontAndFlags(dim.Style?.Style, 0.0);
+            var (backupFont, styleObliqueDeg, styleBold) = ResolveTextStyleFontAndFlags(dim.Style?.Style, 0.0);
 
             // A dimension with a generated block is drawn from that block. Without one, only a
             // text item is produced.
@@ -735,7 +735,7 @@ public sealed partial class Cad2DEngineService
                     cdim.TextFontFile = dynText?.TextFontFile ?? (!string.IsNullOrWhiteSpace(backupFont) ? backupFont : "isocp.shx");
                     cdim.TextBigFontFile = dynText?.TextBigFontFile ?? dim.Style?.Style?.BigFontFilename ?? "";
                     cdim.TextWidthFactor = dynText?.TextWidthFactor ?? 1.0f;
-                    cdim.TextObliqueDeg = dynText?.TextObliqueDeg ?? (float)backupH;
+                    cdim.TextObliqueDeg = dynText?.TextObliqueDeg ?? (float)styleObliqueDeg;
                     cdim.TextIsBold = dynText?.TextIsBold ?? styleBold;
                     cdim.SubEntities = childList;
                     cdim.RecomputeBounds();
@@ -757,7 +757,7 @@ public sealed partial class Cad2DEngineService
                     ? generatedText
                     : overrideText.Replace("<>", generatedText);
 
-                var cdim = new CadRenderEntity
+                var dimTextEnt = new CadRenderEntity
                 {
                     Kind = CadEntityKind.Text,
                     LayerName = effectiveLayer,
@@ -768,13 +768,13 @@ public sealed partial class Cad2DEngineService
                     TextStyleName = dim.Style?.Style?.Name ?? "Standard",
                     TextFontFile = !string.IsNullOrWhiteSpace(backupFont) ? backupFont : "romans.shx",
                     TextBigFontFile = dim.Style?.Style?.BigFontFilename ?? "",
-                    TextObliqueDeg = (float)backupH,
+                    TextObliqueDeg = (float)styleObliqueDeg,
                     TextIsBold = styleBold,
                     TextHorizAlign = 1,
                     TextVertAlign = 2
                 };
-                cdim.RecomputeBounds();
-                outList.Add(cdim);
+                dimTextEnt.RecomputeBounds();
+                outList.Add(dimTextEnt);
             }
         }
         // 16. INSERT (블록 참조)
@@ -829,7 +829,7 @@ public sealed partial class Cad2DEngineService
 
                     ExtractMTextInlineStyle(aText, out string? aInFont, out double? aIRatio, out double? aIOblique, out bool? aIBold, out double? aIH);
 
-                    var (aFontRaw, aH, aBoldS) = ResolveTextStyleFontAndFlags(attrib.Style, attrib.ObliqueAngle);
+                    var (aFontRaw, attrStyleObliqueDeg, aBoldS) = ResolveTextStyleFontAndFlags(attrib.Style, attrib.ObliqueAngle);
                     var aFont = string.IsNullOrWhiteSpace(aInFont) ? aFontRaw : aInFont;
 
                     var aCleaned = CleanAutoCadText(aText, aFont);
@@ -870,10 +870,10 @@ public sealed partial class Cad2DEngineService
                     // Precedence runs from the inline width, to the attribute's width, to the
                     // style's, and finally to 1.0.
                     double ratio = aIRatio ?? ((attrib.WidthFactor > 0.05) ? attrib.WidthFactor : ((attrib.Style?.Width > 0.05) ? attrib.Style.Width : 1.0));
-                    double oblique = aIOblique ?? aH;
+                    double oblique = aIOblique ?? attrStyleObliqueDeg;
                     bool bold = aIBold ?? aBoldS;
 
-                    var cc = new CadRenderEntity
+                    var attrEnt = new CadRenderEntity
                     {
                         Kind = CadEntityKind.Text,
                         LayerName = effectiveAttrLayer,
@@ -894,8 +894,8 @@ public sealed partial class Cad2DEngineService
                         AttributeTag = attrib.Tag ?? string.Empty,
                         AttributePrompt = attrib.Tag ?? string.Empty
                     };
-                    cc.RecomputeBounds();
-                    childTempList.Add(cc);
+                    attrEnt.RecomputeBounds();
+                    childTempList.Add(attrEnt);
                 }
             }
 

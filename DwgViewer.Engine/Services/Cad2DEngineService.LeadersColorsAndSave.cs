@@ -22,8 +22,8 @@ namespace DwgViewer.Engine.Services
             float lw,
             List<CadRenderEntity> outList)
         {
-            MultiLeaderObjectContextData? c = mleader.ContextData;
-            if (c == null)
+            MultiLeaderObjectContextData? contextData = mleader.ContextData;
+            if (contextData == null)
             {
                 return;
             }
@@ -31,7 +31,7 @@ namespace DwgViewer.Engine.Services
             // Arrowhead sizes of 0.1 or less fall back to 2.5 drawing units before block scaling.
             double arrowLen = tf.ApplyScale(mleader.ArrowheadSize > 0.1 ? mleader.ArrowheadSize : 2.5);
 
-            foreach (MultiLeaderObjectContextData.LeaderRoot root in c.LeaderRoots)
+            foreach (MultiLeaderObjectContextData.LeaderRoot root in contextData.LeaderRoots)
             {
                 CadPoint2D rootPt = tf.Apply(root.ConnectionPoint.X, root.ConnectionPoint.Y);
                 double landingDist = tf.ApplyScale(root.LandingDistance > 0.01 ? root.LandingDistance : mleader.LandingDistance);
@@ -84,20 +84,20 @@ namespace DwgViewer.Engine.Services
                 }
             }
 
-            if (c.HasTextContents && !string.IsNullOrWhiteSpace(c.TextLabel))
+            if (contextData.HasTextContents && !string.IsNullOrWhiteSpace(contextData.TextLabel))
             {
-                (string baseFont, double baseHeight, bool baseBold) = ResolveTextStyleFontAndFlags(mleader.TextStyle);
-                ExtractMTextInlineStyle(c.TextLabel, out string? mFont, out double? mW, out double? mO, out bool? mB, out double? mH);
-                string mTextFont = !string.IsNullOrWhiteSpace(mFont) ? mFont! : baseFont;
-                string cleanLabel = CleanAutoCadText(c.TextLabel, mTextFont);
+                (string baseFont, double baseObliqueDeg, bool baseBold) = ResolveTextStyleFontAndFlags(mleader.TextStyle);
+                ExtractMTextInlineStyle(contextData.TextLabel, out string? inlineFont, out double? inlineWidthFactor, out double? inlineObliqueDeg, out bool? inlineIsBold, out double? inlineHeight);
+                string mTextFont = !string.IsNullOrWhiteSpace(inlineFont) ? inlineFont! : baseFont;
+                string cleanLabel = CleanAutoCadText(contextData.TextLabel, mTextFont);
                 if (!string.IsNullOrWhiteSpace(cleanLabel))
                 {
-                    CadPoint2D insPt = tf.Apply(c.TextLocation.X, c.TextLocation.Y);
+                    CadPoint2D insPt = tf.Apply(contextData.TextLocation.X, contextData.TextLocation.Y);
                     // Inline MText height wins only when above 0.4. Otherwise the context height
                     // is used if above 0.1, else 3.0. The result is floored at 1.0 after scaling.
-                    double textH = mH.HasValue && mH.Value > 0.4 ? mH.Value : (c.TextHeight > 0.1 ? c.TextHeight : 3.0);
+                    double textH = inlineHeight.HasValue && inlineHeight.Value > 0.4 ? inlineHeight.Value : (contextData.TextHeight > 0.1 ? contextData.TextHeight : 3.0);
                     double mappedH = Math.Max(1.0, tf.ApplyScale(textH));
-                    double deg = tf.ApplyTextAngleDeg(c.TextRotation * 180.0 / Math.PI);
+                    double deg = tf.ApplyTextAngleDeg(contextData.TextRotation * 180.0 / Math.PI);
 
                     CadRenderEntity txtEnt = new CadRenderEntity
                     {
@@ -115,9 +115,9 @@ namespace DwgViewer.Engine.Services
                         TextStyleName = mleader.TextStyle?.Name ?? "Standard",
                         TextFontFile = IsGdtFontName(mTextFont) ? "romans.shx" : mTextFont,
                         TextBigFontFile = mleader.TextStyle?.BigFontFilename ?? "",
-                        TextWidthFactor = (float)Math.Clamp(mW ?? (mleader.TextStyle?.Width > 0.05 ? mleader.TextStyle.Width : 1.0), 0.25, 3.0),
-                        TextObliqueDeg = (float)Math.Clamp(mO ?? baseHeight, -45.0, 45.0),
-                        TextIsBold = mB ?? baseBold,
+                        TextWidthFactor = (float)Math.Clamp(inlineWidthFactor ?? (mleader.TextStyle?.Width > 0.05 ? mleader.TextStyle.Width : 1.0), 0.25, 3.0),
+                        TextObliqueDeg = (float)Math.Clamp(inlineObliqueDeg ?? baseObliqueDeg, -45.0, 45.0),
+                        TextIsBold = inlineIsBold ?? baseBold,
                         TextHorizAlign = 0,
                         TextVertAlign = 2
                     };
@@ -319,7 +319,7 @@ namespace DwgViewer.Engine.Services
                         }
                     }
 
-                    CadObjectCollection<Entity> modelSpaceExpr = doc.Entities;
+                    CadObjectCollection<Entity> targetEntities = doc.Entities;
                     // When model space is empty, the block record whose name contains
                     // "Paper_Space" and has the most entities is used instead. If none exists, the
                     // empty model space stays the target.
@@ -330,7 +330,7 @@ namespace DwgViewer.Engine.Services
                                                              .FirstOrDefault();
                         if (altBr != null)
                         {
-                            modelSpaceExpr = altBr.Entities;
+                            targetEntities = altBr.Entities;
                         }
                     }
 
@@ -338,7 +338,7 @@ namespace DwgViewer.Engine.Services
                     // The collection is copied with ToList because entities are removed from it
                     // afterwards. Removal is deferred to a second loop so the live collection is
                     // never changed while it is being enumerated.
-                    foreach (Entity existingEnt in modelSpaceExpr.ToList())
+                    foreach (Entity existingEnt in targetEntities.ToList())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         if (existingEnt.Handle != 0 && handleMap.TryGetValue(existingEnt.Handle, out CadRenderEntity? uiEnt))
@@ -356,12 +356,12 @@ namespace DwgViewer.Engine.Services
 
                     foreach (Entity removed in removedEntities)
                     {
-                        modelSpaceExpr.Remove(removed);
+                        targetEntities.Remove(removed);
                     }
 
                     foreach (CadRenderEntity uEnt in newUserEnts)
                     {
-                        AppendLiveRenderEntityToCollection(uEnt, modelSpaceExpr, doc);
+                        AppendLiveRenderEntityToCollection(uEnt, targetEntities, doc);
                     }
                 }
                 else
@@ -480,7 +480,7 @@ namespace DwgViewer.Engine.Services
                         }
                     }
 
-                    CadObjectCollection<Entity> modelSpaceExpr = doc.Entities;
+                    CadObjectCollection<Entity> targetEntities = doc.Entities;
                     if (!doc.Entities.Any())
                     {
                         BlockRecord? altBr = doc.BlockRecords.Where(br => br.Name.Contains("Paper_Space", StringComparison.OrdinalIgnoreCase))
@@ -488,12 +488,12 @@ namespace DwgViewer.Engine.Services
                                                              .FirstOrDefault();
                         if (altBr != null)
                         {
-                            modelSpaceExpr = altBr.Entities;
+                            targetEntities = altBr.Entities;
                         }
                     }
 
                     List<Entity> removedEntities = new List<Entity>();
-                    foreach (Entity existingEnt in modelSpaceExpr.ToList())
+                    foreach (Entity existingEnt in targetEntities.ToList())
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         // Entities with handle 0 are left untouched. Entities whose original
@@ -519,13 +519,13 @@ namespace DwgViewer.Engine.Services
 
                     foreach (Entity removed in removedEntities)
                     {
-                        modelSpaceExpr.Remove(removed);
+                        targetEntities.Remove(removed);
                     }
 
                     foreach (CadRenderEntity uEnt in userCreatedEnts)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        AppendLiveRenderEntityToCollection(uEnt, modelSpaceExpr, doc);
+                        AppendLiveRenderEntityToCollection(uEnt, targetEntities, doc);
                     }
 
                     string ext = Path.GetExtension(localSavePath).ToLowerInvariant();
@@ -654,19 +654,19 @@ namespace DwgViewer.Engine.Services
         {
             // Single-line text cannot hold line breaks, so newlines become spaces.
             string safeVal = uEnt.TextValue.Replace("\n", " ");
-            double txtHigh = Math.Max(0.5, uEnt.TextHeight);
-            double txtWFac = Math.Clamp(uEnt.TextWidthFactor, 0.25f, 3.0f);
-            double deg = (double)uEnt.TextRotationDeg * Math.PI / 180.0;
+            double textHeight = Math.Max(0.5, uEnt.TextHeight);
+            double widthFactor = Math.Clamp(uEnt.TextWidthFactor, 0.25f, 3.0f);
+            double rotationRad = uEnt.TextRotationDeg * Math.PI / 180.0;
 
             ACadSharp.Entities.TextEntity dxfTxt = new ACadSharp.Entities.TextEntity
             {
                 Layer = targetLayer,
                 Color = uCol,
                 Value = safeVal,
-                Height = txtHigh,
-                WidthFactor = txtWFac,
+                Height = textHeight,
+                WidthFactor = widthFactor,
                 ObliqueAngle = (double)uEnt.TextObliqueDeg * Math.PI / 180.0,
-                Rotation = deg
+                Rotation = rotationRad
             };
 
             if (!string.IsNullOrWhiteSpace(uEnt.TextStyleName) && doc.TextStyles != null)
@@ -712,29 +712,29 @@ namespace DwgViewer.Engine.Services
                 dxfTxt.AlignmentPoint = new XYZ(uEnt.TextPosition.X, uEnt.TextPosition.Y, 0.0);
 
                 // AlignmentPoint 기준으로 정렬 및 회전을 반영하여 InsertPoint를 보정
-                double estWFac = EstimateCleanedTextWidth(safeVal, txtHigh, txtWFac);
+                double estWidth = EstimateCleanedTextWidth(safeVal, textHeight, widthFactor);
                 // The offset is computed in the text's own frame and then rotated. For example,
                 // with Right alignment, estimated width 10 and rotation 90°, adjX is -10, which
                 // rotates to an InsertPoint 10 below the alignment point.
                 double adjX = uEnt.TextHorizAlign switch
                 {
-                    1 => -(estWFac * 0.5), // Center
-                    2 => -estWFac,         // Right
+                    1 => -(estWidth * 0.5), // Center
+                    2 => -estWidth,         // Right
                     _ => 0.0               // Left
                 };
                 double adjY = uEnt.TextVertAlign switch
                 {
-                    2 => -(txtHigh * 0.5), // Middle
-                    3 => -txtHigh,         // Top
+                    2 => -(textHeight * 0.5), // Middle
+                    3 => -textHeight,         // Top
                     _ => 0.0               // Bottom / Baseline
                 };
 
-                double cosD = Math.Cos(deg);
-                double sinD = Math.Sin(deg);
-                double rotadX = (adjX * cosD) - (adjY * sinD);
-                double rotadY = (adjX * sinD) + (adjY * cosD);
+                double cosD = Math.Cos(rotationRad);
+                double sinD = Math.Sin(rotationRad);
+                double rotatedDx = (adjX * cosD) - (adjY * sinD);
+                double rotatedDy = (adjX * sinD) + (adjY * cosD);
 
-                dxfTxt.InsertPoint = new XYZ(uEnt.TextPosition.X + rotadX, uEnt.TextPosition.Y + rotadY, 0.0);
+                dxfTxt.InsertPoint = new XYZ(uEnt.TextPosition.X + rotatedDx, uEnt.TextPosition.Y + rotatedDy, 0.0);
             }
             else
             {

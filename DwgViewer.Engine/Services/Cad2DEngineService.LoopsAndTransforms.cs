@@ -212,7 +212,7 @@ public sealed partial class Cad2DEngineService
         CadPoint2D seed, List<(CadPoint2D A, CadPoint2D B)> segments, out List<CadPoint2D> polygon)
     {
         polygon = new List<CadPoint2D>();
-        var raw = new CadPoint2D?[360];
+        var rayHits = new CadPoint2D?[360];
         int hits = 0;
 
         for (int i = 0; i < 360; i++)
@@ -257,7 +257,7 @@ public sealed partial class Cad2DEngineService
 
             if (minD < double.MaxValue)
             {
-                raw[i] = best;
+                rayHits[i] = best;
                 hits++;
             }
         }
@@ -270,7 +270,7 @@ public sealed partial class Cad2DEngineService
         var candidate = new List<CadPoint2D>(hits);
         for (int i = 0; i < 360; i++)
         {
-            if (raw[i].HasValue) candidate.Add(raw[i]!.Value);
+            if (rayHits[i].HasValue) candidate.Add(rayHits[i]!.Value);
         }
 
         if (candidate.Count < 3) return false;
@@ -604,7 +604,7 @@ public sealed partial class Cad2DEngineService
     /// Picks which endpoint of a line to keep when trimming it to inter. The bool says whether it
     /// is the first argument.
     /// </summary>
-    private static (CadPoint2D keptPoint, bool isKeptP1) ChooseKeptLineEndpoint(
+    private static (CadPoint2D keptPoint, bool isFirstKept) ChooseKeptLineEndpoint(
         CadPoint2D a, CadPoint2D b, CadPoint2D inter, CadPoint2D click)
     {
         double da = a.DistanceTo(inter);
@@ -657,8 +657,8 @@ public sealed partial class Cad2DEngineService
         CadPoint2D inter = new CadPoint2D(line1.StartPoint.X + t1 * dxA, line1.StartPoint.Y + t1 * dyA);
 
         // 2. Determine the kept endpoints
-        var (keptP1, isP1Kept) = ChooseKeptLineEndpoint(line1.StartPoint, line1.EndPoint, inter, click1);
-        var (keptP2, isP2Kept) = ChooseKeptLineEndpoint(line2.StartPoint, line2.EndPoint, inter, click2);
+        var (keptP1, line1KeepsStart) = ChooseKeptLineEndpoint(line1.StartPoint, line1.EndPoint, inter, click1);
+        var (keptP2, line2KeepsStart) = ChooseKeptLineEndpoint(line2.StartPoint, line2.EndPoint, inter, click2);
 
         // 3. Compute directions and distances to intersection for the kept segments
         double lenP1 = keptP1.DistanceTo(inter);
@@ -758,11 +758,11 @@ public sealed partial class Cad2DEngineService
 
         // 5. Assign new coordinates
         // Orient lines so the kept point remains the connected point
-        newL1Start = isP1Kept ? keptP1 : newP1;
-        newL1End = isP1Kept ? newP1 : keptP1;
+        newL1Start = line1KeepsStart ? keptP1 : newP1;
+        newL1End = line1KeepsStart ? newP1 : keptP1;
 
-        newL2Start = isP2Kept ? keptP2 : newP2;
-        newL2End = isP2Kept ? newP2 : keptP2;
+        newL2Start = line2KeepsStart ? keptP2 : newP2;
+        newL2End = line2KeepsStart ? newP2 : keptP2;
 
         // When applyChanges is false, only the out values are filled, which lets callers preview
         // the result.

@@ -39,8 +39,8 @@ namespace DwgViewer.Engine.Services
 
                 // These are pixel sizes at 300 dpi for A3 (3508 by 2480) and A4 (2480 by 1748) in
                 // landscape. They are swapped for portrait sheets.
-                int basePdfW = isA3Paper ? 3508 : 2480;
-                int basePdfH = isA3Paper ? 2480 : 1748;
+                int landscapePixelW = isA3Paper ? 3508 : 2480;
+                int landscapePixelH = isA3Paper ? 2480 : 1748;
 
                 foreach (var sheetReg in selectedSheets)
                 {
@@ -48,8 +48,8 @@ namespace DwgViewer.Engine.Services
 
                     // A square sheet, with width equal to height, counts as landscape.
                     bool isLandscape = sheetReg.Bounds.Width >= sheetReg.Bounds.Height;
-                    int pdfW = isLandscape ? basePdfW : basePdfH;
-                    int pdfH = isLandscape ? basePdfH : basePdfW;
+                    int pixelW = isLandscape ? landscapePixelW : landscapePixelH;
+                    int pixelH = isLandscape ? landscapePixelH : landscapePixelW;
 
                     // These are paper sizes in millimetres. They must match the pixel sizes above
                     // so the raster fills the page without being stretched.
@@ -58,7 +58,7 @@ namespace DwgViewer.Engine.Services
 
                     using var pageBmp = RenderPlotBitmap(
                         entities, visibleLayers, sheetReg.Bounds,
-                        pdfW, pdfH, useMonochromeCtb, showLineWeights,
+                        pixelW, pixelH, useMonochromeCtb, showLineWeights,
                         fitToPaper: true, customScalePercent: 100.0,
                         paperWidthMm: paperW, drawMarginGuide: false,
                         plotStyleFileName: plotStyleFileName);
@@ -119,8 +119,9 @@ namespace DwgViewer.Engine.Services
 
             var nearbySegments = new List<(CadPoint2D A, CadPoint2D B)>(24);
 
-            // Per-entity snaps run through ca with this state; bz drops modes not in activeModes.
-            var a = new ai
+            // Per-entity snaps run through CollectEntityOsnaps with this state;
+            // RegisterOsnapCandidate drops modes not in activeModes.
+            var state = new OsnapQueryState
             {
                 searchBox = searchBox,
                 snapRadiusWorld = snapRadiusWorld,
@@ -133,7 +134,7 @@ namespace DwgViewer.Engine.Services
             };
 
             void RegisterCandidate(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority)
-                => bz(mode, candidateWorldPt, label, priority, ref a);
+                => RegisterOsnapCandidate(mode, candidateWorldPt, label, priority, ref state);
 
             foreach (var ent in entities)
             {
@@ -158,7 +159,7 @@ namespace DwgViewer.Engine.Services
                     continue;
                 }
 
-                ca(ent, ref a);
+                CollectEntityOsnaps(ent, ref state);
             }
 
             // Include current drawing session vertices
@@ -225,7 +226,7 @@ namespace DwgViewer.Engine.Services
                 }
             }
 
-            return a.bestHit;
+            return state.bestHit;
         }
 
         public static bool TryProjectPerpendicularOnSegment(CadPoint2D pt, CadPoint2D a, CadPoint2D b, out CadPoint2D projected)
@@ -413,8 +414,8 @@ namespace DwgViewer.Engine.Services
                     double minD = double.MaxValue;
                     // For a closed shape, the modulo index adds the closing segment from the last
                     // vertex back to the first.
-                    int safeLen = ent.IsClosed ? verts.Count : verts.Count - 1;
-                    for (int i = 0; i < safeLen; i++)
+                    int segCount = ent.IsClosed ? verts.Count : verts.Count - 1;
+                    for (int i = 0; i < segCount; i++)
                     {
                         double d = DistancePointToSegment(pt, verts[i], verts[(i + 1) % verts.Count]);
                         if (d < minD) minD = d;
@@ -465,8 +466,8 @@ namespace DwgViewer.Engine.Services
 
                         case CadDimensionSubKind.Radius:
                         case CadDimensionSubKind.Diameter:
-                            var lineSlant = DistancePointToSegment(pt, ent.DimExtPoint1, ent.DimLinePoint);
-                            return Math.Min(textD, lineSlant);
+                            var leaderDist = DistancePointToSegment(pt, ent.DimExtPoint1, ent.DimLinePoint);
+                            return Math.Min(textD, leaderDist);
 
                         default:
                             // Any subkind not listed above is measured as a horizontal linear
@@ -580,8 +581,8 @@ namespace DwgViewer.Engine.Services
                     {
                         return box.Contains(verts[0]);
                     }
-                    int safeLen = ent.IsClosed ? verts.Count : verts.Count - 1;
-                    for (int i = 0; i < safeLen; i++)
+                    int segCount = ent.IsClosed ? verts.Count : verts.Count - 1;
+                    for (int i = 0; i < segCount; i++)
                     {
                         if (SegmentHitsBox(verts[i], verts[(i + 1) % verts.Count]))
                         {
@@ -694,9 +695,9 @@ namespace DwgViewer.Engine.Services
             {
                 if (isArc)
                 {
-                    double pxX = a.X + t * dx;
-                    double pyX = a.Y + t * dy;
-                    double angleDeg = Math.Atan2(pyX - center.Y, pxX - center.X) * 180.0 / Math.PI;
+                    double hitX = a.X + t * dx;
+                    double hitY = a.Y + t * dy;
+                    double angleDeg = Math.Atan2(hitY - center.Y, hitX - center.X) * 180.0 / Math.PI;
                     if (!CadRenderEntity.IsAngleOnArcSweep(angleDeg, startAngleDeg, endAngleDeg))
                         continue;
                 }
@@ -712,17 +713,17 @@ namespace DwgViewer.Engine.Services
             // anchor, but only if the point also lies within the tolerance-expanded bounds.
             double bestD = pickToleranceWorld * 1.8;
 
-            foreach (var a in attribs)
+            foreach (var attrib in attribs)
             {
-                if (a.Bounds.Contains(worldPt, pickToleranceWorld))
+                if (attrib.Bounds.Contains(worldPt, pickToleranceWorld))
                 {
                     // Inside the attribute's box, the distance is 0; otherwise it is measured to
                     // the text position.
-                    double d = a.Bounds.Contains(worldPt) ? 0 : worldPt.DistanceTo(a.TextPosition);
+                    double d = attrib.Bounds.Contains(worldPt) ? 0 : worldPt.DistanceTo(attrib.TextPosition);
                     if (d <= bestD)
                     {
                         bestD = d;
-                        bestAttrib = a;
+                        bestAttrib = attrib;
                     }
                 }
             }

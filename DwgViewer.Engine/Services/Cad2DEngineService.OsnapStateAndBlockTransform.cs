@@ -8,7 +8,7 @@ namespace DwgViewer.Engine.Services;
 public sealed partial class Cad2DEngineService
 {
     /// <summary>State of one FindNearestOsnap query.</summary>
-    private struct ai
+    private struct OsnapQueryState
     {
         public CadBoundingBox2D searchBox;
         public double snapRadiusWorld;
@@ -22,25 +22,25 @@ public sealed partial class Cad2DEngineService
 
     // A mode that is not in activeModes is dropped here, so callers may register any
     // candidate without checking its flag first.
-    private static void bz(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority, ref ai a)
+    private static void RegisterOsnapCandidate(CadOsnapMode mode, CadPoint2D candidateWorldPt, string label, double priority, ref OsnapQueryState state)
     {
-        if (!a.activeModes.HasFlag(mode))
+        if (!state.activeModes.HasFlag(mode))
         {
             return;
         }
 
-        double dSq = candidateWorldPt.DistanceSquaredTo(a.cursorWorld);
-        if (dSq <= a.bestDistSq)
+        double dSq = candidateWorldPt.DistanceSquaredTo(state.cursorWorld);
+        if (dSq <= state.bestDistSq)
         {
-            if (a.bestHit == null || dSq < a.bestDistSq)
+            if (state.bestHit == null || dSq < state.bestDistSq)
             {
-                a.bestHit = new CadOsnapHit(mode, candidateWorldPt, label, priority);
-                a.bestDistSq = dSq;
+                state.bestHit = new CadOsnapHit(mode, candidateWorldPt, label, priority);
+                state.bestDistSq = dSq;
             }
         }
     }
 
-    private static void ca(CadRenderEntity ent, ref ai a)
+    private static void CollectEntityOsnaps(CadRenderEntity ent, ref OsnapQueryState state)
     {
         // Composite entities offer no snaps of their own; only children whose bounds come within
         // the snap radius of the search box are visited.
@@ -51,9 +51,9 @@ public sealed partial class Cad2DEngineService
                 // Bounds are rebuilt lazily so the overlap test never runs on stale or missing
                 // bounds.
                 if (!child.Bounds.IsValid) child.RecomputeBounds();
-                if (child.Bounds.Intersects(a.searchBox, a.snapRadiusWorld))
+                if (child.Bounds.Intersects(state.searchBox, state.snapRadiusWorld))
                 {
-                    ca(child, ref a);
+                    CollectEntityOsnaps(child, ref state);
                 }
             }
             return;
@@ -64,32 +64,32 @@ public sealed partial class Cad2DEngineService
             case CadEntityKind.Line:
                 var ls = ent.StartPoint;
                 var le = ent.EndPoint;
-                bz(CadOsnapMode.Endpoint, ls, "끝점 (Endpoint)", 0.70, ref a);
-                bz(CadOsnapMode.Endpoint, le, "끝점 (Endpoint)", 0.70, ref a);
-                bz(CadOsnapMode.Midpoint, new CadPoint2D((ls.X + le.X) * 0.5, (ls.Y + le.Y) * 0.5), "중간점 (Midpoint)", 0.80, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, ls, "끝점 (Endpoint)", 0.70, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, le, "끝점 (Endpoint)", 0.70, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Midpoint, new CadPoint2D((ls.X + le.X) * 0.5, (ls.Y + le.Y) * 0.5), "중간점 (Midpoint)", 0.80, ref state);
 
-                if (a.activeModes.HasFlag(CadOsnapMode.Perpendicular))
+                if (state.activeModes.HasFlag(CadOsnapMode.Perpendicular))
                 {
                     // Perpendicular falls back to the cursor when no reference point is set, so
                     // the foot is still offered on the first pick.
-                    var basePt = a.referencePoint ?? a.cursorWorld;
+                    var basePt = state.referencePoint ?? state.cursorWorld;
                     if (TryProjectPerpendicularOnSegment(basePt, ls, le, out var perpPt))
                     {
-                        bz(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.90, ref a);
+                        RegisterOsnapCandidate(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.90, ref state);
                     }
                 }
 
-                if (a.activeModes.HasFlag(CadOsnapMode.Nearest))
+                if (state.activeModes.HasFlag(CadOsnapMode.Nearest))
                 {
-                    var nearPt = ClosestPointOnSegment(a.cursorWorld, ls, le);
-                    bz(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref a);
+                    var nearPt = ClosestPointOnSegment(state.cursorWorld, ls, le);
+                    RegisterOsnapCandidate(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref state);
                 }
 
                 // Only segments within the snap radius of the cursor are collected for the
                 // intersection pass; the rest cannot yield a nearby crossing.
-                if (a.activeModes.HasFlag(CadOsnapMode.Intersection) && DistancePointToSegment(a.cursorWorld, ls, le) <= a.snapRadiusWorld)
+                if (state.activeModes.HasFlag(CadOsnapMode.Intersection) && DistancePointToSegment(state.cursorWorld, ls, le) <= state.snapRadiusWorld)
                 {
-                    a.nearbySegments.Add((ls, le));
+                    state.nearbySegments.Add((ls, le));
                 }
                 break;
 
@@ -103,13 +103,13 @@ public sealed partial class Cad2DEngineService
                 int loopCount = ent.IsClosed ? poly.Count : poly.Count - 1;
 
                 // 그립 포인트 보존 (Vertices)
-                for (int pi = 0; pi < poly.Count; pi++)
+                for (int vi = 0; vi < poly.Count; vi++)
                 {
-                    bz(CadOsnapMode.Endpoint, poly[pi], "끝점 (Endpoint)", 0.70, ref a);
+                    RegisterOsnapCandidate(CadOsnapMode.Endpoint, poly[vi], "끝점 (Endpoint)", 0.70, ref state);
                 }
 
                 // 도형의 기하 중앙점 연산
-                if (a.activeModes.HasFlag(CadOsnapMode.GeometricCenter) || a.activeModes.HasFlag(CadOsnapMode.Center))
+                if (state.activeModes.HasFlag(CadOsnapMode.GeometricCenter) || state.activeModes.HasFlag(CadOsnapMode.Center))
                 {
                     // Centroid only for three or more vertices that form a closed loop: closed by
                     // flag, or first and last vertex within 1.0 of each other.
@@ -128,13 +128,13 @@ public sealed partial class Cad2DEngineService
                             sumY += poly[vi].Y;
                         }
                         var geomCenter = new CadPoint2D(sumX / vertToAvg, sumY / vertToAvg);
-                        if (a.activeModes.HasFlag(CadOsnapMode.GeometricCenter))
+                        if (state.activeModes.HasFlag(CadOsnapMode.GeometricCenter))
                         {
-                            bz(CadOsnapMode.GeometricCenter, geomCenter, "기하중심 (Geometric Center)", 0.82, ref a);
+                            RegisterOsnapCandidate(CadOsnapMode.GeometricCenter, geomCenter, "기하중심 (Geometric Center)", 0.82, ref state);
                         }
                         else
                         {
-                            bz(CadOsnapMode.Center, geomCenter, "기하중심 (Center)", 0.85, ref a);
+                            RegisterOsnapCandidate(CadOsnapMode.Center, geomCenter, "기하중심 (Center)", 0.85, ref state);
                         }
                     }
                 }
@@ -146,26 +146,26 @@ public sealed partial class Cad2DEngineService
                     // never reach it.
                     var p2 = poly[(i + 1) % poly.Count];
 
-                    bz(CadOsnapMode.Midpoint, new CadPoint2D((p1.X + p2.X) * 0.5, (p1.Y + p2.Y) * 0.5), "중간점 (Midpoint)", 0.80, ref a);
+                    RegisterOsnapCandidate(CadOsnapMode.Midpoint, new CadPoint2D((p1.X + p2.X) * 0.5, (p1.Y + p2.Y) * 0.5), "중간점 (Midpoint)", 0.80, ref state);
 
-                    if (a.activeModes.HasFlag(CadOsnapMode.Perpendicular))
+                    if (state.activeModes.HasFlag(CadOsnapMode.Perpendicular))
                     {
-                        var basePt = a.referencePoint ?? a.cursorWorld;
+                        var basePt = state.referencePoint ?? state.cursorWorld;
                         if (TryProjectPerpendicularOnSegment(basePt, p1, p2, out var perpPt))
                         {
-                            bz(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.90, ref a);
+                            RegisterOsnapCandidate(CadOsnapMode.Perpendicular, perpPt, "직교점 (Perpendicular)", 0.90, ref state);
                         }
                     }
 
-                    if (a.activeModes.HasFlag(CadOsnapMode.Nearest))
+                    if (state.activeModes.HasFlag(CadOsnapMode.Nearest))
                     {
-                        var nearPt = ClosestPointOnSegment(a.cursorWorld, p1, p2);
-                        bz(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref a);
+                        var nearPt = ClosestPointOnSegment(state.cursorWorld, p1, p2);
+                        RegisterOsnapCandidate(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref state);
                     }
 
-                    if (a.activeModes.HasFlag(CadOsnapMode.Intersection) && DistancePointToSegment(a.cursorWorld, p1, p2) <= a.snapRadiusWorld)
+                    if (state.activeModes.HasFlag(CadOsnapMode.Intersection) && DistancePointToSegment(state.cursorWorld, p1, p2) <= state.snapRadiusWorld)
                     {
-                        a.nearbySegments.Add((p1, p2));
+                        state.nearbySegments.Add((p1, p2));
                     }
                 }
                 break;
@@ -174,29 +174,29 @@ public sealed partial class Cad2DEngineService
                 var cCenter = ent.Center;
                 double cRx = ent.RadiusX;
 
-                bz(CadOsnapMode.Center, cCenter, "중심점 (Center)", 0.75, ref a);
-                bz(CadOsnapMode.GeometricCenter, cCenter, "기하중심 (Geometric Center)", 0.78, ref a);
-                bz(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X + cRx, cCenter.Y), "사분점 (Quadrant)", 0.85, ref a);
-                bz(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X - cRx, cCenter.Y), "사분점 (Quadrant)", 0.85, ref a);
-                bz(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X, cCenter.Y + cRx), "사분점 (Quadrant)", 0.85, ref a);
-                bz(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X, cCenter.Y - cRx), "사분점 (Quadrant)", 0.85, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Center, cCenter, "중심점 (Center)", 0.75, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.GeometricCenter, cCenter, "기하중심 (Geometric Center)", 0.78, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X + cRx, cCenter.Y), "사분점 (Quadrant)", 0.85, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X - cRx, cCenter.Y), "사분점 (Quadrant)", 0.85, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X, cCenter.Y + cRx), "사분점 (Quadrant)", 0.85, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Quadrant, new CadPoint2D(cCenter.X, cCenter.Y - cRx), "사분점 (Quadrant)", 0.85, ref state);
 
                 // Radius near zero is skipped: the cursor direction from the centre carries no
                 // useful nearest point on a degenerate circle.
-                if (a.activeModes.HasFlag(CadOsnapMode.Nearest) && cRx > 1e-6)
+                if (state.activeModes.HasFlag(CadOsnapMode.Nearest) && cRx > 1e-6)
                 {
-                    double angle = Math.Atan2(a.cursorWorld.Y - cCenter.Y, a.cursorWorld.X - cCenter.X);
+                    double angle = Math.Atan2(state.cursorWorld.Y - cCenter.Y, state.cursorWorld.X - cCenter.X);
                     var nearPt = new CadPoint2D(cCenter.X + cRx * Math.Cos(angle), cCenter.Y + cRx * Math.Sin(angle));
-                    bz(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref a);
+                    RegisterOsnapCandidate(CadOsnapMode.Nearest, nearPt, "근처점 (Nearest)", 1.05, ref state);
                 }
 
                 // 접선점(Tangent) 기하 산출기 통합
-                if (a.activeModes.HasFlag(CadOsnapMode.Tangent) && a.referencePoint.HasValue)
+                if (state.activeModes.HasFlag(CadOsnapMode.Tangent) && state.referencePoint.HasValue)
                 {
-                    var tanPts = ComputeCircleTangentsFromPoint(a.referencePoint.Value, cCenter, cRx);
+                    var tanPts = ComputeCircleTangentsFromPoint(state.referencePoint.Value, cCenter, cRx);
                     foreach (var tp in tanPts)
                     {
-                        bz(CadOsnapMode.Tangent, tp, "접점 (Tangent)", 0.90, ref a);
+                        RegisterOsnapCandidate(CadOsnapMode.Tangent, tp, "접점 (Tangent)", 0.90, ref state);
                     }
                 }
                 break;
@@ -213,19 +213,19 @@ public sealed partial class Cad2DEngineService
                 if (sweep < 1e-6) sweep = 360.0;
                 var amid = ent.GetPointOnArc(ent.StartAngleDeg + sweep * 0.5);
 
-                bz(CadOsnapMode.Endpoint, aStart, "끝점 (Endpoint)", 0.70, ref a);
-                bz(CadOsnapMode.Endpoint, aEnd, "끝점 (Endpoint)", 0.70, ref a);
-                bz(CadOsnapMode.Midpoint, amid, "중간점 (Midpoint)", 0.80, ref a);
-                bz(CadOsnapMode.Center, aCenter, "중심점 (Center)", 0.80, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, aStart, "끝점 (Endpoint)", 0.70, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, aEnd, "끝점 (Endpoint)", 0.70, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Midpoint, amid, "중간점 (Midpoint)", 0.80, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Center, aCenter, "중심점 (Center)", 0.80, ref state);
 
-                if (a.activeModes.HasFlag(CadOsnapMode.Nearest) && aR > 1e-6)
+                if (state.activeModes.HasFlag(CadOsnapMode.Nearest) && aR > 1e-6)
                 {
                     // Converted to degrees because the sweep test and GetPointOnArc both take
                     // degrees.
-                    double angle = Math.Atan2(a.cursorWorld.Y - aCenter.Y, a.cursorWorld.X - aCenter.X) * 180.0 / Math.PI;
+                    double angle = Math.Atan2(state.cursorWorld.Y - aCenter.Y, state.cursorWorld.X - aCenter.X) * 180.0 / Math.PI;
                     if (CadRenderEntity.IsAngleOnArcSweep(angle, ent.StartAngleDeg, ent.EndAngleDeg))
                     {
-                        bz(CadOsnapMode.Nearest, ent.GetPointOnArc(angle), "근처점 (Nearest)", 1.05, ref a);
+                        RegisterOsnapCandidate(CadOsnapMode.Nearest, ent.GetPointOnArc(angle), "근처점 (Nearest)", 1.05, ref state);
                     }
                 }
 
@@ -235,23 +235,23 @@ public sealed partial class Cad2DEngineService
                 {
                     if (CadRenderEntity.IsAngleOnArcSweep(angle, ent.StartAngleDeg, ent.EndAngleDeg))
                     {
-                        bz(CadOsnapMode.Quadrant, ent.GetPointOnArc(angle), "사분점 (Quadrant)", 0.85, ref a);
+                        RegisterOsnapCandidate(CadOsnapMode.Quadrant, ent.GetPointOnArc(angle), "사분점 (Quadrant)", 0.85, ref state);
                     }
                 }
                 break;
 
             case CadEntityKind.Text:
-                bz(CadOsnapMode.Node, ent.TextPosition, "노드 (Node)", 0.95, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Node, ent.TextPosition, "노드 (Node)", 0.95, ref state);
                 break;
 
             case CadEntityKind.Dimension:
-                bz(CadOsnapMode.Endpoint, ent.DimExtPoint1, "끝점 (Endpoint)", 0.80, ref a);
-                bz(CadOsnapMode.Endpoint, ent.DimExtPoint2, "끝점 (Endpoint)", 0.80, ref a);
-                bz(CadOsnapMode.Node, ent.TextPosition, "노드 (Node)", 0.90, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, ent.DimExtPoint1, "끝점 (Endpoint)", 0.80, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Endpoint, ent.DimExtPoint2, "끝점 (Endpoint)", 0.80, ref state);
+                RegisterOsnapCandidate(CadOsnapMode.Node, ent.TextPosition, "노드 (Node)", 0.90, ref state);
                 break;
 
             case CadEntityKind.Point:
-                bz(CadOsnapMode.Node, ent.StartPoint, "노드 (Node)", 0.75, ref a);
+                RegisterOsnapCandidate(CadOsnapMode.Node, ent.StartPoint, "노드 (Node)", 0.75, ref state);
                 break;
         }
     }
@@ -270,19 +270,19 @@ public sealed partial class Cad2DEngineService
             return q >= 0.0;
         }
 
-        double rc = q / p;
+        double ratio = q / p;
         // Negative p means entering across this boundary, so the ratio can only raise u0; once
         // above u1 nothing remains.
         if (p < 0.0)
         {
-            if (rc > u1) return false;
-            if (rc > u0) u0 = rc;
+            if (ratio > u1) return false;
+            if (ratio > u0) u0 = ratio;
         }
         else
         {
             // Positive p means leaving, so the ratio can only lower u1.
-            if (rc < u0) return false;
-            if (rc < u1) u1 = rc;
+            if (ratio < u0) return false;
+            if (ratio < u1) u1 = ratio;
         }
         return true;
     }

@@ -84,11 +84,9 @@ namespace DwgViewer.Engine.Services
         {
             CadPoint2D seedPoint = new CadPoint2D(worldX, worldY);
             CadRenderEntity? hitEnt = null;
-            int hitIdx = -1;
 
-            if (TryFindNearestEntityWithDistance(entities, worldX, worldY, maxSearchRadius, out int idx, out double distVal))
+            if (TryFindNearestEntityWithDistance(entities, worldX, worldY, maxSearchRadius, out int idx, out _))
             {
-                hitIdx = idx;
                 hitEnt = entities[idx];
             }
 
@@ -137,14 +135,14 @@ namespace DwgViewer.Engine.Services
                         if (ent.RadiusX > 0.1 && ent.RadiusY > 0.1)
                         {
                             List<CadPoint2D> ellPts = new List<CadPoint2D>(64);
-                            double rad = ent.StartAngleDeg * Math.PI / 180.0; double co = Math.Cos(rad); double si = Math.Sin(rad);
+                            double rotRad = ent.StartAngleDeg * Math.PI / 180.0; double cosRot = Math.Cos(rotRad); double sinRot = Math.Sin(rotRad);
                             for (int i = 0; i < 64; i++)
                             {
                                 double t = i * Math.PI * 2.0 / 64;
                                 double px = ent.RadiusX * Math.Cos(t); double py = ent.RadiusY * Math.Sin(t);
                                 // The sampled point is rotated by StartAngleDeg, which serves here
                                 // as the ellipse rotation.
-                                ellPts.Add(new CadPoint2D(ent.Center.X + px * co - py * si, ent.Center.Y + px * si + py * co));
+                                ellPts.Add(new CadPoint2D(ent.Center.X + px * cosRot - py * sinRot, ent.Center.Y + px * sinRot + py * cosRot));
                             }
                             candidateClosedPolys.Add(ellPts);
                             for (int i = 0; i < ellPts.Count; i++) rawSegments.Add((ellPts[i], ellPts[(i + 1) % ellPts.Count]));
@@ -155,8 +153,8 @@ namespace DwgViewer.Engine.Services
                         {
                             // An open polyline whose ends are within 0.5 units is treated as
                             // closed; this gap is much looser than the 0.0001 used elsewhere.
-                            bool isClosedFlag = ent.IsClosed || (ent.Vertices[0].DistanceTo(ent.Vertices[^1]) <= 0.5);
-                            if (isClosedFlag && ent.Vertices.Count >= 3)
+                            bool isClosedOrNearlyClosed = ent.IsClosed || (ent.Vertices[0].DistanceTo(ent.Vertices[^1]) <= 0.5);
+                            if (isClosedOrNearlyClosed && ent.Vertices.Count >= 3)
                             {
                                 List<CadPoint2D> polyPts = new List<CadPoint2D>(ent.Vertices);
                                 // A duplicated closing vertex is dropped, but only when at least
@@ -164,7 +162,7 @@ namespace DwgViewer.Engine.Services
                                 if (polyPts.Count > 3 && polyPts[0].DistanceTo(polyPts[^1]) < 0.0001) polyPts.RemoveAt(polyPts.Count - 1);
                                 candidateClosedPolys.Add(polyPts);
                             }
-                            int segLimit = isClosedFlag ? ent.Vertices.Count : ent.Vertices.Count - 1;
+                            int segLimit = isClosedOrNearlyClosed ? ent.Vertices.Count : ent.Vertices.Count - 1;
                             for (int i = 0; i < segLimit; i++)
                             {
                                 CadPoint2D p1 = ent.Vertices[i]; CadPoint2D p2 = ent.Vertices[(i + 1) % ent.Vertices.Count];
@@ -182,9 +180,9 @@ namespace DwgViewer.Engine.Services
                             if (arcSweep < 0.00001) arcSweep = 360.0;
                             // About one segment every 6 degrees, clamped to 6 to 48; for example,
                             // a 90-degree arc gives 15 segments and a full circle gives 48.
-                            int so = Math.Clamp((int)(arcSweep / 6.0), 6, 48);
+                            int segmentCount = Math.Clamp((int)(arcSweep / 6.0), 6, 48);
                             CadPoint2D lastP = ent.GetPointOnArc(ent.StartAngleDeg);
-                            for (int k = 1; k <= so; k++) { CadPoint2D currP = ent.GetPointOnArc(ent.StartAngleDeg + (arcSweep * k / so)); rawSegments.Add((lastP, currP)); lastP = currP; }
+                            for (int k = 1; k <= segmentCount; k++) { CadPoint2D currP = ent.GetPointOnArc(ent.StartAngleDeg + (arcSweep * k / segmentCount)); rawSegments.Add((lastP, currP)); lastP = currP; }
                         }
                         break;
                 }
@@ -200,23 +198,22 @@ namespace DwgViewer.Engine.Services
                 foreach (List<CadPoint2D> poly in candidateClosedPolys)
                 {
                     if (poly.Count < 3) continue;
-                    double totalMinDist = double.MaxValue;
+                    double minEdgeDist = double.MaxValue;
                     // The score is the distance from the click to the nearest edge, not whether
                     // the click lies inside, so a nearby small shape can win over the one that
                     // encloses the point.
-                    for (int k = 0; k < poly.Count; k++) { CadPoint2D p1 = poly[k]; CadPoint2D p2 = poly[(k + 1) % poly.Count]; double d = Cad2DEngineService.DistancePointToSegment(seedPoint, p1, p2); if (d < totalMinDist) totalMinDist = d; }
-                    if (totalMinDist < bestMinDist) { bestMinDist = totalMinDist; best = poly; }
+                    for (int k = 0; k < poly.Count; k++) { CadPoint2D p1 = poly[k]; CadPoint2D p2 = poly[(k + 1) % poly.Count]; double d = Cad2DEngineService.DistancePointToSegment(seedPoint, p1, p2); if (d < minEdgeDist) minEdgeDist = d; }
+                    if (minEdgeDist < bestMinDist) { bestMinDist = minEdgeDist; best = poly; }
                 }
                 // Accepts a candidate up to three times the hit radius; for example, a radius of 2
                 // allows an edge 6 units away.
                 if (best != null && bestMinDist <= maxSearchRadius * 3.0)
                 {
-                    List<CadPoint2D> coords = best;
                     // Outlines collapsed to the origin or containing NaN or infinite coordinates
                     // give null instead of a region.
-                    if (coords.Count > 0 && coords.All(p => Math.Abs(p.X) < 0.0001 && Math.Abs(p.Y) < 0.0001)) return null;
-                    for (int i = 0; i < coords.Count; i++) { CadPoint2D p = coords[i]; if (double.IsNaN(p.X) || double.IsNaN(p.Y) || double.IsInfinity(p.X) || double.IsInfinity(p.Y)) return null; }
-                    return coords;
+                    if (best.Count > 0 && best.All(p => Math.Abs(p.X) < 0.0001 && Math.Abs(p.Y) < 0.0001)) return null;
+                    for (int i = 0; i < best.Count; i++) { CadPoint2D p = best[i]; if (double.IsNaN(p.X) || double.IsNaN(p.Y) || double.IsInfinity(p.X) || double.IsInfinity(p.Y)) return null; }
+                    return best;
                 }
             }
             return null;
@@ -246,12 +243,12 @@ namespace DwgViewer.Engine.Services
                     for (int i = 0; i < 64; i++) { double a = i * Math.PI * 2.0 / 64; pts.Add(new CadPoint2D(ent.Center.X + ent.RadiusX * Math.Cos(a), ent.Center.Y + ent.RadiusX * Math.Sin(a))); }
                     break;
                 case CadEntityKind.Ellipse:
-                    double rad = ent.StartAngleDeg * Math.PI / 180.0; double co = Math.Cos(rad); double si = Math.Sin(rad);
+                    double rotRad = ent.StartAngleDeg * Math.PI / 180.0; double cosRot = Math.Cos(rotRad); double sinRot = Math.Sin(rotRad);
                     for (int i = 0; i < 64; i++)
                     {
                         double t = i * Math.PI * 2.0 / 64;
                         double px = ent.RadiusX * Math.Cos(t); double py = ent.RadiusY * Math.Sin(t);
-                        pts.Add(new CadPoint2D(ent.Center.X + px * co - py * si, ent.Center.Y + px * si + py * co));
+                        pts.Add(new CadPoint2D(ent.Center.X + px * cosRot - py * sinRot, ent.Center.Y + px * sinRot + py * cosRot));
                     }
                     break;
                 default:

@@ -11,23 +11,23 @@ public sealed partial class Cad2DEngineService
         var filteredRegions = new List<CadBlockSheetRegion>();
         for (int i = 0; i < rawBlockRegions.Count; i++)
         {
-            var rr1 = rawBlockRegions[i];
+            var region = rawBlockRegions[i];
             bool isContainedInLarger = false;
             for (int j = 0; j < rawBlockRegions.Count; j++)
             {
                 if (i == j) continue;
-                var rr2 = rawBlockRegions[j];
+                var otherRegion = rawBlockRegions[j];
                 
-                double area1 = rr1.Bounds.Width * rr1.Bounds.Height;
-                double area2 = rr2.Bounds.Width * rr2.Bounds.Height;
+                double area1 = region.Bounds.Width * region.Bounds.Height;
+                double area2 = otherRegion.Bounds.Width * otherRegion.Bounds.Height;
                 
                 // A region is dropped only when a strictly larger one (more than 15% more area)
                 // holds both of its corners within 5 units, so two same-sized overlapping frames
                 // both survive and nested title-block parts collapse into their outer frame.
                 if (area2 > area1 * 1.15)
                 {
-                    if (rr2.Bounds.Contains(new CadPoint2D(rr1.Bounds.MinX, rr1.Bounds.MinY), 5.0) &&
-                        rr2.Bounds.Contains(new CadPoint2D(rr1.Bounds.MaxX, rr1.Bounds.MaxY), 5.0))
+                    if (otherRegion.Bounds.Contains(new CadPoint2D(region.Bounds.MinX, region.Bounds.MinY), 5.0) &&
+                        otherRegion.Bounds.Contains(new CadPoint2D(region.Bounds.MaxX, region.Bounds.MaxY), 5.0))
                     {
                         isContainedInLarger = true;
                         break;
@@ -36,7 +36,7 @@ public sealed partial class Cad2DEngineService
             }
             if (!isContainedInLarger)
             {
-                filteredRegions.Add(rr1);
+                filteredRegions.Add(region);
             }
         }
         
@@ -299,7 +299,7 @@ public sealed partial class Cad2DEngineService
             int count = 0;
             var metaPartNo = "";
             var metaTitle = "";
-            var metaComments = "";
+            var metaFallbackTitle = "";
             var ptListTexts = new List<string>();
 
             foreach (var ent in currentEntities)
@@ -329,7 +329,7 @@ public sealed partial class Cad2DEngineService
                     }
                     else if (ent.Kind == CadEntityKind.Text && !string.IsNullOrWhiteSpace(ent.AttributeTag) && !string.IsNullOrWhiteSpace(ent.TextValue))
                     {
-                        ClassifyTitleBlockTagValue(ent.AttributeTag, ent.TextValue, ref metaPartNo, ref metaTitle, ref metaComments);
+                        ClassifyTitleBlockTagValue(ent.AttributeTag, ent.TextValue, ref metaPartNo, ref metaTitle, ref metaFallbackTitle);
                     }
                 }
             }
@@ -340,9 +340,9 @@ public sealed partial class Cad2DEngineService
             {
                 metaTitle = ptListTexts[0];
             }
-            else if (string.IsNullOrWhiteSpace(metaTitle) && !string.IsNullOrWhiteSpace(metaComments))
+            else if (string.IsNullOrWhiteSpace(metaTitle) && !string.IsNullOrWhiteSpace(metaFallbackTitle))
             {
-                metaTitle = metaComments;
+                metaTitle = metaFallbackTitle;
             }
 
             sheet.EntityCount = count;
@@ -473,14 +473,12 @@ public sealed partial class Cad2DEngineService
         // When fitToPaper is false the scale comes from paper size, not the plot bounds: with a
         // 420 mm paper at 1280 px, pxPerMmPaper is about 3.05, so 100% maps one drawing unit to
         // about 3.05 px; the percentage is clamped to 5..500 first.
-        double scale, centerX, centerY;
-        scale = fitToPaper ? fitScale : (pxPerMmPaper * (Math.Clamp(customScalePercent, 5.0, 500.0) / 100.0));
-        centerX = plotBounds.Center.X;
-        centerY = plotBounds.Center.Y;
+        double scale = fitToPaper ? fitScale : (pxPerMmPaper * (Math.Clamp(customScalePercent, 5.0, 500.0) / 100.0));
+        double centerX = plotBounds.Center.X;
+        double centerY = plotBounds.Center.Y;
 
         string plotTableName = !string.IsNullOrWhiteSpace(plotStyleFileName) ? plotStyleFileName! : (useMonochromeCtb ? "monochrome.ctb" : "acad.ctb");
-        CadPlotStyleTable plotTable;
-        plotTable = CadPlotStyleService.GetPlotStyleTable(plotTableName);
+        CadPlotStyleTable plotTable = CadPlotStyleService.GetPlotStyleTable(plotTableName);
 
         // Dash pattern lengths follow paper resolution but are clamped to 0.85..1.5 so patterns
         // stay visible on small bitmaps and do not stretch on large ones.
@@ -514,17 +512,17 @@ public sealed partial class Cad2DEngineService
             DrawSingleEntityOnSkiaCanvas(canvas, ent, scale, ToScreen, strokePaint, fillPaint, textFont, textPaint, isPlotMode: true);
         }
 
-        // [좌표계 WYSIWYG 정합성 보강] 물리적 종이 출력 영역의 실제 경계를 픽셀화 산정
+        // 물리적 종이 출력 영역의 실제 경계를 픽셀화 산정
         var physicalClipA = ToScreen(new CadPoint2D(plotBounds.MinX, plotBounds.MaxY));
         var physicalClipB = ToScreen(new CadPoint2D(plotBounds.MaxX, plotBounds.MinY));
         // The clip is widened by at least 1.2 px, or a quarter millimetre of paper, so strokes
         // lying on the frame edge are not cut in half.
-        float clipOutM = Math.Max(1.2f, (float)(pxPerMmPaper * 0.25));
+        float clipOutsetPx = Math.Max(1.2f, (float)(pxPerMmPaper * 0.25));
         var physicalClipRect = new SKRect(
-            (float)Math.Min(physicalClipA.X, physicalClipB.X) - clipOutM,
-            (float)Math.Min(physicalClipA.Y, physicalClipB.Y) - clipOutM,
-            (float)Math.Max(physicalClipA.X, physicalClipB.X) + clipOutM,
-            (float)Math.Max(physicalClipA.Y, physicalClipB.Y) + clipOutM
+            Math.Min(physicalClipA.X, physicalClipB.X) - clipOutsetPx,
+            Math.Min(physicalClipA.Y, physicalClipB.Y) - clipOutsetPx,
+            Math.Max(physicalClipA.X, physicalClipB.X) + clipOutsetPx,
+            Math.Max(physicalClipA.Y, physicalClipB.Y) + clipOutsetPx
         );
         canvas.Save();
         canvas.ClipRect(physicalClipRect, SKClipOperation.Intersect, false);
@@ -537,7 +535,7 @@ public sealed partial class Cad2DEngineService
             if (!entity.Bounds.Intersects(plotBounds, 1.0))
                 continue;
 
-            // [배경 프레임 클리핑 방어] 시트 도각 크기의 105%를 초과하는 2D 배경도형(클리핑경계, PAGE 프레임 등) 미리보기 최적화 산정 제외
+            // 시트 도각 크기의 105%를 초과하는 2D 배경도형(클리핑경계, PAGE 프레임 등) 미리보기 최적화 산정 제외
             if (entity.IsClosed && (entity.Bounds.Width > plotBounds.Width * 1.05 || entity.Bounds.Height > plotBounds.Height * 1.05))
                 continue;
 

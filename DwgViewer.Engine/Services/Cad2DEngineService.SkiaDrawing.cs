@@ -22,7 +22,7 @@ namespace DwgViewer.Engine.Services
                 SKPathEffect originalEffect = strokePaint.PathEffect;
 
                 // CAD 배경색(진한 회색/검은색)인 경우 백지 출력 대비로 색상 반전(검은색) 로직 체크
-                bool isInvertedTheme = (originalStroke == new SKColor(248, 250, 252)); // #F8FAFC 판별
+                bool isMonochromeDisplay = (originalStroke == new SKColor(248, 250, 252)); // #F8FAFC 판별
 
                 // Dash intervals are applied after toScreen, so they are in screen pixels and keep
                 // the same length at every zoom.
@@ -43,7 +43,7 @@ namespace DwgViewer.Engine.Services
                         if (!ent.IsSelected)
                         {
                             // 개별 하위 요소 단위로 고유 색상 적용
-                            if (!isPlotMode && !isInvertedTheme)
+                            if (!isPlotMode && !isMonochromeDisplay)
                             {
                                 var subStrokeColor = new SKColor(subEnt.ColorR, subEnt.ColorG, subEnt.ColorB);
                                 strokePaint.Color = subStrokeColor;
@@ -333,12 +333,12 @@ namespace DwgViewer.Engine.Services
 
                                 // 호의 양 끝단(c1, c2)에서 접선 방향으로 화살촉 배치
                                 // 시작점: 접선 방향 연장 (-sin, +cos)
-                                var arrowTip1 = new CadPoint2D(c1.X - Math.Sin(a1) * arrowLen, c1.Y + Math.Cos(a1) * arrowLen);
-                                DrawWorldArrowhead(canvas, toScreen, c1, arrowTip1, arrowLen, fillPaint);
+                                var arrowTail1 = new CadPoint2D(c1.X - Math.Sin(a1) * arrowLen, c1.Y + Math.Cos(a1) * arrowLen);
+                                DrawWorldArrowhead(canvas, toScreen, c1, arrowTail1, arrowLen, fillPaint);
 
                                 // 종료점: 반대 접선 방향 연장 (+sin, -cos)
-                                var arrowTip2 = new CadPoint2D(c2.X + Math.Sin(a2) * arrowLen, c2.Y - Math.Cos(a2) * arrowLen);
-                                DrawWorldArrowhead(canvas, toScreen, c2, arrowTip2, arrowLen, fillPaint);
+                                var arrowTail2 = new CadPoint2D(c2.X + Math.Sin(a2) * arrowLen, c2.Y - Math.Cos(a2) * arrowLen);
+                                DrawWorldArrowhead(canvas, toScreen, c2, arrowTail2, arrowLen, fillPaint);
                             }
                         }
                         break;
@@ -415,15 +415,15 @@ namespace DwgViewer.Engine.Services
                     }
 
                     // 선택되지 않았고 plot 모드가 아닐 때 치수문자 개별 색상 적용
-                    var dimTextPaint = textPaint.Color;
+                    var dimTextColor = textPaint.Color;
                     // A selected dimension and a plot keep the caller's text colour. Otherwise the
                     // dimension's own text colour is used.
                     if (!ent.IsSelected && !isPlotMode)
                     {
-                        dimTextPaint = new SKColor(ent.DimTextColorR, ent.DimTextColorG, ent.DimTextColorB);
+                        dimTextColor = new SKColor(ent.DimTextColorR, ent.DimTextColorG, ent.DimTextColorB);
                     }
 
-                    CadFontManager.DrawCadTextEntity(canvas, ent, heightPx, dimTextPaint, isPlotMode);
+                    CadFontManager.DrawCadTextEntity(canvas, ent, heightPx, dimTextColor, isPlotMode);
                     canvas.Restore();
                 }
             }

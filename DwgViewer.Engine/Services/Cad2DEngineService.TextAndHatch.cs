@@ -216,9 +216,9 @@ public sealed partial class Cad2DEngineService
             }
             else if (ch == '\\' && i + 1 < s.Length && (s[i + 1] == 'L' || s[i + 1] == 'l'))
             {
-                bool isNext = (s[i + 1] == 'L');
-                if (isNext && !ul) { sb.Append("\\L"); ul = true; }
-                else if (!isNext && ul) { sb.Append("\\l"); ul = false; }
+                bool turnsOn = (s[i + 1] == 'L');
+                if (turnsOn && !ul) { sb.Append("\\L"); ul = true; }
+                else if (!turnsOn && ul) { sb.Append("\\l"); ul = false; }
                 i++;
             }
             else if (ch == '%' && i + 2 < s.Length && s[i + 1] == '%' && (s[i + 2] == 'u' || s[i + 2] == 'U'))
@@ -304,17 +304,17 @@ public sealed partial class Cad2DEngineService
         var vx = -uy;
         var vy = ux;
         var startParam = ellipse.IsFullEllipse ? 0.0 : ellipse.StartParameter;
-        // Holds the sweep length, not the end parameter. A wrapped or zero sweep (end ≤ start)
-        // gets a full turn added, so start 5.5 and end 0.5 sweep about 1.28 rad.
-        var endParam = (ellipse.IsFullEllipse ? Math.PI * 2.0 : ellipse.EndParameter) - startParam;
-        if (endParam <= 1e-5) endParam += Math.PI * 2.0;
+        // A wrapped or zero sweep (end ≤ start) gets a full turn added, so start 5.5 and end 0.5
+        // sweep about 1.28 rad.
+        var sweepParam = (ellipse.IsFullEllipse ? Math.PI * 2.0 : ellipse.EndParameter) - startParam;
+        if (sweepParam <= 1e-5) sweepParam += Math.PI * 2.0;
 
         // Keep hatch boundaries smooth but bounded.
-        var steps = Math.Clamp((int)(endParam / (Math.PI / 18.0)), 12, 48);
+        var steps = Math.Clamp((int)(sweepParam / (Math.PI / 18.0)), 12, 48);
         var pts = new List<CadPoint2D>(steps + 1);
         for (var i = 0; i <= steps; ++i)
         {
-            var a = startParam + endParam * i / steps;
+            var a = startParam + sweepParam * i / steps;
             var lx = Math.Cos(a) * semiMajor;
             var ly = Math.Sin(a) * semiMinor;
             var wx = cx + ux * lx + vx * ly;
@@ -403,15 +403,15 @@ public sealed partial class Cad2DEngineService
                         // A clockwise arc uses negated angles, so a sweep from -start to -end runs
                         // the other way. A zero sweep is treated as a full circle, and a sweep that
                         // crosses zero is wrapped into the arc's own direction.
-                        var sweep = arc.CounterClockWise ? arc.StartAngle : -arc.StartAngle;
-                        var end = arc.CounterClockWise ? arc.EndAngle : -arc.EndAngle;
-                        var total = end - sweep;
-                        if (Math.Abs(total) < 1e-5) total = Math.PI * 2.0;
-                        else if (arc.CounterClockWise && total < 0) total += Math.PI * 2.0;
-                        else if (!arc.CounterClockWise && total > 0) total -= Math.PI * 2.0;
+                        var startRad = arc.CounterClockWise ? arc.StartAngle : -arc.StartAngle;
+                        var endRad = arc.CounterClockWise ? arc.EndAngle : -arc.EndAngle;
+                        var sweepRad = endRad - startRad;
+                        if (Math.Abs(sweepRad) < 1e-5) sweepRad = Math.PI * 2.0;
+                        else if (arc.CounterClockWise && sweepRad < 0) sweepRad += Math.PI * 2.0;
+                        else if (!arc.CounterClockWise && sweepRad > 0) sweepRad -= Math.PI * 2.0;
                         for (var s = 0; s <= segs; ++s)
                         {
-                            var ang = sweep + total * s / segs;
+                            var ang = startRad + sweepRad * s / segs;
                             loopPts.Add(tf.Apply(
                                 arc.Center.X + arc.Radius * Math.Cos(ang),
                                 arc.Center.Y + arc.Radius * Math.Sin(ang)));

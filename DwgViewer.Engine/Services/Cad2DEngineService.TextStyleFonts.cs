@@ -5,9 +5,9 @@ namespace DwgViewer.Engine.Services;
 
 public sealed partial class Cad2DEngineService
 {
-    // TextStyle からフォントファイル・斜体角度・ビッグフォント使用有無を解決する。
-    // XData の文字列・整数レコードも参照し、フラグ 0x1000000 で斜体、0x2000000 でビッグフォントとみなす
-    private static (string fontFile, double obliqueAngle, bool usesBigFont) ResolveTextStyleFontAndFlags(TextStyle style, double entityObliqueRad = 0.0)
+    // TextStyle からフォントファイル・斜体角度・太字の有無を解決する。
+    // XData の文字列・整数レコードも参照し、フラグ 0x1000000 で斜体、0x2000000 で太字とみなす
+    private static (string fontFile, double obliqueAngle, bool isBold) ResolveTextStyleFontAndFlags(TextStyle style, double entityObliqueRad = 0.0)
     {
         string fontFile = style?.Filename ?? string.Empty;
         // The entity's own slant takes precedence; anything within 0.0001 rad of zero counts as
@@ -15,7 +15,7 @@ public sealed partial class Cad2DEngineService
         double obliqueAngle = Math.Abs(entityObliqueRad) > 0.0001
             ? entityObliqueRad * 180.0 / Math.PI
             : 0.0;
-        bool usesBigFont = false;
+        bool isBold = false;
 
         if (style != null)
         {
@@ -28,7 +28,7 @@ public sealed partial class Cad2DEngineService
 
             // Starts from the style's TrueType flag value so XData integers can only add bits,
             // never clear them.
-            int style71 = (int)style.TrueType;
+            int fontFlags = (int)style.TrueType;
 
             // ExtendedData（XData）のフォントファイル文字列は、フォントファイル未設定時にのみ使用
             if (style.ExtendedData != null)
@@ -52,28 +52,28 @@ public sealed partial class Cad2DEngineService
                         else if (record is ExtendedDataInteger32 intRecord)
                         {
                             // Every 32-bit integer record is ORed in, so duplicates are harmless
-                            // and any group may set the slant or big-font bit.
-                            style71 |= intRecord.Value;
+                            // and any group may set the slant or bold bit.
+                            fontFlags |= intRecord.Value;
                         }
                     }
                 }
             }
 
             // 斜体フラグ 0x1000000 による斜体角度の補完
-            if (Math.Abs(obliqueAngle) <= 0.0001 && (style71 & 0x1000000) != 0)
+            if (Math.Abs(obliqueAngle) <= 0.0001 && (fontFlags & 0x1000000) != 0)
             {
                 // A fixed 15-degree slant applies only when neither the entity nor the style gave
                 // a nonzero angle.
                 obliqueAngle = 15.0;
             }
 
-            // フラグ 0x2000000 でビッグフォント使用
-            if ((style71 & 0x2000000) != 0)
+            // フラグ 0x2000000 で太字
+            if ((fontFlags & 0x2000000) != 0)
             {
-                usesBigFont = true;
+                isBold = true;
             }
         }
 
-        return (fontFile, obliqueAngle, usesBigFont);
+        return (fontFile, obliqueAngle, isBold);
     }
 }

@@ -234,7 +234,7 @@ public static class CadFontManager
         string sFontFile = (fontFile ?? string.Empty).Trim();
         // Only the file name without its extension is compared, lower-cased, so "C:\x\Simplex.SHX"
         // and "simplex" match the same way.
-        string fStyleName = Path.GetFileNameWithoutExtension(sFontFile).Trim().ToLowerInvariant();
+        string fontFileBaseLower = Path.GetFileNameWithoutExtension(sFontFile).Trim().ToLowerInvariant();
         string bigFontFileLower = Path.GetFileNameWithoutExtension(bigFontFile ?? string.Empty).Trim().ToLowerInvariant();
         string styleNameLower = (styleName ?? string.Empty).Trim().ToLowerInvariant();
         
@@ -244,19 +244,19 @@ public static class CadFontManager
         
         // Checks go by substring and the first true branch wins, so a big font name containing
         // "gd" or "tg" selects Dotum before any later test is tried.
-        if (bigFontFileLower.Contains("gd") || bigFontFileLower.Contains("tg") || bigFontFileLower.Contains("dotum") || fStyleName.Contains("돋움") || fStyleName.Contains("dotum"))
+        if (bigFontFileLower.Contains("gd") || bigFontFileLower.Contains("tg") || bigFontFileLower.Contains("dotum") || fontFileBaseLower.Contains("돋움") || fontFileBaseLower.Contains("dotum"))
         {
             korFont = _dotumChe ?? korFont;
         }
-        else if (bigFontFileLower.Contains("tm") || bigFontFileLower.Contains("batang") || fStyleName.Contains("바탕") || fStyleName.Contains("batang"))
+        else if (bigFontFileLower.Contains("tm") || bigFontFileLower.Contains("batang") || fontFileBaseLower.Contains("바탕") || fontFileBaseLower.Contains("batang"))
         {
             korFont = _batangChe ?? korFont;
         }
-        else if (fStyleName.Contains("나눔") || fStyleName.Contains("nanum") || styleNameLower.Contains("나눔") || styleNameLower.Contains("nanum"))
+        else if (fontFileBaseLower.Contains("나눔") || fontFileBaseLower.Contains("nanum") || styleNameLower.Contains("나눔") || styleNameLower.Contains("nanum"))
         {
             korFont = isBold ? (_nanumGothicBold ?? _nanumGothic ?? _malgunGothic ?? korFont) : (_nanumGothic ?? _malgunGothic ?? korFont);
         }
-        else if (fStyleName.Contains("맑은") || fStyleName.Contains("malgun") || fStyleName.Contains("고딕") || fStyleName.Contains("gothic") ||
+        else if (fontFileBaseLower.Contains("맑은") || fontFileBaseLower.Contains("malgun") || fontFileBaseLower.Contains("고딕") || fontFileBaseLower.Contains("gothic") ||
                  styleNameLower.Contains("맑은") || styleNameLower.Contains("malgun") || styleNameLower.Contains("고딕") || styleNameLower.Contains("gothic"))
         {
             korFont = isBold ? (_malgunGothicBold ?? _malgunGothic ?? korFont) : (_malgunGothic ?? korFont);
@@ -265,71 +265,71 @@ public static class CadFontManager
         // From here on the first matching test returns. Nanum and Malgun come before the broader
         // "gothic" test, and "굴림체" and "돋움체" come before "굴림" and "돋움"; reordering these would
         // send the more specific names to the wrong face.
-        if (fStyleName.Contains("나눔") || fStyleName.Contains("nanum") || styleNameLower.Contains("나눔") || styleNameLower.Contains("nanum"))
+        if (fontFileBaseLower.Contains("나눔") || fontFileBaseLower.Contains("nanum") || styleNameLower.Contains("나눔") || styleNameLower.Contains("nanum"))
         {
             var nanumFont = isBold ? (_nanumGothicBold ?? _nanumGothic ?? _malgunGothic ?? korFont) : (_nanumGothic ?? _malgunGothic ?? korFont);
             return (nanumFont, nanumFont, false);
         }
-        if (fStyleName.Contains("맑은") || fStyleName.Contains("malgun") || styleNameLower.Contains("맑은") || styleNameLower.Contains("malgun"))
+        if (fontFileBaseLower.Contains("맑은") || fontFileBaseLower.Contains("malgun") || styleNameLower.Contains("맑은") || styleNameLower.Contains("malgun"))
         {
             var malgunFont = isBold ? (_malgunGothicBold ?? _malgunGothic ?? korFont) : (_malgunGothic ?? korFont);
             return (malgunFont, malgunFont, false);
         }
-        if (fStyleName.Contains("고딕") || fStyleName.Contains("gothic") || styleNameLower.Contains("고딕") || styleNameLower.Contains("gothic"))
+        if (fontFileBaseLower.Contains("고딕") || fontFileBaseLower.Contains("gothic") || styleNameLower.Contains("고딕") || styleNameLower.Contains("gothic"))
         {
             var cadGothicFont = isBold ? (_nanumGothicBold ?? _nanumGothic ?? _malgunGothic ?? korFont) : (_nanumGothic ?? _malgunGothic ?? korFont);
             return (cadGothicFont, cadGothicFont, false);
         }
-        if (fStyleName.Contains("굴림체") || fStyleName.Contains("gulimche"))
+        if (fontFileBaseLower.Contains("굴림체") || fontFileBaseLower.Contains("gulimche"))
             return (_gulimChe ?? korFont, _gulimChe ?? korFont, false);
-        if (fStyleName.Contains("굴림") || fStyleName.Contains("gulim") || fStyleName.Contains("ngulim"))
+        if (fontFileBaseLower.Contains("굴림") || fontFileBaseLower.Contains("gulim") || fontFileBaseLower.Contains("ngulim"))
             return (GetOrLoadSystemFont("Gulim", isBold), korFont, false);
-        if (fStyleName.Contains("돋움체") || fStyleName.Contains("dotumche"))
+        if (fontFileBaseLower.Contains("돋움체") || fontFileBaseLower.Contains("dotumche"))
             return (_dotumChe ?? korFont, _dotumChe ?? korFont, false);
-        if (fStyleName.Contains("돋움") || fStyleName.Contains("dotum"))
+        if (fontFileBaseLower.Contains("돋움") || fontFileBaseLower.Contains("dotum"))
             return (GetOrLoadSystemFont("Dotum", isBold), _dotumChe ?? korFont, false);
-        if (fStyleName.Contains("바탕") || fStyleName.Contains("batang") || fStyleName.Contains("명조") || fStyleName.Contains("myeongjo"))
+        if (fontFileBaseLower.Contains("바탕") || fontFileBaseLower.Contains("batang") || fontFileBaseLower.Contains("명조") || fontFileBaseLower.Contains("myeongjo"))
             return (_batangChe ?? korFont, _batangChe ?? korFont, false);
-        if (fStyleName.Contains("arial")) return (GetOrLoadSystemFont("Arial", isBold), korFont, false);
-        if (fStyleName.Contains("tahoma")) return (GetOrLoadSystemFont("Tahoma", isBold), korFont, false);
-        if (fStyleName.Contains("times")) return (GetOrLoadSystemFont("Times New Roman", isBold), _batangChe ?? korFont, false);
+        if (fontFileBaseLower.Contains("arial")) return (GetOrLoadSystemFont("Arial", isBold), korFont, false);
+        if (fontFileBaseLower.Contains("tahoma")) return (GetOrLoadSystemFont("Tahoma", isBold), korFont, false);
+        if (fontFileBaseLower.Contains("times")) return (GetOrLoadSystemFont("Times New Roman", isBold), _batangChe ?? korFont, false);
         // These families are requested under the lower-cased file name itself, not a fixed family
         // name.
-        if (fStyleName.Contains("calibri") || fStyleName.Contains("verdana") || fStyleName.Contains("consolas") || fStyleName.Contains("segoe"))
-            return (GetOrLoadSystemFont(fStyleName, isBold), korFont, false);
+        if (fontFileBaseLower.Contains("calibri") || fontFileBaseLower.Contains("verdana") || fontFileBaseLower.Contains("consolas") || fontFileBaseLower.Contains("segoe"))
+            return (GetOrLoadSystemFont(fontFileBaseLower, isBold), korFont, false);
             
         // Each drawing-font branch applies only when its bundled file was loaded; otherwise
         // testing continues with the next name.
-        if (fStyleName.StartsWith("simplex") && EmbeddedTypefaces.TryGetValue("simplex_.ttf", out var sx)) return (sx, korFont, true);
-        if (fStyleName.StartsWith("txt") && EmbeddedTypefaces.TryGetValue("txt_____.ttf", out var tx)) return (tx, korFont, true);
-        if (fStyleName.StartsWith("monotxt") && EmbeddedTypefaces.TryGetValue("monotxt_.ttf", out var mtx)) return (mtx, korFont, true);
-        if (fStyleName.StartsWith("isocp"))
+        if (fontFileBaseLower.StartsWith("simplex") && EmbeddedTypefaces.TryGetValue("simplex_.ttf", out var sx)) return (sx, korFont, true);
+        if (fontFileBaseLower.StartsWith("txt") && EmbeddedTypefaces.TryGetValue("txt_____.ttf", out var tx)) return (tx, korFont, true);
+        if (fontFileBaseLower.StartsWith("monotxt") && EmbeddedTypefaces.TryGetValue("monotxt_.ttf", out var mtx)) return (mtx, korFont, true);
+        if (fontFileBaseLower.StartsWith("isocp"))
         {
             if (EmbeddedTypefaces.TryGetValue("isocpeur.ttf", out var ic)) return (ic, korFont, true);
             if (EmbeddedTypefaces.TryGetValue("isocp___.ttf", out var ic2)) return (ic2, korFont, true);
         }
         // Any name starting with "iso" that did not return under "isocp" lands here and uses the
         // isoct face if it is loaded.
-        if (fStyleName.StartsWith("isoct") || fStyleName.StartsWith("iso"))
+        if (fontFileBaseLower.StartsWith("isoct") || fontFileBaseLower.StartsWith("iso"))
         {
             if (EmbeddedTypefaces.TryGetValue("isoct___.ttf", out var i2)) return (i2, korFont, true);
         }
-        if (fStyleName.Contains("aigdt") && EmbeddedTypefaces.TryGetValue("AIGDT___.TTF", out var ad)) return (ad, korFont, true);
-        if (fStyleName.Contains("amgdt") && EmbeddedTypefaces.TryGetValue("AMGDT___.ttf", out var am)) return (am, korFont, true);
-        if (fStyleName.StartsWith("gdt") && EmbeddedTypefaces.TryGetValue("gdt_____.ttf", out var gd)) return (gd, korFont, true);
-        if (fStyleName.StartsWith("complex") || fStyleName.StartsWith("romanc") || fStyleName.StartsWith("romand"))
+        if (fontFileBaseLower.Contains("aigdt") && EmbeddedTypefaces.TryGetValue("AIGDT___.TTF", out var ad)) return (ad, korFont, true);
+        if (fontFileBaseLower.Contains("amgdt") && EmbeddedTypefaces.TryGetValue("AMGDT___.ttf", out var am)) return (am, korFont, true);
+        if (fontFileBaseLower.StartsWith("gdt") && EmbeddedTypefaces.TryGetValue("gdt_____.ttf", out var gd)) return (gd, korFont, true);
+        if (fontFileBaseLower.StartsWith("complex") || fontFileBaseLower.StartsWith("romanc") || fontFileBaseLower.StartsWith("romand"))
         {
             if (EmbeddedTypefaces.TryGetValue("complex_.ttf", out var cp)) return (cp, korFont, true);
         }
-        if (fStyleName.StartsWith("italic") && EmbeddedTypefaces.TryGetValue("italic__.ttf", out var it)) return (it, korFont, true);
+        if (fontFileBaseLower.StartsWith("italic") && EmbeddedTypefaces.TryGetValue("italic__.ttf", out var it)) return (it, korFont, true);
         
         // Fallback: Try loading custom TTF from Windows Fonts directory
         if (!sFontFile.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) && 
-            !string.IsNullOrWhiteSpace(fStyleName) && 
-            !fStyleName.StartsWith("romans") && 
-            !fStyleName.Equals("standard", StringComparison.OrdinalIgnoreCase))
+            !string.IsNullOrWhiteSpace(fontFileBaseLower) && 
+            !fontFileBaseLower.StartsWith("romans") && 
+            !fontFileBaseLower.Equals("standard", StringComparison.OrdinalIgnoreCase))
         {
-            var customTypeface = GetOrLoadSystemFont(fStyleName, isBold);
+            var customTypeface = GetOrLoadSystemFont(fontFileBaseLower, isBold);
             if (customTypeface != null)
             {
                 return (customTypeface, korFont, false);
@@ -651,32 +651,32 @@ public static class CadFontManager
         else if (run.SpecialGlyph == CadSpecialGlyph.CounterboreSymbol)
         {
             float slotW = run.Width;
-            float halfH = fPx * 0.62f;
-            float yTop = y - halfH;
+            float symbolHeight = fPx * 0.62f;
+            float yTop = y - symbolHeight;
             float yBottom = y - fPx * 0.04f;
             // Top points move by the skew at full symbol height while bottom points stay put,
             // giving the same shear as the glyphs around it.
-            float baselineSkewOffset = halfH * -skewX;
+            float topSkewOffset = symbolHeight * -skewX;
             float leftStemX = x + slotW * 0.14f;
             float rightStemX = x + slotW * 0.86f;
             
             using var path = new SKPath();
-            path.MoveTo(leftStemX + baselineSkewOffset, yTop);
+            path.MoveTo(leftStemX + topSkewOffset, yTop);
             path.LineTo(leftStemX, yBottom);
             path.LineTo(rightStemX, yBottom);
-            path.LineTo(rightStemX + baselineSkewOffset, yTop);
+            path.LineTo(rightStemX + topSkewOffset, yTop);
             canvas.DrawPath(path, vectorPaint);
             DrawUnderlineIfNeeded();
         }
         else if (run.SpecialGlyph == CadSpecialGlyph.CountersinkSymbol)
         {
             float slotW = run.Width;
-            float halfH = fPx * 0.60f;
-            float yTop = y - halfH;
+            float symbolHeight = fPx * 0.60f;
+            float yTop = y - symbolHeight;
             float yBottom = y - fPx * 0.04f;
-            float baselineSkewOffset = halfH * -skewX;
-            float leftX = x + slotW * 0.12f + baselineSkewOffset;
-            float rightX = x + slotW * 0.88f + baselineSkewOffset;
+            float topSkewOffset = symbolHeight * -skewX;
+            float leftX = x + slotW * 0.12f + topSkewOffset;
+            float rightX = x + slotW * 0.88f + topSkewOffset;
             float vertexX = x + slotW * 0.5f;
             
             using var path = new SKPath();
@@ -689,18 +689,18 @@ public static class CadFontManager
         else if (run.SpecialGlyph == CadSpecialGlyph.DepthSymbol)
         {
             float slotW = run.Width;
-            float halfH = fPx * 0.68f;
-            float yTop = y - halfH;
+            float symbolHeight = fPx * 0.68f;
+            float yTop = y - symbolHeight;
             float yBottom = y - fPx * 0.02f;
-            float baselineSkewOffset = halfH * -skewX;
+            float topSkewOffset = symbolHeight * -skewX;
             
-            float topLeftX = x + slotW * 0.14f + baselineSkewOffset;
-            float topRightX = x + slotW * 0.86f + baselineSkewOffset;
-            float stemTopX = x + slotW * 0.5f + baselineSkewOffset;
+            float topLeftX = x + slotW * 0.14f + topSkewOffset;
+            float topRightX = x + slotW * 0.86f + topSkewOffset;
+            float stemTopX = x + slotW * 0.5f + topSkewOffset;
             float stemBottomX = x + slotW * 0.5f;
             
             float arrowLength = slotW * 0.24f;
-            float arrowHeight = halfH * 0.34f;
+            float arrowHeight = symbolHeight * 0.34f;
             float arrowShear = arrowHeight * -skewX;
             
             canvas.DrawLine(topLeftX, yTop, topRightX, yTop, vectorPaint);

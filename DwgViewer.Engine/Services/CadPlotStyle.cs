@@ -189,7 +189,7 @@ namespace DwgViewer.Engine.Services
         {
             string[] bundledFiles = { "GALLARIO.ctb", "GALLARIO_Logo.ctb", "GALLARIO.stb", "acad.ctb", "acad.stb", "Autodesk-Color.stb", "Autodesk-MONO.stb", "DWF Virtual Pens.ctb", "Fill Patterns.ctb", "Grayscale.ctb", "monochrome.ctb", "monochrome.stb", "Screening 100%.ctb", "Screening 75%.ctb", "Screening 50%.ctb", "Screening 25%.ctb" };
             string assetFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "PlotStyles");
-            string autoCadSys = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk");
+            string autodeskAppDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk");
             
             Assembly asm = Assembly.GetExecutingAssembly();
             string[] manifestNames = asm.GetManifestResourceNames();
@@ -220,11 +220,11 @@ namespace DwgViewer.Engine.Services
                     }
                 }
 
-                if (rawBytes == null && Directory.Exists(autoCadSys))
+                if (rawBytes == null && Directory.Exists(autodeskAppDataFolder))
                 {
                     try
                     {
-                        string? sysMatch = Directory.EnumerateFiles(autoCadSys, fileName, SearchOption.AllDirectories).FirstOrDefault();
+                        string? sysMatch = Directory.EnumerateFiles(autodeskAppDataFolder, fileName, SearchOption.AllDirectories).FirstOrDefault();
                         if (!string.IsNullOrWhiteSpace(sysMatch) && File.Exists(sysMatch))
                         {
                             rawBytes = File.ReadAllBytes(sysMatch);
@@ -366,11 +366,11 @@ namespace DwgViewer.Engine.Services
                         }
                         else if (parseMode == "aci_table")
                         {
-                            if (int.TryParse(key, out int aci) && aci >= 0 && aci < 255)
+                            if (int.TryParse(key, out int zeroBasedAci) && zeroBasedAci >= 0 && zeroBasedAci < 255)
                             {
                                 // Keys are zero-based but colour numbers are one-based. Key 0
                                 // fills slot 1 and key 254 fills slot 255.
-                                table.AciToNamedStyleMap[aci + 1] = val;
+                                table.AciToNamedStyleMap[zeroBasedAci + 1] = val;
                             }
                         }
                         else if (parseMode == "plot_style" && targetPlotStyleNo >= 0)
@@ -405,12 +405,12 @@ namespace DwgViewer.Engine.Services
             if (!useObjColor)
             {
                 // In a monochrome table the object-colour value stays black.
-                int bgr = isObjColorValue ? 0 : colorVal;
+                int rgb = isObjColorValue ? 0 : colorVal;
                 // Red comes from bits 16 to 23, green from bits 8 to 15 and blue from bits 0 to 7,
                 // and the top byte is ignored. For example, 0xC2FF8000 gives R=255, G=128, B=0.
-                r = (byte)((bgr >> 16) & 0xFF);
-                g = (byte)((bgr >> 8) & 0xFF);
-                b = (byte)(bgr & 0xFF);
+                r = (byte)((rgb >> 16) & 0xFF);
+                g = (byte)((rgb >> 8) & 0xFF);
+                b = (byte)(rgb & 0xFF);
             }
 
             // Index 0 or an out-of-range index yields 0 mm, which makes the resolver fall back to
