@@ -1,5 +1,4 @@
 using DwgViewer.Engine.Models;
-using DwgViewer.Engine.Services;
 using Xunit;
 using E = DwgViewer.Engine.Services.Cad2DEngineService;
 
