@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using DwgViewer.Engine.Common;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using EngineLogger = DwgViewer.Engine.Common.AppLogger;
 
 namespace DwgViewer.App.Common;

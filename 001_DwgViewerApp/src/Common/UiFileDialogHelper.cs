@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using DwgViewer.Engine.Common;

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using DwgViewer.Engine.Models;
 
 namespace DwgViewer.App.Models;
 

@@ -1,6 +1,3 @@
-using DwgViewer.App.Common;
-using DwgViewer.App.Cli;
-
 namespace DwgViewer.App.Models;
 
 /// <summary>

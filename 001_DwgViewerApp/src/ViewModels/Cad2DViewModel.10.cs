@@ -1,8 +1,4 @@
-using System;
-using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DwgViewer.App.Models;
-using DwgViewer.Engine.Models;
 
 namespace DwgViewer.App.ViewModels;
 

@@ -1,12 +1,9 @@
-using System.Collections.Concurrent;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DwgViewer.App.Models;
 using DwgViewer.App.Views;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
-using Microsoft.Win32;
-using System.Linq;
 
 namespace DwgViewer.App.ViewModels;
 

@@ -1,8 +1,5 @@
-using System;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
-using Microsoft.Win32;
 using DwgViewer.App.Cli;
 using DwgViewer.Engine.Common;
 

@@ -1,14 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DwgViewer.Engine.Models;
-using DwgViewer.Engine.Services;
-using SkiaSharp;
 using DwgViewer.App.Models;
 
 namespace DwgViewer.App.ViewModels;

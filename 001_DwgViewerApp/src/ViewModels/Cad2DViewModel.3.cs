@@ -1,10 +1,7 @@
-using System;
-using SkiaSharp;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
-using System.Linq;
 
 namespace DwgViewer.App.ViewModels
 {

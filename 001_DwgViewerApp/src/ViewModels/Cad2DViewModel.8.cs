@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
 

@@ -1,17 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using DwgViewer.Engine.Models;
 using DwgViewer.Engine.Services;
-using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
-using System.Windows;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfMessageBox = System.Windows.MessageBox;
-using Wpf3DPoint = System.Windows.Media.Media3D.Point3D;
 
 namespace DwgViewer.App.ViewModels
 {

@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
