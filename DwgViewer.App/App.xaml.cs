@@ -16,7 +16,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        // Registers the code-page encodings that .NET 8 lacks by default, so legacy encodings can
+        // Registers the code-page encodings that .NET lacks by default, so legacy encodings can
         // be resolved.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 

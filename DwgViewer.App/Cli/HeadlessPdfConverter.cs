@@ -27,9 +27,9 @@ public static class HeadlessPdfConverter
 
             // Visible && !Frozen layers, as Cad2DViewModel.GetVisibleLayerSet builds them.
             var visibleLayers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var l in doc.Layers)
+            foreach (var layer in doc.Layers)
             {
-                if (l.IsVisible && !l.IsFrozen) visibleLayers.Add(l.Name);
+                if (layer.IsVisible && !layer.IsFrozen) visibleLayers.Add(layer.Name);
             }
             if (visibleLayers.Count == 0 && doc.Layers.Count == 0) visibleLayers.Add("0");
 

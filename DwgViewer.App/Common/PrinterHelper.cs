@@ -44,14 +44,14 @@ public static class PrinterHelper
                     using var heldQueue = queue;
                     // FullName is preferred so network connections appear with their full name;
                     // Name is the fallback when it is blank.
-                    var pName = !string.IsNullOrWhiteSpace(queue.FullName) ? queue.FullName : queue.Name;
-                    if (string.IsNullOrWhiteSpace(pName)) continue;
+                    var printerName = !string.IsNullOrWhiteSpace(queue.FullName) ? queue.FullName : queue.Name;
+                    if (string.IsNullOrWhiteSpace(printerName)) continue;
 
                     // Names are de-duplicated without regard to case, since a queue can be listed
                     // both as local and as a connection.
-                    if (!System.Linq.Enumerable.Contains(printerNames, pName, StringComparer.OrdinalIgnoreCase))
+                    if (!System.Linq.Enumerable.Contains(printerNames, printerName, StringComparer.OrdinalIgnoreCase))
                     {
-                        printerNames.Add(pName);
+                        printerNames.Add(printerName);
                     }
                 }
             }

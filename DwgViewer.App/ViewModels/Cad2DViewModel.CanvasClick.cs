@@ -634,13 +634,13 @@ namespace DwgViewer.App.ViewModels
 
                 case CadActiveTool.Trim:
                     {
-                        var cuttingEnt = Cad2DEngineService.HitTestEntity(Entities, GetVisibleLayerSet(), GetLockedLayerSet(), worldPt, pickRadiusWorld);
-                        if (cuttingEnt != null)
+                        var trimTargetEnt = Cad2DEngineService.HitTestEntity(Entities, GetVisibleLayerSet(), GetLockedLayerSet(), worldPt, pickRadiusWorld);
+                        if (trimTargetEnt != null)
                         {
                             PushUndoSnapshot();
                             // The hit entity is turned into the line that will be trimmed, using
                             // the click point.
-                            var targetLine = ResolveTargetLineForTrimExtend(cuttingEnt, worldPt);
+                            var targetLine = ResolveTargetLineForTrimExtend(trimTargetEnt, worldPt);
                             // A successful trim can split the line in two; the second piece comes
                             // back as extraPart and is added here.
                             if (targetLine != null && Cad2DEngineService.TryTrimLineEntity(targetLine, Entities, GetVisibleLayerSet(), worldPt, out var extraPart))
@@ -669,11 +669,11 @@ namespace DwgViewer.App.ViewModels
 
                 case CadActiveTool.Extend:
                     {
-                        var boundEnt = Cad2DEngineService.HitTestEntity(Entities, GetVisibleLayerSet(), GetLockedLayerSet(), worldPt, pickRadiusWorld);
-                        if (boundEnt != null)
+                        var extendTargetEnt = Cad2DEngineService.HitTestEntity(Entities, GetVisibleLayerSet(), GetLockedLayerSet(), worldPt, pickRadiusWorld);
+                        if (extendTargetEnt != null)
                         {
                             PushUndoSnapshot();
-                            var targetLine = ResolveTargetLineForTrimExtend(boundEnt, worldPt);
+                            var targetLine = ResolveTargetLineForTrimExtend(extendTargetEnt, worldPt);
                             if (targetLine != null && Cad2DEngineService.TryExtendLineEntity(targetLine, Entities, GetVisibleLayerSet(), worldPt))
                             {
                                 TotalEntityCount = Entities.Count;
@@ -724,19 +724,19 @@ namespace DwgViewer.App.ViewModels
 
                                 if (line1 != null && line2 != null && line1 != line2)
                                 {
-                                    CadRenderEntity? fEnt = null;
+                                    CadRenderEntity? cornerEntity = null;
                                     CadPoint2D pointA = default, pointB = default, pointC = default, pointD = default;
                                     // The out points go to the two engine calls in opposite order:
                                     // pointD..pointA for fillet, pointA..pointD for chamfer. None
-                                    // of the four is read afterwards; only fEnt and the edited
+                                    // of the four is read afterwards; only cornerEntity and the edited
                                     // lines are kept.
                                     bool success = isFilletOp
-                                        ? Cad2DEngineService.TryFilletLines(line1, StepPoint1.Value, line2, worldPt, FilletRadiusMm, true, out fEnt, out pointD, out pointC, out pointB, out pointA)
-                                        : Cad2DEngineService.TryChamferLines(line1, StepPoint1.Value, line2, worldPt, ChamferDistanceMm, ChamferDistanceMm, true, out fEnt, out pointA, out pointB, out pointC, out pointD);
+                                        ? Cad2DEngineService.TryFilletLines(line1, StepPoint1.Value, line2, worldPt, FilletRadiusMm, true, out cornerEntity, out pointD, out pointC, out pointB, out pointA)
+                                        : Cad2DEngineService.TryChamferLines(line1, StepPoint1.Value, line2, worldPt, ChamferDistanceMm, ChamferDistanceMm, true, out cornerEntity, out pointA, out pointB, out pointC, out pointD);
 
                                     if (success)
                                     {
-                                        if (fEnt != null) Entities.Add(fEnt);
+                                        if (cornerEntity != null) Entities.Add(cornerEntity);
                                         TotalEntityCount = Entities.Count;
                                         // Fillet and chamfer are the only edits here that refresh
                                         // the per-layer counts.

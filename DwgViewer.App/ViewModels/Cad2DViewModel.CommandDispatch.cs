@@ -15,9 +15,9 @@ namespace DwgViewer.App.ViewModels
         private void ApplySelectedColorToHighlightedEntities(string hex)
         {
             var rgb = ParseHexToRgb(hex);
-            byte r = rgb.Item1;
-            byte g = rgb.Item2;
-            byte b = rgb.Item3;
+            byte r = rgb.R;
+            byte g = rgb.G;
+            byte b = rgb.B;
 
             var selectedEntities = Entities.Where(e => e.IsSelected).ToList();
             if (selectedEntities.Count > 0)
@@ -57,18 +57,18 @@ namespace DwgViewer.App.ViewModels
                 return (220, 38, 38);
             }
 
-            string c = hex.Trim().TrimStart('#');
+            string hexDigits = hex.Trim().TrimStart('#');
             // An 8-digit value is taken as alpha first, and the alpha is dropped. For example
             // "#80FF0000" becomes "FF0000", which gives (255, 0, 0).
-            if (c.Length == 8) c = c.Substring(2); // #AARRGGBB 처리 지원
+            if (hexDigits.Length == 8) hexDigits = hexDigits.Substring(2); // #AARRGGBB 처리 지원
 
             // Each pair is parsed with the invariant culture so the current UI culture cannot
             // change the result. Lengths other than 6 after trimming, such as "F00", fall back to
             // the default colour.
-            if (c.Length == 6 &&
-                byte.TryParse(c.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte r) &&
-                byte.TryParse(c.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte g) &&
-                byte.TryParse(c.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte b))
+            if (hexDigits.Length == 6 &&
+                byte.TryParse(hexDigits.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte r) &&
+                byte.TryParse(hexDigits.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte g) &&
+                byte.TryParse(hexDigits.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte b))
             {
                 return (r, g, b);
             }
@@ -677,11 +677,11 @@ namespace DwgViewer.App.ViewModels
 
             // The tool name is read before the reset, because ActiveTool is changed to Select
             // straight afterwards.
-            string prev = ActiveTool.ToString();
+            string finishedToolName = ActiveTool.ToString();
             ResetInteractiveStepState();
             ActiveTool = CadActiveTool.Select;
             CommandPromptText = "명령:";
-            StatusMessage = $"{prev} 명령 완료.";
+            StatusMessage = $"{finishedToolName} 명령 완료.";
             RequestCanvasRedraw?.Invoke();
         }
     }

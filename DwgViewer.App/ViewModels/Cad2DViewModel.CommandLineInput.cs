@@ -224,11 +224,11 @@ public partial class Cad2DViewModel : ObservableObject
 
         // Exactly two non-empty parts are needed, so "1,2,3" and "1," both fail.
         var parts = input.Split(',', StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length == 2 && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double X) &&
-            double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double Y))
+        if (parts.Length == 2 && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double x) &&
+            double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
         {
             var origin = relativeMode && basePt.HasValue ? basePt.Value : new CadPoint2D(0.0, 0.0);
-            result = new CadPoint2D(origin.X + X, origin.Y + Y);
+            result = new CadPoint2D(origin.X + x, origin.Y + y);
             return true;
         }
         return false;

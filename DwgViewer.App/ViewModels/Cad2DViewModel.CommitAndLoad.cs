@@ -54,15 +54,15 @@ namespace DwgViewer.App.ViewModels
                 }
                 else if (ent.Kind == CadEntityKind.Polyline && ent.Vertices.Count >= 2)
                 {
-                    var loopCount = ent.Vertices.Count;
+                    var vertexCount = ent.Vertices.Count;
                     // An open polyline with N vertices has N-1 segments. A closed one adds a
                     // wrap-around segment from the last vertex back to the first, which the modulo
                     // on the next index produces.
-                    var useClose = ent.IsClosed ? loopCount : loopCount - 1;
-                    for (var j = 0; j < useClose; j++)
+                    var segmentCount = ent.IsClosed ? vertexCount : vertexCount - 1;
+                    for (var j = 0; j < segmentCount; j++)
                     {
                         var v1 = ent.Vertices[j];
-                        var v2 = ent.Vertices[(j + 1) % loopCount];
+                        var v2 = ent.Vertices[(j + 1) % vertexCount];
                         var d = Cad2DEngineService.DistancePointToSegment(worldPt, v1, v2);
                         if (d < minDist)
                         {
@@ -212,11 +212,11 @@ namespace DwgViewer.App.ViewModels
                 // child gets the same formatting and its own bounds recalculated.
                 if (editingTarget.Kind == CadEntityKind.DimGroup && editingTarget.SubEntities.Count > 0)
                 {
-                    var attrTxt = editingTarget.SubEntities.FirstOrDefault(s => s.Kind == CadEntityKind.Text);
-                    if (attrTxt != null)
+                    var dimText = editingTarget.SubEntities.FirstOrDefault(s => s.Kind == CadEntityKind.Text);
+                    if (dimText != null)
                     {
-                        ApplyInlineFormattingToTarget(attrTxt);
-                        attrTxt.RecomputeBounds();
+                        ApplyInlineFormattingToTarget(dimText);
+                        dimText.RecomputeBounds();
                     }
                 }
 
@@ -556,10 +556,10 @@ namespace DwgViewer.App.ViewModels
                 // A wider-than-tall region takes the 2480×1748 pixel canvas with a 420 mm paper
                 // width, and a taller one takes 1748×2480 with 297 mm. This keeps the output
                 // aspect close to the region's.
-                var isPortrait = regionBox.Width >= regionBox.Height;
-                var outW = isPortrait ? 2480 : 1748;
-                var outH = isPortrait ? 1748 : 2480;
-                var paperW = isPortrait ? 420.0 : 297.0;
+                var isLandscape = regionBox.Width >= regionBox.Height;
+                var outW = isLandscape ? 2480 : 1748;
+                var outH = isLandscape ? 1748 : 2480;
+                var paperW = isLandscape ? 420.0 : 297.0;
 
                 using var bmp = Cad2DEngineService.RenderPlotBitmap(
                     Entities,

@@ -159,14 +159,14 @@ public partial class Cad2DViewModel
             if (idx >= 0) Entities.RemoveAt(idx);
             Entities.AddRange(subLines);
 
-            CadRenderEntity? bestLine2 = null;
-            double bestDist2 = double.MaxValue;
+            CadRenderEntity? nearestSegment = null;
+            double nearestSegmentDist = double.MaxValue;
             foreach (var l in subLines)
             {
                 double d = Cad2DEngineService.DistancePointToSegment(clickPt, l.StartPoint, l.EndPoint);
-                if (d < bestDist2) { bestDist2 = d; bestLine2 = l; }
+                if (d < nearestSegmentDist) { nearestSegmentDist = d; nearestSegment = l; }
             }
-            return bestLine2;
+            return nearestSegment;
         }
         return null;
     }
@@ -184,12 +184,12 @@ public partial class Cad2DViewModel
         var polylinesToExplode = Entities.Where(e => e.Kind == CadEntityKind.Polyline && visible.Contains(e.LayerName) && !locked.Contains(e.LayerName))
                                          .Where(p => CadBoundingBox2D.FromPoints(p.Vertices).Intersects(box))
                                          .ToList();
-        foreach (var exp in polylinesToExplode)
+        foreach (var polyline in polylinesToExplode)
         {
-            var subLines = Cad2DEngineService.ExplodePolylineToLines(exp);
+            var subLines = Cad2DEngineService.ExplodePolylineToLines(polyline);
             if (subLines.Count > 0)
             {
-                Entities.Remove(exp);
+                Entities.Remove(polyline);
                 Entities.AddRange(subLines);
             }
         }
@@ -256,12 +256,12 @@ public partial class Cad2DViewModel
         var polylinesToExplode = Entities.Where(e => e.Kind == CadEntityKind.Polyline && visible.Contains(e.LayerName) && !locked.Contains(e.LayerName))
                                          .Where(p => CadBoundingBox2D.FromPoints(p.Vertices).Intersects(box))
                                          .ToList();
-        foreach (var exp in polylinesToExplode)
+        foreach (var polyline in polylinesToExplode)
         {
-            var subLines = Cad2DEngineService.ExplodePolylineToLines(exp);
+            var subLines = Cad2DEngineService.ExplodePolylineToLines(polyline);
             if (subLines.Count > 0)
             {
-                Entities.Remove(exp);
+                Entities.Remove(polyline);
                 Entities.AddRange(subLines);
             }
         }

@@ -234,10 +234,10 @@ public partial class Cad2DViewModel
                     var entHex = $"#{firstSel.ColorR:X2}{firstSel.ColorG:X2}{firstSel.ColorB:X2}";
                     // Only indices 1 to 255 take part in matching; 0 and 256 mean ByBlock and
                     // ByLayer, not a fixed color.
-                    var matchesAci = firstSel.AciColorIndex is >= 1 and <= 255;
+                    var hasFixedAciColor = firstSel.AciColorIndex is >= 1 and <= 255;
                     var matched = ColorComboOptions.FirstOrDefault(c => !c.IsByLayer && !c.IsCustomPicker &&
                         (string.Equals(c.SwatchHex, entHex, StringComparison.OrdinalIgnoreCase)
-                         || (matchesAci && c.AciIndex == firstSel.AciColorIndex)));
+                         || (hasFixedAciColor && c.AciIndex == firstSel.AciColorIndex)));
 
                     if (matched is null)
                     {
@@ -351,8 +351,8 @@ public partial class Cad2DViewModel
         // Example: with 4 layers an unnamed new layer becomes Layer_5; a name that already exists
         // returns that layer without changes or an undo step.
         var finalName = string.IsNullOrWhiteSpace(name) ? $"Layer_{_allLayers.Count + 1}" : name.Trim();
-        var exist = FindLayerByName(finalName);
-        if (exist != null) return exist;
+        var existingLayer = FindLayerByName(finalName);
+        if (existingLayer != null) return existingLayer;
 
         // The snapshot is taken only after the duplicate check, so a rejected add leaves no empty
         // undo step.
@@ -452,10 +452,10 @@ public partial class Cad2DViewModel
 
         // Line type flags are derived from the name, so they stay in step when the layer's line
         // type is edited.
-        DwgViewer.Engine.Services.Cad2DEngineService.ClassifyLineTypeFlags(layer.LineTypeName, null, out var isP, out var isC, out var isD);
-        layer.IsPhantomLine = isP;
-        layer.IsCenterLine = isC;
-        layer.IsDashed = isD;
+        DwgViewer.Engine.Services.Cad2DEngineService.ClassifyLineTypeFlags(layer.LineTypeName, null, out var isPhantom, out var isCenter, out var isDashed);
+        layer.IsPhantomLine = isPhantom;
+        layer.IsCenterLine = isCenter;
+        layer.IsDashed = isDashed;
         layer.RebuildSearchIndex();
 
         foreach (var ent in Entities.Where(e => string.Equals(e.LayerName, layer.Name, StringComparison.OrdinalIgnoreCase)))

@@ -1,8 +1,8 @@
 namespace DwgViewer.App.ViewModels;
 
 /// <summary>
-/// Active drawing/modify tool. The pieces name one tool in several ways (the alias switch sets
-/// one name, the click handler and previews test another), so those names share one value.
+/// Active drawing/modify tool. One tool goes by several names (the alias switch sets one name,
+/// the click handler and previews test another), so those names share one value.
 /// </summary>
 public enum CadActiveTool
 {

@@ -16,7 +16,7 @@ using SkiaSharp;
 namespace DwgViewer.App.Views;
 
 /// <summary>
-/// DWG 현대화 2D 제도 윈도우 (WPF 컴포넌트로 재작성) 코드 비하인드
+/// 2D 제도 윈도우 코드 비하인드
 /// </summary>
 public partial class Cad2DWindow : Window, IDisposable
 {
@@ -56,7 +56,7 @@ public partial class Cad2DWindow : Window, IDisposable
 
     // 캔버스 내 실시간 직접 문자 편집기(Inline Canvas Text Editor) 상태
     private bool _isInlineTextEditing = false;
-    private bool _isCommittingInlineText = false;
+    private bool _isClosingInlineTextEditor = false;
     private CadPoint2D _inlineTextWorldPos;
     private CadRenderEntity? _editingTextEntity = null;
 
@@ -413,7 +413,7 @@ public partial class Cad2DWindow : Window, IDisposable
 
     private void ZoomOutButton_Click(object sender, RoutedEventArgs e)
     {
-        _zoomScale = Math.Clamp(_zoomScale * 1.0 / 1.25, 0.01, 1000.0);
+        _zoomScale = Math.Clamp(_zoomScale / 1.25, 0.01, 1000.0);
         UpdateInlineTextEditorPosition();
         RenderCadViewport();
     }
@@ -461,10 +461,10 @@ public partial class Cad2DWindow : Window, IDisposable
 
             // A leading underline code is stripped for editing and reported as underline. The
             // trailing \l or %%u is removed only when it is present.
-            bool hasFormattingWrap = rawContent.StartsWith("\\L", StringComparison.OrdinalIgnoreCase) ||
+            bool hasUnderlineWrap = rawContent.StartsWith("\\L", StringComparison.OrdinalIgnoreCase) ||
                                      rawContent.StartsWith("%%u", StringComparison.OrdinalIgnoreCase);
 
-            if (hasFormattingWrap)
+            if (hasUnderlineWrap)
             {
                 string underlyingText = rawContent.StartsWith("\\L", StringComparison.OrdinalIgnoreCase)
                     ? rawContent.Substring(2)
@@ -481,7 +481,7 @@ public partial class Cad2DWindow : Window, IDisposable
                 }
             }
 
-            ViewModel.InlineTextIsUnderlined = hasFormattingWrap || _editingTextEntity.TextIsUnderlined;
+            ViewModel.InlineTextIsUnderlined = hasUnderlineWrap || _editingTextEntity.TextIsUnderlined;
             ViewModel.InlineTextIsBold = _editingTextEntity.TextIsBold;
             ViewModel.InlineTextObliqueDeg = _editingTextEntity.TextObliqueDeg;
             // Heights of 0.1 or less are treated as unset and keep the current default.
@@ -587,8 +587,8 @@ public partial class Cad2DWindow : Window, IDisposable
     {
         // The commit flag makes a re-entrant commit a no-op. Hiding the editor can move focus and
         // fire LostKeyboardFocus, which calls this again.
-        if (!_isInlineTextEditing || _isCommittingInlineText) return;
-        _isCommittingInlineText = true;
+        if (!_isInlineTextEditing || _isClosingInlineTextEditor) return;
+        _isClosingInlineTextEditor = true;
 
         try
         {
@@ -620,7 +620,7 @@ public partial class Cad2DWindow : Window, IDisposable
         }
         finally
         {
-            _isCommittingInlineText = false;
+            _isClosingInlineTextEditor = false;
         }
     }
 
@@ -628,9 +628,9 @@ public partial class Cad2DWindow : Window, IDisposable
     {
         if (!_isInlineTextEditing) return;
 
-        // The commit flag is also raised while cancelling, so a focus loss caused by collapsing
+        // The closing flag is raised while cancelling too, so a focus loss caused by collapsing
         // the editor does not commit the text being discarded.
-        _isCommittingInlineText = true;
+        _isClosingInlineTextEditor = true;
         try
         {
             if (_editingTextEntity != null)
@@ -645,7 +645,7 @@ public partial class Cad2DWindow : Window, IDisposable
         }
         finally
         {
-            _isCommittingInlineText = false;
+            _isClosingInlineTextEditor = false;
         }
     }
 
@@ -696,7 +696,7 @@ public partial class Cad2DWindow : Window, IDisposable
 
         // A width of 0 means no size has been seen yet. Only that first sizing zooms to extents,
         // and later resizes keep the current view.
-        bool isInitialLoad = _pixelWidth == 0;
+        bool isFirstSizing = _pixelWidth == 0;
         _pixelWidth = newW;
         _pixelHeight = newH;
 
@@ -705,7 +705,7 @@ public partial class Cad2DWindow : Window, IDisposable
         _canvasBitmap = new WriteableBitmap(_pixelWidth, _pixelHeight, 96.0, 96.0, PixelFormats.Bgra32, null);
         CadViewportImage.Source = _canvasBitmap;
 
-        if (isInitialLoad)
+        if (isFirstSizing)
         {
             ZoomToExtents();
         }
@@ -840,10 +840,10 @@ public partial class Cad2DWindow : Window, IDisposable
         {
             if (ViewModel.CustomPlotWindowBounds.HasValue)
             {
-                var scrRect = ViewModel.CustomPlotWindowBounds.Value;
+                var plotWindowBounds = ViewModel.CustomPlotWindowBounds.Value;
                 // The top-left corner uses MaxY because of the Y flip.
-                var p1 = WorldToScreen(new CadPoint2D(scrRect.MinX, scrRect.MaxY));
-                var p2 = WorldToScreen(new CadPoint2D(scrRect.MaxX, scrRect.MinY));
+                var p1 = WorldToScreen(new CadPoint2D(plotWindowBounds.MinX, plotWindowBounds.MaxY));
+                var p2 = WorldToScreen(new CadPoint2D(plotWindowBounds.MaxX, plotWindowBounds.MinY));
                 using var plotRectPaint = new SKPaint
                 {
                     Color = new SKColor(249, 115, 22, 210), // 주황 인쇄창 색
@@ -867,7 +867,7 @@ public partial class Cad2DWindow : Window, IDisposable
                 // direction.
                 float ex = basePt1.X + (float)(Math.Cos(rad) * 2000.0);
                 float ey = basePt1.Y - (float)(Math.Sin(rad) * 2000.0);
-                using var poLarPaint = new SKPaint
+                using var polarGuidePaint = new SKPaint
                 {
                     Color = new SKColor(74, 222, 128, 160),
                     Style = SKPaintStyle.Stroke,
@@ -875,7 +875,7 @@ public partial class Cad2DWindow : Window, IDisposable
                     PathEffect = dashEffectDash,
                     IsAntialias = true
                 };
-                canvas.DrawLine(basePt1.X, basePt1.Y, ex, ey, poLarPaint);
+                canvas.DrawLine(basePt1.X, basePt1.Y, ex, ey, polarGuidePaint);
             }
         }
 
@@ -913,15 +913,14 @@ public partial class Cad2DWindow : Window, IDisposable
         // mm cells with heavy lines every 50 mm.
         double stepMm = targetPixelSpacing / _zoomScale;
 
-        double hardStep = 1.0;
-        if (stepMm <= 1.5) hardStep = 1.0;
-        else if (stepMm <= 7.5) hardStep = 5.0;
-        else if (stepMm <= 20.0) hardStep = 10.0;
-        else if (stepMm <= 75.0) hardStep = 50.0;
-        else if (stepMm <= 200.0) hardStep = 100.0;
-        else hardStep = 500.0;
+        double cellStep = 1.0;
+        if (stepMm <= 1.5) cellStep = 1.0;
+        else if (stepMm <= 7.5) cellStep = 5.0;
+        else if (stepMm <= 20.0) cellStep = 10.0;
+        else if (stepMm <= 75.0) cellStep = 50.0;
+        else if (stepMm <= 200.0) cellStep = 100.0;
+        else cellStep = 500.0;
 
-        double cellStep = hardStep;
         double heavyStep = cellStep * 5.0;
 
         using var normalMeshPaint = new SKPaint { Color = new SKColor(30, 41, 59, 90), StrokeWidth = 1.0f };
@@ -984,10 +983,10 @@ public partial class Cad2DWindow : Window, IDisposable
                 if (ViewModel.StepPoint1.HasValue)
                 {
                     var layerInfo = ViewModel.ActiveLayer;
-                    bool isValidLayer = layerInfo != null && !string.IsNullOrWhiteSpace(layerInfo.LineTypeName) && !string.Equals(layerInfo.LineTypeName.Trim(), "Continuous", StringComparison.OrdinalIgnoreCase);
-                    bool hasDashed = ViewModel.UseByLayerLineType ? (isValidLayer && layerInfo!.IsDashed) : ViewModel.SelectedIsDashed;
-                    bool hasCenter = ViewModel.UseByLayerLineType ? (isValidLayer && layerInfo!.IsCenterLine) : ViewModel.SelectedIsCenterLine;
-                    bool hasPhantom = ViewModel.UseByLayerLineType ? (isValidLayer && layerInfo!.IsPhantomLine) : ViewModel.SelectedIsPhantomLine;
+                    bool layerHasPatternLineType = layerInfo != null && !string.IsNullOrWhiteSpace(layerInfo.LineTypeName) && !string.Equals(layerInfo.LineTypeName.Trim(), "Continuous", StringComparison.OrdinalIgnoreCase);
+                    bool hasDashed = ViewModel.UseByLayerLineType ? (layerHasPatternLineType && layerInfo!.IsDashed) : ViewModel.SelectedIsDashed;
+                    bool hasCenter = ViewModel.UseByLayerLineType ? (layerHasPatternLineType && layerInfo!.IsCenterLine) : ViewModel.SelectedIsCenterLine;
+                    bool hasPhantom = ViewModel.UseByLayerLineType ? (layerHasPatternLineType && layerInfo!.IsPhantomLine) : ViewModel.SelectedIsPhantomLine;
 
                     using var linePathEffectPaint = new SKPaint
                     {
@@ -1109,26 +1108,26 @@ public partial class Cad2DWindow : Window, IDisposable
                     canvas.DrawLine(scrPt.X, scrPt.Y - 14, scrPt.X, scrPt.Y + 14, arrPaint);
 
                     // 선택된 객체의 극좌표 방사형 프리뷰 궤적 렌더
-                    var prm = ViewModel.CurrentArrayParameters;
+                    var arrayParams = ViewModel.CurrentArrayParameters;
                     // The preview count is clamped to 2..36, so the divisor above is never zero
                     // and the ghost copies stay bounded.
-                    int cnt = Math.Clamp(prm.PolarCount, 2, 36);
-                    double fill = prm.FillAngleDeg;
+                    int previewCount = Math.Clamp(arrayParams.PolarCount, 2, 36);
+                    double fill = arrayParams.FillAngleDeg;
                     // A fill angle of zero is treated as a full circle.
                     if (Math.Abs(fill) < 1e-4) fill = 360.0;
                     // A full 360° fill divides by the count, because the last copy would land on
                     // the original. A partial fill divides by count − 1 so that both ends are
                     // occupied. For example, 360° with 6 items gives 60° steps, and 180° with 4
                     // items also gives 60° steps (0, 60, 120, 180).
-                    double angleStep = Math.Abs(Math.Abs(fill) - 360.0) < 0.001 ? (fill / cnt) : (fill / (cnt - 1));
+                    double angleStep = Math.Abs(Math.Abs(fill) - 360.0) < 0.001 ? (fill / previewCount) : (fill / (previewCount - 1));
 
                     // The loop starts at j = 1 because index 0 would coincide with the selected
                     // entities, which are already drawn.
-                    for (int j = 1; j < cnt; j++)
+                    for (int j = 1; j < previewCount; j++)
                     {
                         double deg = angleStep * j;
                         double rad = deg * Math.PI / 180.0;
-                        DrawModifyGhostPreview(canvas, p => p.RotateAround(cur, rad), angleDeltaDeg: prm.RotateItems ? deg : 0);
+                        DrawModifyGhostPreview(canvas, p => p.RotateAround(cur, rad), angleDeltaDeg: arrayParams.RotateItems ? deg : 0);
                     }
                 }
                 break;
@@ -1209,16 +1208,16 @@ public partial class Cad2DWindow : Window, IDisposable
                     double angle = CadRenderEntity.NormalizeDeg(Math.Atan2(dy, dx) * 180.0 / Math.PI);
                     string distStr = $"L = {dist:0.00} mm (ΔX={dx:0.00}, ΔY={dy:0.00}, ∠{angle:0.0}°)";
 
-                    using var dimFont = new SKFont(_koreanTypeface, 12f);
+                    using var distanceFont = new SKFont(_koreanTypeface, 12f);
                     using var bgPaint = new SKPaint { Color = new SKColor(15, 23, 42, 235), Style = SKPaintStyle.Fill };
                     using var borderPaint = new SKPaint { Color = new SKColor(56, 189, 248, 220), Style = SKPaintStyle.Stroke, StrokeWidth = 1.0f };
                     using var textPaint = new SKPaint { Color = new SKColor(250, 204, 21), IsAntialias = true };
 
-                    float twidth = dimFont.MeasureText(distStr);
+                    float twidth = distanceFont.MeasureText(distStr);
                     var textRect = SKRect.Create(scrCur.X + 14, scrCur.Y + 42, twidth + 16, 24);
                     canvas.DrawRoundRect(textRect, 4.0f, 4.0f, bgPaint);
                     canvas.DrawRoundRect(textRect, 4.0f, 4.0f, borderPaint);
-                    canvas.DrawText(distStr, textRect.Left + 8, textRect.Top + 16, SKTextAlign.Left, dimFont, textPaint);
+                    canvas.DrawText(distStr, textRect.Left + 8, textRect.Top + 16, SKTextAlign.Left, distanceFont, textPaint);
                 }
                 break;
 
@@ -1232,16 +1231,16 @@ public partial class Cad2DWindow : Window, IDisposable
                 {
                     var dimPt1 = ViewModel.StepPoint1.Value;
                     var dimPt2 = ViewModel.StepPoint2.Value;
-                    var previewLinDim = new CadRenderEntity { Kind = CadEntityKind.Dimension, TextHeight = ViewModel.DefaultTextHeightMm, ColorR = 250, ColorG = 204, ColorB = 21 };
+                    var previewDim = new CadRenderEntity { Kind = CadEntityKind.Dimension, TextHeight = ViewModel.DefaultTextHeightMm, ColorR = 250, ColorG = 204, ColorB = 21 };
                     if (ViewModel.ActiveTool == CadActiveTool.LinearDimension)
                     {
-                        Cad2DEngineService.ConfigureLinearDimension(previewLinDim, dimPt1, dimPt2, cur, false);
+                        Cad2DEngineService.ConfigureLinearDimension(previewDim, dimPt1, dimPt2, cur, false);
                     }
                     else
                     {
-                        Cad2DEngineService.ConfigureAlignedDimension(previewLinDim, dimPt1, dimPt2, cur);
+                        Cad2DEngineService.ConfigureAlignedDimension(previewDim, dimPt1, dimPt2, cur);
                     }
-                    DrawDimensionPreviewEntity(canvas, previewLinDim);
+                    DrawDimensionPreviewEntity(canvas, previewDim);
                 }
                 break;
 
@@ -1272,9 +1271,9 @@ public partial class Cad2DWindow : Window, IDisposable
                 {
                     if (ViewModel.StepPoint1.HasValue)
                     {
-                        var a_pt = WorldToScreen(ViewModel.PendingTargetEntity.StartPoint);
-                        var a_end = WorldToScreen(ViewModel.PendingTargetEntity.EndPoint);
-                        canvas.DrawLine(a_pt, a_end, previewLinePaint); // 첫 객체 후보 강조
+                        var firstLineStartScr = WorldToScreen(ViewModel.PendingTargetEntity.StartPoint);
+                        var firstLineEndScr = WorldToScreen(ViewModel.PendingTargetEntity.EndPoint);
+                        canvas.DrawLine(firstLineStartScr, firstLineEndScr, previewLinePaint); // 첫 객체 후보 강조
 
                         // 커서가 가리키는 두 번째 후보 선으로 결과 미리보기
                         double pickRad = 10.0 / _zoomScale;
@@ -1344,9 +1343,9 @@ public partial class Cad2DWindow : Window, IDisposable
 
                 // The clones are transformed, and the real entities stay unchanged until the
                 // command is confirmed.
-                var entRef = ent.Clone();
-                Cad2DEngineService.StretchEntityInPlace(entRef, ViewModel.StretchCrossingBoxes, dx, dy);
-                Cad2DEngineService.DrawSingleEntityOnSkiaCanvas(canvas, entRef, _zoomScale, WorldToScreen, ghostPaint, ghostFillPaint, ghostFont, ghostTextPaint, false);
+                var ghostEnt = ent.Clone();
+                Cad2DEngineService.StretchEntityInPlace(ghostEnt, ViewModel.StretchCrossingBoxes, dx, dy);
+                Cad2DEngineService.DrawSingleEntityOnSkiaCanvas(canvas, ghostEnt, _zoomScale, WorldToScreen, ghostPaint, ghostFillPaint, ghostFont, ghostTextPaint, false);
             }
         }
     }
@@ -1385,18 +1384,18 @@ public partial class Cad2DWindow : Window, IDisposable
 
     private void DrawSelectionBoxOverlay(SKCanvas canvas)
     {
-        var floatStart = WorldToScreen(_boxSelectStartWorld);
-        var floatNow = new SKPoint((float)_mouseScreenPos.X, (float)_mouseScreenPos.Y);
+        var startScreenPt = WorldToScreen(_boxSelectStartWorld);
+        var cursorScreenPt = new SKPoint((float)_mouseScreenPos.X, (float)_mouseScreenPos.Y);
         // Trim and Extend always draw the crossing style. Otherwise a drag to the left is crossing
         // and a drag to the right is window, matching the rule in FinishBoxSelection.
         bool isCrossing = (ViewModel.ActiveTool == CadActiveTool.Trim ||
                            ViewModel.ActiveTool == CadActiveTool.Extend) ||
-                          (floatNow.X < floatStart.X);
+                          (cursorScreenPt.X < startScreenPt.X);
 
-        float x = Math.Min(floatStart.X, floatNow.X);
-        float y = Math.Min(floatStart.Y, floatNow.Y);
-        float w = Math.Abs(floatNow.X - floatStart.X);
-        float h = Math.Abs(floatNow.Y - floatStart.Y);
+        float x = Math.Min(startScreenPt.X, cursorScreenPt.X);
+        float y = Math.Min(startScreenPt.Y, cursorScreenPt.Y);
+        float w = Math.Abs(cursorScreenPt.X - startScreenPt.X);
+        float h = Math.Abs(cursorScreenPt.Y - startScreenPt.Y);
 
         var rect = SKRect.Create(x, y, w, h);
         using var fillPaint = new SKPaint { Color = isCrossing ? new SKColor(34, 197, 94, 48) : new SKColor(59, 130, 246, 48), Style = SKPaintStyle.Fill };
@@ -1435,68 +1434,68 @@ public partial class Cad2DWindow : Window, IDisposable
     private void DrawOsnapMarker(SKCanvas canvas, CadOsnapHit hit)
     {
         var pt = WorldToScreen(hit.Point);
-        float cs = 6.5f;
+        float markerHalfSize = 6.5f;
         using var markerPaint = new SKPaint { Color = new SKColor(74, 222, 128), Style = SKPaintStyle.Stroke, StrokeWidth = 2.0f, IsAntialias = true };
 
         switch (hit.Mode)
         {
             case CadOsnapMode.Endpoint:
-                canvas.DrawRect(pt.X - cs, pt.Y - cs, cs * 2, cs * 2, markerPaint);
+                canvas.DrawRect(pt.X - markerHalfSize, pt.Y - markerHalfSize, markerHalfSize * 2, markerHalfSize * 2, markerPaint);
                 break;
             case CadOsnapMode.Midpoint:
                 using (var tri = new SKPath())
                 {
-                    tri.MoveTo(pt.X, pt.Y - cs * 1.15f);
-                    tri.LineTo(pt.X - cs * 1.1f, pt.Y + cs * 0.9f);
-                    tri.LineTo(pt.X + cs * 1.1f, pt.Y + cs * 0.9f);
+                    tri.MoveTo(pt.X, pt.Y - markerHalfSize * 1.15f);
+                    tri.LineTo(pt.X - markerHalfSize * 1.1f, pt.Y + markerHalfSize * 0.9f);
+                    tri.LineTo(pt.X + markerHalfSize * 1.1f, pt.Y + markerHalfSize * 0.9f);
                     tri.Close();
                     canvas.DrawPath(tri, markerPaint);
                 }
                 break;
             case CadOsnapMode.Center:
-                canvas.DrawCircle(pt.X, pt.Y, cs, markerPaint);
+                canvas.DrawCircle(pt.X, pt.Y, markerHalfSize, markerPaint);
                 break;
             case CadOsnapMode.Quadrant:
                 using (var dia = new SKPath())
                 {
-                    dia.MoveTo(pt.X, pt.Y - cs * 1.2f);
-                    dia.LineTo(pt.X + cs * 1.2f, pt.Y);
-                    dia.LineTo(pt.X, pt.Y + cs * 1.2f);
-                    dia.LineTo(pt.X - cs * 1.2f, pt.Y);
+                    dia.MoveTo(pt.X, pt.Y - markerHalfSize * 1.2f);
+                    dia.LineTo(pt.X + markerHalfSize * 1.2f, pt.Y);
+                    dia.LineTo(pt.X, pt.Y + markerHalfSize * 1.2f);
+                    dia.LineTo(pt.X - markerHalfSize * 1.2f, pt.Y);
                     dia.Close();
                     canvas.DrawPath(dia, markerPaint);
                 }
                 break;
             case CadOsnapMode.Intersection:
-                canvas.DrawLine(pt.X - cs, pt.Y - cs, pt.X + cs, pt.Y + cs, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y + cs, pt.X + cs, pt.Y - cs, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y - markerHalfSize, pt.X + markerHalfSize, pt.Y + markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y + markerHalfSize, pt.X + markerHalfSize, pt.Y - markerHalfSize, markerPaint);
                 break;
             case CadOsnapMode.Perpendicular:
-                canvas.DrawLine(pt.X - cs, pt.Y + cs, pt.X - cs, pt.Y - cs, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y + cs, pt.X + cs, pt.Y + cs, markerPaint);
-                canvas.DrawRect(pt.X - cs, pt.Y, cs, cs, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y + markerHalfSize, pt.X - markerHalfSize, pt.Y - markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y + markerHalfSize, pt.X + markerHalfSize, pt.Y + markerHalfSize, markerPaint);
+                canvas.DrawRect(pt.X - markerHalfSize, pt.Y, markerHalfSize, markerHalfSize, markerPaint);
                 break;
             case CadOsnapMode.Tangent:
-                canvas.DrawCircle(pt.X, pt.Y, cs * 0.85f, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y - cs, pt.X + cs, pt.Y - cs, markerPaint);
+                canvas.DrawCircle(pt.X, pt.Y, markerHalfSize * 0.85f, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y - markerHalfSize, pt.X + markerHalfSize, pt.Y - markerHalfSize, markerPaint);
                 break;
             case CadOsnapMode.GeometricCenter:
-                canvas.DrawCircle(pt.X, pt.Y, cs * 0.9f, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y, pt.X + cs, pt.Y, markerPaint);
-                canvas.DrawLine(pt.X, pt.Y - cs, pt.X, pt.Y + cs, markerPaint);
-                canvas.DrawLine(pt.X - cs * 0.7f, pt.Y - cs * 0.7f, pt.X + cs * 0.7f, pt.Y + cs * 0.7f, markerPaint);
-                canvas.DrawLine(pt.X - cs * 0.7f, pt.Y + cs * 0.7f, pt.X + cs * 0.7f, pt.Y - cs * 0.7f, markerPaint);
+                canvas.DrawCircle(pt.X, pt.Y, markerHalfSize * 0.9f, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y, pt.X + markerHalfSize, pt.Y, markerPaint);
+                canvas.DrawLine(pt.X, pt.Y - markerHalfSize, pt.X, pt.Y + markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize * 0.7f, pt.Y - markerHalfSize * 0.7f, pt.X + markerHalfSize * 0.7f, pt.Y + markerHalfSize * 0.7f, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize * 0.7f, pt.Y + markerHalfSize * 0.7f, pt.X + markerHalfSize * 0.7f, pt.Y - markerHalfSize * 0.7f, markerPaint);
                 break;
             case CadOsnapMode.Nearest:
-                canvas.DrawLine(pt.X - cs, pt.Y - cs, pt.X + cs, pt.Y - cs, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y + cs, pt.X + cs, pt.Y + cs, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y - cs, pt.X + cs, pt.Y + cs, markerPaint);
-                canvas.DrawLine(pt.X + cs, pt.Y - cs, pt.X - cs, pt.Y + cs, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y - markerHalfSize, pt.X + markerHalfSize, pt.Y - markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y + markerHalfSize, pt.X + markerHalfSize, pt.Y + markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y - markerHalfSize, pt.X + markerHalfSize, pt.Y + markerHalfSize, markerPaint);
+                canvas.DrawLine(pt.X + markerHalfSize, pt.Y - markerHalfSize, pt.X - markerHalfSize, pt.Y + markerHalfSize, markerPaint);
                 break;
             default:
-                canvas.DrawCircle(pt.X, pt.Y, cs * 0.8f, markerPaint);
-                canvas.DrawLine(pt.X - cs, pt.Y, pt.X + cs, pt.Y, markerPaint);
-                canvas.DrawLine(pt.X, pt.Y - cs, pt.X, pt.Y + cs, markerPaint);
+                canvas.DrawCircle(pt.X, pt.Y, markerHalfSize * 0.8f, markerPaint);
+                canvas.DrawLine(pt.X - markerHalfSize, pt.Y, pt.X + markerHalfSize, pt.Y, markerPaint);
+                canvas.DrawLine(pt.X, pt.Y - markerHalfSize, pt.X, pt.Y + markerHalfSize, markerPaint);
                 break;
         }
 
@@ -1772,7 +1771,7 @@ public partial class Cad2DWindow : Window, IDisposable
         else if (e.ChangedButton == MouseButton.Right && (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) != 0)
         {
             // Shift / Ctrl 키 조합의 우클릭은 오스냅 단축키 팝업 메뉴창 오픈
-            OpenShiftRightClickOsnapContextMenu();
+            OpenOsnapContextMenu();
             e.Handled = true;
         }
         else if (e.ChangedButton == MouseButton.Right)
@@ -1826,8 +1825,8 @@ public partial class Cad2DWindow : Window, IDisposable
             // box instead.
             if (ViewModel.ActiveTool == CadActiveTool.Trim || ViewModel.ActiveTool == CadActiveTool.Extend)
             {
-                var droppedHit = Cad2DEngineService.HitTestEntity(ViewModel.Entities, ViewModel.GetVisibleLayerSet(), ViewModel.GetLockedLayerSet(), _rawCursorWorld, pickRadiusWorld);
-                if (droppedHit != null)
+                var clickedEntity = Cad2DEngineService.HitTestEntity(ViewModel.Entities, ViewModel.GetVisibleLayerSet(), ViewModel.GetLockedLayerSet(), _rawCursorWorld, pickRadiusWorld);
+                if (clickedEntity != null)
                 {
                     // 객체를 직접 클릭한 경우 즉시 명령 디스패치
                     ViewModel.HandleCanvasLeftClick(_rawCursorWorld, isShiftPressed, pickRadiusWorld);
@@ -1961,21 +1960,21 @@ public partial class Cad2DWindow : Window, IDisposable
         if (menu == null || !menu.IsOpen) return false;
 
         // IME 한글 입력 상태에서도 메뉴 단축키 룩업 보장
-        var effKey = ke.Key == Key.ImeProcessed ? ke.ImeProcessedKey : ke.Key;
-        if (effKey == Key.Escape)
+        var effectiveKey = ke.Key == Key.ImeProcessed ? ke.ImeProcessedKey : ke.Key;
+        if (effectiveKey == Key.Escape)
         {
             menu.IsOpen = false;
             ke.Handled = true;
             return true;
         }
-        else if (effKey == Key.S) // S 설정창 단축키
+        else if (effectiveKey == Key.S) // S 설정창 단축키
         {
             menu.IsOpen = false;
             ke.Handled = true;
             OsnapSettingsButton_Click(this, new RoutedEventArgs());
             return true;
         }
-        else if (OsnapShortcutMap.TryGetValue(effKey, out var item))
+        else if (OsnapShortcutMap.TryGetValue(effectiveKey, out var item))
         {
             menu.IsOpen = false;
             ke.Handled = true;
@@ -1986,7 +1985,7 @@ public partial class Cad2DWindow : Window, IDisposable
         return false;
     }
 
-    private void OpenShiftRightClickOsnapContextMenu()
+    private void OpenOsnapContextMenu()
     {
         var menu = new ContextMenu
         {
@@ -2091,12 +2090,12 @@ public partial class Cad2DWindow : Window, IDisposable
         }
         else if (e.ChangedButton == MouseButton.Left && _isBoxSelecting)
         {
-            var floatEnd = e.GetPosition(CanvasHostGrid); // 마우스 해제 좌표
-            var floatStart = WorldToScreen(_boxSelectStartWorld);
+            var releaseScreenPos = e.GetPosition(CanvasHostGrid); // 마우스 해제 좌표
+            var startScreenPt = WorldToScreen(_boxSelectStartWorld);
 
             // A release within 6 px of the press does not finish the box. Box mode stays active,
             // so the next left click finishes it through the MouseDown path.
-            if (Math.Abs(floatEnd.X - floatStart.X) > 6.0 || Math.Abs(floatEnd.Y - floatStart.Y) > 6.0)
+            if (Math.Abs(releaseScreenPos.X - startScreenPt.X) > 6.0 || Math.Abs(releaseScreenPos.Y - startScreenPt.Y) > 6.0)
             {
                 bool isShift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
                 FinishBoxSelection(isShift);
@@ -2122,10 +2121,10 @@ public partial class Cad2DWindow : Window, IDisposable
             return;
         }
 
-        var floatStart = WorldToScreen(_boxSelectStartWorld);
+        var startScreenPt = WorldToScreen(_boxSelectStartWorld);
         // The direction is read from screen X at release. Ending left of the start point selects
         // crossing.
-        bool crossing = _mouseScreenPos.X < floatStart.X; // 왼쪽 -> 오른쪽 드래그는 윈도우 선택, 반대는 크로싱(Crossing)
+        bool crossing = _mouseScreenPos.X < startScreenPt.X; // 왼쪽 -> 오른쪽 드래그는 윈도우 선택, 반대는 크로싱(Crossing)
 
         // 스트레치 모드 시 크로싱 박스 리스트에 등록
         if (ViewModel.ActiveTool == CadActiveTool.Stretch && ViewModel.IsSelectingObjectsForModify && !isShift)
@@ -2191,7 +2190,7 @@ public partial class Cad2DWindow : Window, IDisposable
         // 2) Space/Enter 키: 커맨드 입력창 외의 TextBox에 포커스가 없을 때 선택 확정/명령 종료/명령 실행
         else if ((e.Key == Key.Space || e.Key == Key.Enter) &&
                  Keyboard.Modifiers == ModifierKeys.None &&
-                 !(Keyboard.FocusedElement is TextBox ftb && ftb != CommandInputBox))
+                 !(Keyboard.FocusedElement is TextBox focusedTextBox && focusedTextBox != CommandInputBox))
         {
             if (_isBoxSelecting)
             {

@@ -565,7 +565,7 @@ public sealed class CadMultiSheetManagerWindow : Window
             {
                 // A region whose width is at least its height, including a square, is plotted
                 // landscape.
-                bool wide = r.Bounds.Width >= r.Bounds.Height;
+                bool isLandscape = r.Bounds.Width >= r.Bounds.Height;
                 await _vm.EngineService.ExportPlotToLocalPdfAsync(
                     partPath,
                     _vm.CurrentFilePath,
@@ -575,7 +575,7 @@ public sealed class CadMultiSheetManagerWindow : Window
                     useMonochrome,
                     _vm.IsLineWeightEnabled,
                     isA3,
-                    wide,
+                    isLandscape,
                     100,
                     true,
                     selectedStyle);
@@ -663,15 +663,15 @@ public sealed class CadMultiSheetManagerWindow : Window
         FixedDocument doc = new FixedDocument();
         foreach (var item in selected)
         {
-            bool isWide = item.Bounds.Width >= item.Bounds.Height;
+            bool isLandscape = item.Bounds.Width >= item.Bounds.Height;
             // The pixel sizes keep the same density on both papers. A3 landscape is 3508 px over
             // 420 mm, and A4 landscape is 2480 px over 297 mm, both about 8.35 px/mm. Portrait
             // swaps the width and height.
-            int w = isA3 ? (isWide ? 3508 : 2480) : (isWide ? 2480 : 1748);
-            int h = isA3 ? (isWide ? 2480 : 3508) : (isWide ? 1748 : 2480);
+            int w = isA3 ? (isLandscape ? 3508 : 2480) : (isLandscape ? 2480 : 1748);
+            int h = isA3 ? (isLandscape ? 2480 : 3508) : (isLandscape ? 1748 : 2480);
 
-            double wmm = isA3 ? (isWide ? 420.0 : 297.0) : (isWide ? 297.0 : 210.0);
-            double hmm = isA3 ? (isWide ? 297.0 : 420.0) : (isWide ? 210.0 : 297.0);
+            double paperWidthMm = isA3 ? (isLandscape ? 420.0 : 297.0) : (isLandscape ? 297.0 : 210.0);
+            double paperHeightMm = isA3 ? (isLandscape ? 297.0 : 420.0) : (isLandscape ? 210.0 : 297.0);
 
             // The bitmap is disposed at the end of each pass, so only one page's raster is held at
             // a time.
@@ -685,7 +685,7 @@ public sealed class CadMultiSheetManagerWindow : Window
                 _vm.IsLineWeightEnabled,
                 true,
                 100,
-                wmm,
+                paperWidthMm,
                 false,
                 selectedStyle);
 
@@ -706,8 +706,8 @@ public sealed class CadMultiSheetManagerWindow : Window
 
             // Page sizes are in WPF units of 1/96 inch. For example, 420 mm / 25.4 × 96 ≈ 1587.4
             // and 297 mm gives ≈ 1122.5.
-            double pageW = wmm / 25.4 * 96.0;
-            double pageH = hmm / 25.4 * 96.0;
+            double pageW = paperWidthMm / 25.4 * 96.0;
+            double pageH = paperHeightMm / 25.4 * 96.0;
             var page = new FixedPage { Width = pageW, Height = pageH, Background = System.Windows.Media.Brushes.White };
             // Stretch.Fill makes the raster cover the page exactly. The pixel size has the same
             // aspect ratio as the paper, so the image is not distorted.

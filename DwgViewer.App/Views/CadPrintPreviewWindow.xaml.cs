@@ -68,8 +68,8 @@ namespace DwgViewer.App.Views
             _originalFilePath = originalFilePath;
             _engineService = engineService;
 
-            string architectureLabel = isColorDependentPlotStyle ? "CTB 색상종속 플롯" : "STB 명명된 플롯";
-            DocumentTitleText.Text = $"{_documentTitle} — 2D CAD 플롯 미리보기 ({architectureLabel} · 객체 {_entities.Count:N0}개)";
+            string plotStyleTypeLabel = isColorDependentPlotStyle ? "CTB 색상종속 플롯" : "STB 명명된 플롯";
+            DocumentTitleText.Text = $"{_documentTitle} — 2D CAD 플롯 미리보기 ({plotStyleTypeLabel} · 객체 {_entities.Count:N0}개)";
 
             // 1. 프린터 목록 로드
             var printers = PrinterHelper.GetInstalledPrinterNames(out string defaultPrinter);
@@ -145,9 +145,9 @@ namespace DwgViewer.App.Views
 
             var plotBounds = ResolvePlotBounds(areaMode, out _);
 
-            bool isAutoOri = OrientAutoRadio.IsChecked == true;
+            bool isAutoOrientation = OrientAutoRadio.IsChecked == true;
             bool isLandscape;
-            if (isAutoOri)
+            if (isAutoOrientation)
             {
                 // Automatic orientation follows the shape of the plot range. A square range (width
                 // equal to height) counts as landscape.
@@ -166,7 +166,7 @@ namespace DwgViewer.App.Views
                 SelectedPlotStyleFileName = selectedStyleFileName,
                 ShowLineWeights = LineWeightCheckBox.IsChecked == true,
                 PaperSizeCode = PaperSizeComboBox.SelectedIndex == 0 ? "A3" : "A4",
-                IsAutoOrientation = isAutoOri,
+                IsAutoOrientation = isAutoOrientation,
                 IsLandscape = isLandscape,
                 AreaMode = areaMode,
                 ScaleMode = scaleMode,
@@ -244,10 +244,10 @@ namespace DwgViewer.App.Views
             // For example, an A3 landscape sheet with a 1000 × 500 range gives min(386.4/1000,
             // 273.24/500) = 38.64%. Math.Max(1.0, …) keeps a zero-width or zero-height range from
             // dividing by zero.
-            double marginWidth = _currentPaperWidthMm * 0.92;
-            double marginHeight = _currentPaperHeightMm * 0.92;
-            double fitWidthRatio = marginWidth / Math.Max(1.0, plotBounds.Width);
-            double fitHeightRatio = marginHeight / Math.Max(1.0, plotBounds.Height);
+            double printableWidthMm = _currentPaperWidthMm * 0.92;
+            double printableHeightMm = _currentPaperHeightMm * 0.92;
+            double fitWidthRatio = printableWidthMm / Math.Max(1.0, plotBounds.Width);
+            double fitHeightRatio = printableHeightMm / Math.Max(1.0, plotBounds.Height);
             double computedFit = Math.Min(fitWidthRatio, fitHeightRatio) * 100.0;
 
             double displayScale = fitToPaper ? computedFit : options.CustomScalePercent;
@@ -255,14 +255,14 @@ namespace DwgViewer.App.Views
                 ? (options.IsLandscape ? "가로 (자동)" : "세로 (자동)")
                 : (options.IsLandscape ? "가로" : "세로");
 
-            string styleNote = options.SelectedPlotStyleFileName;
+            string plotStyleFileName = options.SelectedPlotStyleFileName;
             TargetPaperBadgeText.Text = $"{options.PaperSizeCode} {orientationLabel}";
-            SheetSpecHeaderText.Text = $"{_currentPaperWidthMm:0.0} × {_currentPaperHeightMm:0.0} mm  ·  비율: {displayScale:0.#}%  ·  스타일: {styleNote}";
+            SheetSpecHeaderText.Text = $"{_currentPaperWidthMm:0.0} × {_currentPaperHeightMm:0.0} mm  ·  비율: {displayScale:0.#}%  ·  스타일: {plotStyleFileName}";
             PlotRangeSpecText.Text = $"출력 범위: {rangeLabel}";
 
             TopDimensionText.Text = $"{_currentPaperWidthMm:0.0} mm";
             LeftDimensionText.Text = $"{_currentPaperHeightMm:0.0} mm";
-            PrintSummaryFooterText.Text = $"출력 예정: [{options.PrinterName}] {options.PaperSizeCode} {orientationLabel} × {options.Copies}부 (플롯 스타일: {styleNote})";
+            PrintSummaryFooterText.Text = $"출력 예정: [{options.PrinterName}] {options.PaperSizeCode} {orientationLabel} × {options.Copies}부 (플롯 스타일: {plotStyleFileName})";
 
             UpdateSheetPreviewBorderSize();
         }

@@ -71,8 +71,7 @@ public partial class CommonColorPickerWindow : Window
                 Cursor = Cursors.Hand,
                 ToolTip = hex
             };
-            var capturedHex = hex;
-            button.Click += (_, _) => ApplyHexColor(capturedHex);
+            button.Click += (_, _) => ApplyHexColor(hex);
             QuickSwatchesGrid.Children.Add(button);
         }
     }
@@ -240,8 +239,8 @@ public partial class CommonColorPickerWindow : Window
         {
             try
             {
-                var converter = System.Windows.Media.ColorConverter.ConvertFromString(text);
-                if (converter is System.Windows.Media.Color c)
+                var converted = System.Windows.Media.ColorConverter.ConvertFromString(text);
+                if (converted is System.Windows.Media.Color c)
                 {
                     RgbToHsv(c.R, c.G, c.B, out _hue, out _saturation, out _value);
                     // false keeps the user's own text (case, missing '#') in the box while they
